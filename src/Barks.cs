@@ -9,7 +9,7 @@ namespace VikingsVillage
     // "#b:bark_idx:line_idx"; Resolve() turns it into text at draw time.
     internal static class Barks
     {
-        public static string Pick(Villager v, string kind, Saga saga, CondCtx ctx)
+        public static string Pick(Villager v, string kind, Saga saga = null, CondCtx ctx = null)
         {
             Content c = Content.Current;
             string phase = VillagerAI.PhaseNow();

@@ -276,7 +276,7 @@ namespace VikingsVillage
 			s.OfferedSide = null;
 			int ongoing = 0;
 			foreach (var st in s.Quests.Values)
-				if (st.Status == Saga.Active && st.Contract == null)
+				if (st.Status == QuestState.Active && st.Contract == null)
 				{
 					var d = C.Quest(st.Id);
 					if (d != null && !d.Story) ongoing++;
@@ -414,7 +414,7 @@ namespace VikingsVillage
 				if (!Sagas.TryGetValue(p.Pid, out Saga s)) continue;
 				foreach (var st in s.Quests.Values)
 				{
-					if (st.Status != Saga.Active) continue;
+					if (st.Status != QuestState.Active) continue;
 					var def = s.Def(st.Id, C);
 					if (def == null) continue;
 					for (int i = 0; i < def.Objectives.Count; i++)
@@ -550,7 +550,7 @@ namespace VikingsVillage
 				int delta = Mathf.Clamp(pkg.ReadInt(), 0, 20);
 				foreach (var st in s.Quests.Values)
 				{
-					if (st.Status != Saga.Active) continue;
+					if (st.Status != QuestState.Active) continue;
 					var def = s.Def(st.Id, C);
 					if (def == null) continue;
 					for (int o = 0; o < def.Objectives.Count; o++)
@@ -666,7 +666,7 @@ namespace VikingsVillage
 			if (!ok) { Result(sender, false, "act_cond"); return; }
 			var st = s.Get(q.Id);
 			if (st == null) { st = new QuestState { Id = q.Id }; s.Quests[q.Id] = st; }
-			st.Status = Saga.Active;
+			st.Status = QuestState.Active;
 			st.Progress = new int[q.Objectives.Count];
 			st.Started = DateTime.UtcNow.Ticks;
 			if (s.Pins.Count < 3 && !s.Pins.Contains(q.Id)) s.Pins.Add(q.Id);
@@ -678,10 +678,10 @@ namespace VikingsVillage
 		private static void Abandon(long sender, Saga s, string questId)
 		{
 			var st = s.Get(questId);
-			if (st == null || st.Status != Saga.Active) return;
+			if (st == null || st.Status != QuestState.Active) return;
 			var q = s.Def(questId, C);
 			// A quest completed before goes back to completed; otherwise it is forgotten.
-			if (st.Completions > 0) st.Status = Saga.Completed; else s.Quests.Remove(questId);
+			if (st.Completions > 0) st.Status = QuestState.Done; else s.Quests.Remove(questId);
 			s.Pins.Remove(questId);
 			_dirty = true;
 			Audit(s.Name, s.Pid, "abandoned " + questId);
@@ -692,7 +692,7 @@ namespace VikingsVillage
 		{
 			var st = s.Get(questId);
 			var q = s.Def(questId, C);
-			if (st == null || q == null || st.Status != Saga.Active) return;
+			if (st == null || q == null || st.Status != QuestState.Active) return;
 			for (int i = 0; i < q.Objectives.Count; i++)
 			{
 				var o = q.Objectives[i];
@@ -722,7 +722,7 @@ namespace VikingsVillage
 		{
 			var st = s.Get(questId);
 			var q = s.Def(questId, C);
-			if (st == null || q == null || st.Status != Saga.Active)
+			if (st == null || q == null || st.Status != QuestState.Active)
 			{
 				Deliver(sender, items, null);
 				Result(sender, false, "act_no_quest");
@@ -767,7 +767,7 @@ namespace VikingsVillage
 				if (r.Stack - spend > 0) back.Add(r.Clone(r.Stack - spend));
 			}
 			Deliver(sender, back, null);
-			st.Status = Saga.Completed;
+			st.Status = QuestState.Done;
 			st.Completions++;
 			st.LastDay = Saga.Today;
 			s.QuestsDone++;
@@ -902,11 +902,11 @@ namespace VikingsVillage
 			var c = s.Offered.Find(x => x.Id == id);
 			if (c == null) { Result(sender, false, "act_no_quest"); return; }
 			int taken = 0;
-			foreach (var st in s.Quests.Values) if (st.Contract != null && st.Status == Saga.Active) taken++;
+			foreach (var st in s.Quests.Values) if (st.Contract != null && st.Status == QuestState.Active) taken++;
 			if (taken >= Plugin.ContractsPerDay.Value)
 			{ Result(sender, false, "contract_limit"); return; }
 			s.Offered.Remove(c);
-			var st2 = new QuestState { Id = c.Id, Status = Saga.Active, Progress = new int[1], Started = DateTime.UtcNow.Ticks, Contract = c };
+			var st2 = new QuestState { Id = c.Id, Status = QuestState.Active, Progress = new int[1], Started = DateTime.UtcNow.Ticks, Contract = c };
 			s.Quests[c.Id] = st2;
 			if (s.Pins.Count < 3) s.Pins.Add(c.Id);
 			_dirty = true;
@@ -941,7 +941,7 @@ namespace VikingsVillage
 			Audit(s.Name, s.Pid, "event " + flag);
 			foreach (var st in s.Quests.Values)
 			{
-				if (st.Status != Saga.Active) continue;
+				if (st.Status != QuestState.Active) continue;
 				var def = s.Def(st.Id, C);
 				if (def == null) continue;
 				for (int i = 0; i < def.Objectives.Count; i++)
@@ -983,11 +983,11 @@ namespace VikingsVillage
 			if (sub == "players")
 			{
 				int n = 0;
-				foreach (var s in Sagas.Values)
+				foreach (var sg in Sagas.Values)
 				{
 					int active = 0;
-					foreach (var st in s.Quests.Values) if (st.Status == Saga.Active) active++;
-					Result(sender, true, "s_raw", s.Name + ": rep " + s.Rep + " (" + Loc.T("tier_" + Cond.Tier(s.Rep)) + "), done " + s.QuestsDone + ", active " + active + ", tales " + s.Tales.Count);
+					foreach (var st in sg.Quests.Values) if (st.Status == QuestState.Active) active++;
+					Result(sender, true, "s_raw", sg.Name + ": rep " + sg.Rep + " (" + Loc.T("tier_" + Cond.Tier(sg.Rep)) + "), done " + sg.QuestsDone + ", active " + active + ", tales " + sg.Tales.Count);
 					if (++n >= 40) break;
 				}
 				if (n == 0) Result(sender, true, "s_raw", "No sagas yet.");
@@ -1010,10 +1010,10 @@ namespace VikingsVillage
 				if (q == null) { Result(sender, false, "act_no_quest"); return; }
 				var st = s.Get(q.Id);
 				if (st == null) { st = new QuestState { Id = q.Id }; s.Quests[q.Id] = st; }
-				if (sub == "give") { st.Status = Saga.Active; st.Progress = new int[q.Objectives.Count]; }
+				if (sub == "give") { st.Status = QuestState.Active; st.Progress = new int[q.Objectives.Count]; }
 				else
 				{
-					st.Status = Saga.Completed; st.Completions++; st.LastDay = Saga.Today;
+					st.Status = QuestState.Done; st.Completions++; st.LastDay = Saga.Today;
 					foreach (string t in q.Reward.Tales) s.Tales.Add(t);
 					foreach (string f in q.Reward.Flags) s.Flags.Add(f);
 				}

@@ -1,0 +1,80 @@
+// Stand-in for UnityEngine's Input and KeyCode (Unity is not available here): the host presses keys through Input.Press/Hold/SetScroll.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
+        Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
+        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
+        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _prev = new HashSet<KeyCode>(), _now = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> _pressQueue = new HashSet<KeyCode>(), _pressed = new HashSet<KeyCode>();
+        static float _scrollQueued, _scroll;
+        static string _typed = "", _typedQueue = "";
+
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta => new Vector2(0, _scroll);
+        public static string inputString { get => _typed; set => _typedQueue += value ?? ""; }
+        public static bool anyKey => _now.Count > 0;
+        public static bool anyKeyDown { get { foreach (var k in _now) if (!_prev.Contains(k)) return true; return false; } }
+        public static bool mousePresent => true;
+        public static string compositionString => "";
+
+        public static void Press(KeyCode key) => _pressQueue.Add(key);
+        public static void Hold(KeyCode key, bool down) { if (down) _held.Add(key); else _held.Remove(key); }
+        public static void SetScroll(float delta) => _scrollQueued = delta;
+
+        internal static void BeginFrame()
+        {
+            _prev.Clear(); foreach (var k in _now) _prev.Add(k);
+            _now.Clear();
+            foreach (var k in _held) _now.Add(k);
+            foreach (var k in _pressQueue) _now.Add(k);
+            _pressQueue.Clear();
+            _scroll = _scrollQueued; _scrollQueued = 0;
+            _typed = _typedQueue; _typedQueue = "";
+        }
+        internal static void ResetAll()
+        {
+            _held.Clear(); _prev.Clear(); _now.Clear(); _pressQueue.Clear();
+            _scroll = _scrollQueued = 0; _typed = _typedQueue = "";
+        }
+
+        public static bool GetKey(KeyCode key) => _now.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => _now.Contains(key) && !_prev.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => !_now.Contains(key) && _prev.Contains(key);
+        static KeyCode Parse(string name) => Enum.TryParse(name, true, out KeyCode k) ? k : name.Length == 1 && char.IsDigit(name[0]) ? KeyCode.Alpha0 + (name[0] - '0') : KeyCode.None;
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetButton(string buttonName) => false;
+        public static bool GetButtonDown(string buttonName) => false;
+        public static bool GetButtonUp(string buttonName) => false;
+        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? _scroll : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+    }
+}
