@@ -15,16 +15,90 @@ public class Terminal : MonoBehaviour
         if (m_chatBuffer.Count > m_maxBufferLength) m_chatBuffer.RemoveAt(0);
     }
 
-    // A custom (Jotunn) command gets the line first; the game's own commands are not here yet.
+    // A custom (Jotunn) command gets the line first, then the game's own commands.
     public bool TryRunCommand(string line)
     {
         line = line.Trim();
         if (line.Length == 0) return false;
         AddString(line);
         if (Jotunn.Managers.CommandManager.Instance.TryRun(line)) return true;
+        if (RunGameCommand(line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries))) return true;
         AddString("unknown command: " + line.Split(' ')[0]);
         return false;
     }
+
+    // spawn PREFAB [n] (items into the inventory, anything else in front of the player), goto X Z, pos, tod 0..1 (-1 = off),
+    // skiptime S, setkey KEY.
+    bool RunGameCommand(string[] a)
+    {
+        Player p = Player.m_localPlayer;
+        string cmd = a[0].ToLowerInvariant();
+        switch (cmd)
+        {
+            case "spawn":
+            {
+                GameObject prefab = a.Length > 1 ? Host.FindPrefab(a[1]) : null;
+                if (prefab == null) { AddString(a.Length > 1 ? "Missing object " + a[1] : "Usage: spawn PREFAB [amount]"); return true; }
+                int n = a.Length > 2 && int.TryParse(a[2], out int k) ? Mathf.Max(1, k) : 1;
+                Vector3 at = p != null ? p.transform.position + p.transform.forward * 2.5f : Vector3.zero;
+                if (ZoneSystem.instance != null) at.y = ZoneSystem.instance.GetGroundHeight(at);
+                if (prefab.GetComponent<ItemDrop>() != null && p != null)
+                {
+                    ItemDrop.ItemData item = p.GetInventory().AddItem(prefab, n);
+                    AddString(item != null ? "Spawned " + n + " " + prefab.name + " into the inventory" : "No room for " + n + " " + prefab.name);
+                    return true;
+                }
+                for (int i = 0; i < n; i++)
+                {
+                    Vector3 pos = at + new Vector3((i % 5) * 1.2f, 0f, (i / 5) * 1.2f);
+                    if (ZoneSystem.instance != null) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+                    Quaternion rot = p != null ? Quaternion.LookRotation(-p.transform.forward) : Quaternion.identity;
+                    Instantiate(prefab, pos, rot).SetActive(true);
+                }
+                AddString("Spawned " + (n > 1 ? n + " " : "") + prefab.name + " at " + Pos(at));
+                return true;
+            }
+            case "goto":
+            {
+                if (p == null) { AddString("No local player"); return true; }
+                if (a.Length < 3 || !Num(a[1], out float x) || !Num(a[a.Length - 1], out float z)) { AddString("Usage: goto X Z"); return true; }
+                Vector3 pos = new Vector3(x, 0f, z);
+                pos.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : 0f;
+                p.TeleportTo(pos, p.transform.rotation, true);
+                AddString("Teleported to " + Pos(pos));
+                return true;
+            }
+            case "pos":
+                AddString(p != null ? "Player position (X,Y,Z): " + Pos(p.transform.position) : "No local player");
+                return true;
+            case "tod":
+            {
+                if (EnvMan.instance == null || a.Length < 2 || !Num(a[1], out float t)) { AddString("Usage: tod 0..1 (-1 = normal time)"); return true; }
+                EnvMan.instance.m_debugTimeOfDay = t >= 0f;
+                EnvMan.instance.m_debugTime = Mathf.Clamp01(t);
+                AddString(t >= 0f ? "Setting time of day: " + Mathf.Clamp01(t).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "Time of day back to normal");
+                return true;
+            }
+            case "skiptime":
+            {
+                if (ZNet.instance == null) return false;
+                float s = a.Length > 1 && Num(a[1], out float v) ? v : 240f;
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + s);
+                AddString("Skipping " + s.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " s" + (EnvMan.instance != null ? ", day " + EnvMan.instance.GetDay() : ""));
+                return true;
+            }
+            case "setkey":
+                if (ZoneSystem.instance == null || a.Length < 2) { AddString("Usage: setkey KEY"); return true; }
+                ZoneSystem.instance.SetGlobalKey(a[1]);
+                AddString("Setting global key " + a[1].ToLowerInvariant());
+                return true;
+        }
+        return false;
+    }
+
+    static bool Num(string s, out float v) => float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
+
+    static string Pos(Vector3 p) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
 }
 
 public class Console : Terminal
@@ -71,6 +145,13 @@ public class Chat : Terminal
     void OnDestroy() { if (instance == this) instance = null; }
 
     public bool HasFocus() => m_focused;
+
+    // Chat lines show on the screen, so they are printed too.
+    public override void AddString(string text)
+    {
+        base.AddString(text);
+        System.Console.WriteLine("[Chat] " + Host.Plain(text));
+    }
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
