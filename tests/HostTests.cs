@@ -10,41 +10,12 @@ namespace Tests
     [Collection("Engine")]
     public class HostTests
     {
-        // A fresh root laid out as BepInEx has it, with the plug-in copied from the test's output folder.
-        private static string NewRoot()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "vv-host-" + Guid.NewGuid().ToString("N"));
-            string plugins = Path.Combine(root, "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "VikingsVillage.dll"), Path.Combine(plugins, "VikingsVillage.dll"));
-            return root;
-        }
-
-        // Boots, feeds the lines, quits; returns everything printed.
-        private static string Run(string root, bool guest, params string[] lines)
-        {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
-            {
-                Host.Boot(root, false, guest);
-                foreach (string line in lines) if (!Host.Line(line)) break;
-            }
-            finally
-            {
-                Host.Quit();
-                System.Console.SetOut(old);
-            }
-            return output.ToString();
-        }
-
         [Fact]
         public void GuestBoot_LoadsThePlugin_RunsItsPatches_AndAnswersFromTheContent()
         {
-            string root = NewRoot();
+            string root = TestGame.NewRoot();
             Content content = Content.Parse(Content.EmbeddedFiles());
-            string log = Run(root, true, "vv roles", "spawn Wood 20", "/build VV_Mark_home");
+            string log = TestGame.Run(root, true, "vv roles", "spawn Wood 20", "/build VV_Mark_home");
 
             Assert.Contains($"Vikings Village {Plugin.PluginVersion} loaded ({content.Quests.Count} quests, {content.Tales.Count} tales).", log);
             Assert.DoesNotContain("[Error", log);
@@ -60,12 +31,12 @@ namespace Tests
         [Fact]
         public void AdminBuildsAMarker_AndTheNextRunOnTheSameRootStillHasIt()
         {
-            string root = NewRoot();
-            string first = Run(root, false, "spawn Wood 20", "/build VV_Mark_home", "/quit");
+            string root = TestGame.NewRoot();
+            string first = TestGame.Run(root, false, "spawn Wood 20", "/build VV_Mark_home", "/quit");
             Assert.Contains("You build", first);
             Assert.True(File.Exists(Path.Combine(root, "worlds", "Village.db")));
 
-            string second = Run(root, false, "/look VV_Mark_home");
+            string second = TestGame.Run(root, false, "/look VV_Mark_home");
             Assert.Contains("You look at", second);
             Assert.DoesNotContain("[Error", first + second);
             Assert.DoesNotContain("[Exception", first + second);

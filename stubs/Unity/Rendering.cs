@@ -208,7 +208,9 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        public static void CaptureScreenshot(string filename) { }
+        // Nothing is rendered here, so the shot is a blank 1×1 PNG placeholder.
+        public static void CaptureScreenshot(string filename) =>
+            System.IO.File.WriteAllBytes(filename, System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
     }
 
     public static class Application
