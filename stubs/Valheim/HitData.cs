@@ -128,8 +128,10 @@ public class Attack
             return;
         }
         var struck = new HashSet<IDestructible>();
+        // A player's swing strikes any creature; a creature's swing strikes only its enemies.
         foreach (Character c in Character.GetAllCharacters())
-            if (c != null && c != character && !c.IsDead() && InReach(t, c.GetCenterPoint())) Strike(c, c.GetCenterPoint(), hit, struck);
+            if (c != null && c != character && !c.IsDead() && (character.IsPlayer() ? !c.IsPlayer() : BaseAI.IsEnemy(character, c))
+                && InReach(t, c.GetCenterPoint(), c.GetComponent<CapsuleCollider>() is CapsuleCollider cap ? cap.radius : 0f)) Strike(c, c.GetCenterPoint(), hit, struck);
         foreach (Collider col in Physics.OverlapSphere(origin + t.forward * (m_attackRange * 0.5f), m_attackRange))
         {
             IDestructible d = col.GetComponentInParent<IDestructible>();
@@ -141,10 +143,11 @@ public class Attack
         SpawnOnHitTerrain(ground, weapon.m_shared.m_spawnOnHitTerrain, character);
     }
 
-    bool InReach(Transform t, Vector3 point)
+    // Within the weapon's range of the target's body (its centre less its radius), and in front.
+    bool InReach(Transform t, Vector3 point, float body = 0f)
     {
         Vector3 to = point - t.position;
-        if (to.magnitude > m_attackRange + 0.5f) return false;
+        if (to.magnitude > m_attackRange + 0.5f + body) return false;
         to.y = 0f;
         return to.sqrMagnitude < 0.01f || Vector3.Angle(t.forward, to) <= m_attackAngle * 0.5f;
     }

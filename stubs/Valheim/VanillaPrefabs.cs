@@ -178,6 +178,8 @@ public static class VanillaPrefabs
             else
             {
                 ((Humanoid)ch).m_unarmedWeapon = Attacker(c.name + "_attack", c.attack, c.name == "GoblinArcher");
+                // A big creature's blow reaches as far as it stands off to strike.
+                ((Humanoid)ch).m_unarmedWeapon.m_itemData.m_shared.m_attack.m_attackRange = Mathf.Max(2f, 1.2f + c.size);
                 go.AddComponent<MonsterAI>().m_attackRange = c.name == "GoblinArcher" ? 15f : 1.2f + c.size;
             }
             var drop = go.AddComponent<CharacterDrop>();
