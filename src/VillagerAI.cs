@@ -1610,7 +1610,8 @@ public class VillagerAI : BaseAI
         }
 
         _emoteTimer -= dt;
-        if (_emoteTimer <= 0f)
+        // Waits for the bark timer too: it runs out in a tick where Sit comes before AmbientBark.
+        if (_emoteTimer <= 0f && _barkTimer <= 0f)
         {
             // now and then a word with whoever sits nearby
             _emoteTimer = Random.Range(20f, 40f);

@@ -87,13 +87,24 @@ namespace Tests
         }
 
         [Fact]
-        public void Huntsman_ShootsADeer_AndBringsItsDropsToHisChest()
+        public void Huntsman_ShootsABoarWithHitsOfTheSetDamage_AndBringsItsDropsToHisChest()
         {
-            string log = Play(Worker("huntsman", "hunt").Concat(new object[] {
-                "goto 0 30", "spawn Deer", "goto 0 0", "/wait 120", "goto 3 5", "/look chest", "/key E", "/screen" }).ToArray());
+            var seen = new System.Collections.Generic.SortedSet<float>();
+            Action sample = () =>
+            {
+                foreach (var c in Character.GetAllCharacters())
+                    if (c != null && c.name.StartsWith("Boar")) seen.Add(c.GetHealth());
+            };
+            var steps = Worker("huntsman", "hunt").Cast<object>()
+                .Concat(new object[] { "/set HuntsmanArrowDamage 4", "goto 0 30", "spawn Boar", "goto 0 0" })
+                .Concat(Enumerable.Range(0, 60).SelectMany(_ => new object[] { "/wait 1", sample }))
+                .Concat(new object[] { "/wait 60", "goto 3 5", "/look chest", "/key E", "/screen" });
+            string log = Play(steps.ToArray());
 
-            Assert.Contains("Deer Meat", ChestLine(log));
-            Assert.Contains("Deer Hide", ChestLine(log));
+            // 10 health, then 6 and 2 after hits of 4
+            Assert.Equal(new[] { 2f, 6f, 10f }, seen);
+            Assert.Contains("Raw Meat", ChestLine(log));
+            Assert.Contains("Leather Scraps", ChestLine(log));
         }
 
         [Fact]
@@ -180,6 +191,17 @@ namespace Tests
             var plays = pl.Barks.Where(b => (b.Kind == "jest" || b.Kind == "recital") && b.Roles.Contains("skald"))
                 .SelectMany(b => b.Lines).Select(l => l.Split('|').Skip(1).Select(p => p.Trim()).ToList());
             Assert.Contains(plays, parts => said.IndexOf(parts[0]) >= 0 && said.IndexOf(parts[parts.Count - 1]) == said.IndexOf(parts[0]) + parts.Count - 1);
+        }
+
+        [Fact]
+        public void TwoVillagersSeatedAtTheGathering_ChatWithEachOther()
+        {
+            string log = Play("spawn Wood 80", "/set BarkIntervalSeconds 10", "vv spawn villager", "goto 2 0", "vv spawn villager",
+                "goto 0 6", "/build VV_Mark_gather", "goto 3 6", "/build VV_Mark_gather", "goto 0 9", "/build piece_bench01",
+                "goto 3 9", "/build piece_bench01", "goto 0 0", "/wait 14", "tod 0.8", "/wait 120");
+
+            var chatter = Content.Current.Barks.Where(b => b.Kind == "chatter").SelectMany(b => b.Lines).Select(l => "says] " + l.Replace("{near}", "Viking"));
+            Assert.Contains(chatter, log.Contains);
         }
     }
 }
