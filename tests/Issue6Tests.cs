@@ -203,5 +203,23 @@ namespace Tests
             var chatter = Content.Current.Barks.Where(b => b.Kind == "chatter").SelectMany(b => b.Lines).Select(l => "says] " + l.Replace("{near}", "Viking"));
             Assert.Contains(chatter, log.Contains);
         }
+
+        [Fact]
+        public void AVillagerOpensTheClosedDoorInHisWay_AndClosesItBehindHim()
+        {
+            var states = new System.Collections.Generic.List<int>();
+            float z = 0f;
+            Action sample = () => states.Add(UnityEngine.Object.FindObjectsByType<Door>(FindObjectsSortMode.None)[0].GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+            var steps = new object[] { "tod 0.8", "spawn Wood 20", "vv spawn villager", "goto 0 3", "/build wood_door", "goto 0 9", "/build VV_Mark_gather", "goto 20 0" }
+                .Concat(Enumerable.Range(0, 40).SelectMany(_ => new object[] { "/wait 1", sample }))
+                .Concat(new object[] { (Action)(() => z = One("villager").transform.position.z) });
+            Play(steps.ToArray());
+
+            // shut, opened on his way to the gathering spot beyond it, shut again
+            Assert.Equal(0, states[0]);
+            Assert.Contains(states, st => st != 0);
+            Assert.Equal(0, states[states.Count - 1]);
+            Assert.True(z > 8f, "z " + z);
+        }
     }
 }

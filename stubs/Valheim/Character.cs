@@ -164,6 +164,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Vector3 GetEyePoint() => transform.position + Vector3.up * (1.6f * transform.localScale.y);
     public Vector3 GetHeadPoint() => transform.position + Vector3.up * (1.8f * transform.localScale.y);
 
+    // A closed door is in the way (an open one has its colliders off); other pieces are walked through.
+    static bool ClosedDoorAt(Vector3 pos)
+    {
+        foreach (Collider c in Physics.OverlapSphere(pos + Vector3.up, 0.3f))
+            if (!c.isTrigger && c.GetComponentInParent<Door>() != null) return true;
+        return false;
+    }
+
     // A frozen body (no gravity) stays where it was put: in a bed, on a chair.
     bool Frozen => m_body != null && !m_body.useGravity;
 
@@ -175,6 +183,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         dir.y = 0f;
         if (dir.sqrMagnitude > 1f) dir.Normalize();
         m_velocity = Frozen ? Vector3.zero : dir * GetCurrentSpeed();
+        if (m_velocity.sqrMagnitude > 0f && ClosedDoorAt(transform.position + m_velocity * dt)) m_velocity = Vector3.zero;
         if (m_velocity.sqrMagnitude > 0f)
         {
             transform.position += m_velocity * dt;
