@@ -278,7 +278,7 @@ namespace VikingsVillage
             if (kind == 0)
             {
                 if (Active.Count > 20) Active.Clear();
-                Active[id] = new RaidInfo { Pos = at, Village = village, Start = DateTime.UtcNow.Ticks };
+                Active[id] = new RaidInfo { Pos = at, Village = village, Start = Now };
                 VillageServer.AnnounceAll("raid_start", village);
                 Pin(0L, id, at, village, true);
                 VillageServer.Audit("RAID", 0L, "caravan to " + village + " ambushed at " + at);
@@ -290,7 +290,7 @@ namespace VikingsVillage
             Active.Remove(id);
             Pin(0L, id, info.Pos, info.Village, false);
 
-            if (kind != 1 || DateTime.UtcNow.Ticks - info.Start < TimeSpan.TicksPerSecond * 20)
+            if (kind != 1 || Now - info.Start < TimeSpan.TicksPerSecond * 20)
             {
                 VillageServer.AnnounceAll("raid_lost", info.Village);
                 VillageServer.Audit("RAID", 0L, "caravan to " + info.Village + " robbed");

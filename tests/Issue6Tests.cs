@@ -148,7 +148,7 @@ namespace Tests
                 (Action)(() => { villagerHealth = One("villager").GetHealth() / One("villager").GetMaxHealth(); guardHealth = One("guard").GetHealth() / One("guard").GetMaxHealth(); }),
                 "goto -3 10", "spawn Greydwarf", "goto 60 60", "/wait 20", "vv list", (Action)(() => { greydwarfs = Character.GetAllCharacters().Count(c => c != null && c.name.StartsWith("Greydwarf")); }),
                 "goto 0 10", "spawn Troll 3", "goto 300 300", "/wait 15", (Action)(() => fallen = One("guard") == null),
-                "goto 600 600", "/wait 40", "goto 900 900", "/wait 40", "vv list" });
+                "goto 0 10", "/kill Troll", "/kill Troll", "/kill Troll", "/wait 80", "vv list" });
 
             Assert.Equal(1, villagerLevel);
             Assert.Equal(3, greydwarfLevel);

@@ -127,6 +127,8 @@ public class BaseAI : MonoBehaviour
         return (sa == 0 && sb == 1) || (sa == 1 && sb == 0);
     }
 
+    const float NoiseRange = 20f;
+
     // The nearest living enemy it can see or hear.
     public Character FindEnemy()
     {
@@ -138,7 +140,8 @@ public class BaseAI : MonoBehaviour
             Vector3 to = c.transform.position - transform.position;
             float d = to.magnitude;
             bool seen = d <= m_viewRange && IsLookingAt(c.transform.position, m_viewAngle * 0.5f, false);
-            if ((seen || d <= m_hearRange) && d < bd) { bd = d; best = c; }
+            // Nobody makes more noise than a fight's: a creature is heard only within that.
+            if ((seen || d <= Mathf.Min(m_hearRange, NoiseRange)) && d < bd) { bd = d; best = c; }
         }
         return best;
     }

@@ -329,10 +329,17 @@ public static class Host
         if (me == null) return;
         GameObject prefab = FindPrefab(name);
         if (prefab == null || prefab.GetComponent<Character>() == null) { Print("No creature prefab \"" + name + "\"."); return; }
-        Vector3 pos = me.transform.position + me.transform.forward * 3f;
-        pos.y = ZoneSystem.instance.GetGroundHeight(pos);
-        Character c = Object.Instantiate(prefab, pos, Quaternion.LookRotation(-me.transform.forward)).GetComponent<Character>();
-        Frame(Step);
+        // One already within 30 m (a raider, say) is the one killed; otherwise one is spawned in front of the player.
+        Character c = Character.GetAllCharacters().Where(x => x != null && !x.IsDead() && Utils.GetPrefabName(x.gameObject) == prefab.name
+                                                             && Vector3.Distance(x.transform.position, me.transform.position) < 30f)
+                                                  .OrderBy(x => Vector3.Distance(x.transform.position, me.transform.position)).FirstOrDefault();
+        if (c == null)
+        {
+            Vector3 pos = me.transform.position + me.transform.forward * 3f;
+            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+            c = Object.Instantiate(prefab, pos, Quaternion.LookRotation(-me.transform.forward)).GetComponent<Character>();
+            Frame(Step);
+        }
         string what = Plain(c.GetHoverName());
         var hit = new HitData { m_point = c.GetCenterPoint(), m_dir = me.transform.forward, m_hitType = HitData.HitType.PlayerHit };
         hit.m_damage.m_damage = c.GetMaxHealth() * 10f + 1000f;

@@ -127,8 +127,11 @@ public class Player : Humanoid
     void Update()
     {
         if (m_localPlayer != this || IsDead() || !TakeInput() || m_blockedFrame >= Time.frameCount - 1) return;
+        // A hotbar item is first offered to what the player looks at (an item stand takes it), else used.
+        Interactable looked = m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
         for (int i = 0; i < 8; i++)
-            if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseItem(m_inventory.GetItemAt(i, 0));
+            if (Input.GetKeyDown(KeyCode.Alpha1 + i) && m_inventory.GetItemAt(i, 0) is ItemDrop.ItemData slot && (looked == null || !looked.UseItem(this, slot)))
+                UseItem(slot);
         bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
         if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, alt);
         ItemDrop.ItemData right = GetRightItem();

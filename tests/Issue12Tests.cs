@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VikingsVillage;
+using Xunit;
+
+namespace Tests
+{
+    // Caravans, raids and village protection (issue 12), as the host plays them.
+    [Collection("Engine")]
+    public class Issue12Tests
+    {
+        // Boots the world in `root` (fresh when null) and plays the steps: host lines, or checks that read the
+        // world at that point. Returns what was printed.
+        static string Play(string root, bool guest, params object[] steps)
+        {
+            var output = new StringWriter();
+            TextWriter old = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                Host.Boot(root ?? TestGame.NewRoot(), false, guest);
+                UnityEngine.Random.InitState(12);
+                foreach (object step in steps)
+                    if (step is Action check) check();
+                    else Host.Line((string)step);
+            }
+            finally
+            {
+                Host.Quit();
+                System.Console.SetOut(old);
+            }
+            return output.ToString();
+        }
+
+        // A village stone 2.5 m ahead, the village set to level 2.
+        static readonly object[] Village = { "spawn Wood 40", "spawn Stone 40", "/build VV_Mark_stone", "vv level 2", "/wait 3" };
+
+        // Goes to the raid's map pin and kills every raider there.
+        static readonly Action Fight = () =>
+        {
+            Host.Line("/screen");
+            Vector3 at = Minimap.instance.m_pins.Single().m_pos;
+            Host.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "goto {0} {1}", at.x, at.z));
+            foreach (var c in Character.GetAllCharacters().Where(c => c != null && c.GetComponent<ZNetView>().GetZDO().GetLong(Caravan.ZRaider, 0L) != 0L).ToList())
+                Host.Line("/kill " + Utils.GetPrefabName(c.gameObject));
+        };
+
+        static string Lines(string log, string part) => string.Join("\n", log.Split('\n').Where(l => l.Contains(part)));
+
+        [Fact]
+        public void Caravan_ComesOnCommand_Trades_StaysItsTime_AndLeaves()
+        {
+            string log = Play(null, false, new object[] { "vv caravan" }.Concat(Village).Concat(new object[] {
+                "/set StayMinutes 1", "vv caravan", "vv caravan", "/wait 80", "vv list", "/look VV_Caravan", "/key Alt+E", "/screen", "/key Escape",
+                "/wait 60", "/wait 60", "vv list" }).ToArray());
+
+            Assert.Contains("No village stone near you.", log);
+            Assert.Contains("[TopLeft] A trade caravan is on its way to Northarun.", log);
+            Assert.Contains("A caravan is already in Northarun.", log);
+            Assert.Contains("[TopLeft] The trade caravan has arrived in Northarun", log);
+            Assert.Matches("Caravaneer, [0-9] m", log);
+            Assert.Equal(2, Lines(log, "— Caravan guard,").Split('\n').Length);
+            Assert.Contains("-- Store", log);
+            Assert.Contains("[Buy Amber x1", log);
+            Assert.Contains("[TopLeft] The trade caravan is leaving Northarun.", log);
+            Assert.Contains("No villagers loaded near you.", log.Split("vv list").Last());
+        }
+
+        [Fact]
+        public void Caravans_VisitOnTheirOwn_OnlyLevelTwoVillagesWithAPlayerNear()
+        {
+            string log = Play(null, false, "spawn Wood 40", "spawn Stone 40", "/build VV_Mark_stone", "/set IntervalMinutes 5", "/set Raids false",
+                "/wait 320", "vv list", "vv level 2", "goto 300 300", "/wait 320", "vv list", "goto 0 0", "/wait 10", "vv list");
+
+            string[] lists = log.Split("vv list");
+            Assert.Contains("No villagers loaded near you.", lists[1]);
+            Assert.Contains("No villagers loaded near you.", lists[2]);
+            Assert.Contains("Caravaneer", lists[3]);
+            Assert.Contains("[TopLeft] A trade caravan is on its way to Northarun.", lists[2].Split("goto 0 0")[1]);
+        }
+
+        [Fact]
+        public void Raid_DrivenOff_PaysCoinsScaledByBossesAndCappedReputation_AndThePinGoes()
+        {
+            string log = Play(null, false, Village.Concat(new object[] {
+                "/set DailyReputationLimit 50", "/set CoinsToBank false",
+                "vv raid", "/screen", Fight, "/wait 25", "/screen", "/inv",
+                "setkey defeated_eikthyr", "vv removeall 60", "goto 0 0", "/wait 1", "vv raid", Fight, "/wait 25", "/inv" }).ToArray());
+
+            Assert.Contains("[Chat] Raiders have ambushed the trade caravan near Northarun!", log);
+            Assert.Contains("Pins: Caravan ambush (Northarun) (EventArea)", log);
+            Assert.Contains("You kill Greyling.", log);
+            Assert.Contains("You kill Greydwarf_Shaman", log.Replace("Greydwarf Shaman", "Greydwarf_Shaman"));
+            Assert.Contains("[Chat] The trade caravan near Northarun is saved! Thanks to: Viking.", log);
+            // 60 coins, then 60 × 1.5 with one boss down; 40 reputation, then the 10 left of the day's 50
+            Assert.Contains("Inventory: Wood x39, Stone x40, Coins x60", log);
+            Assert.Contains("Coins x150", log);
+            Assert.Contains("[TopLeft] +40 reputation in the village", log);
+            Assert.Contains("[TopLeft] +10 reputation in the village", log);
+            Assert.DoesNotContain("Pins:", log.Split("/wait 25")[1].Split("setkey")[0]);
+        }
+
+        [Fact]
+        public void Raid_NobodyComes_TheCaravanIsRobbedAndTurnsBack()
+        {
+            int raiders = -1;
+            string log = Play(null, false, Village.Concat(new object[] {
+                "/set RaidMinutes 2", "vv raid", "vv raid", "/wait 130", "/screen", "vv list",
+                (Action)(() => raiders = Character.GetAllCharacters().Count(c => c != null && c.GetComponent<ZNetView>().GetZDO().GetLong(Caravan.ZRaider, 0L) != 0L)),
+                "/wait 200", "vv list" }).ToArray());
+
+            Assert.Contains("A caravan is already in Northarun.", log);
+            Assert.Contains("[Chat] Nobody came — the trade caravan near Northarun was robbed and turned back.", log);
+            Assert.DoesNotContain("Pins:", log.Split("/wait 130")[1]);
+            Assert.Equal(0, raiders);
+            Assert.Contains("No villagers loaded near you.", log.Split("vv list").Last());
+        }
+    }
+}
