@@ -117,5 +117,57 @@ namespace Tests
             Assert.Equal(0, raiders);
             Assert.Contains("No villagers loaded near you.", log.Split("vv list").Last());
         }
+
+        [Fact]
+        public void Protection_StopsAGuestInsideTheVillage_ButNotAtDoorsFiresOrStockpiles_NorOutside_NorWhenSwitchedOff()
+        {
+            string root = TestGame.NewRoot();
+            const string No = "[Center] Northarun is protected — ask the jarl (an admin).";
+            string admin = Play(root, false, "spawn Wood 80", "spawn Stone 40", "spawn Coal 5", "spawn DeerHide 5", "/build VV_Mark_stone",
+                "goto 0 -4", "/build piece_chest_wood", "goto 4 -4", "/build wood_door", "goto 8 -4", "/build bed", "goto 12 -4", "/build sign",
+                "goto 16 -4", "/build itemstand", "goto -14 -4", "/build VV_Mark_lumber", "goto -17 -4", "/build piece_chest_wood",
+                "goto 20 -4", "/build fire_pit", "goto 0 -5", "/look Chest", "/key E", "/screen", "/key Escape");
+            Assert.DoesNotContain("cannot build", admin);
+            Assert.Contains("-- Inventory", admin);
+
+            float bed = 0f;
+            bool bedStands = false;
+            // each line that a guest is refused on, then what still works
+            string[] tries =
+            {
+                "goto 0 5|/build piece_chest_wood", "goto 0 -5|/look Chest|/key E", "goto 8 -5|/look Bed|/key E", "goto 12 -5|/look Sign|/key E",
+                "goto 16 -5|/look stand|/key E", "goto 16 -5|/look stand|/key 2", "goto 8 -3.3|/look Bed|/key 2|/key Mouse0", "goto 8 -3.3|/look Bed|/key 4|/key Mouse1",
+                "goto 30 30|/key 3|/key Mouse0",
+            };
+            var steps = new object[] { "spawn Wood 40", "spawn AxeBronze", "spawn PickaxeAntler", "spawn Hammer", "/wait 2" }
+                .Concat(tries.SelectMany(t => new[] { "pos" }.Concat(t.Split('|'))).Cast<object>())
+                .Concat(new object[] { (Action)(() =>
+                {
+                    var w = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).FirstOrDefault(x => x.name.StartsWith("bed"));
+                    bedStands = w != null;
+                    bed = w != null ? w.GetHealthPercentage() : 0f;
+                }),
+                "pos", "goto -17 -5", "/look Chest", "/key E", "/screen", "/key Escape", "goto 4 -5", "/look Door", "/key E", "/wait 1", "/look Door",
+                "goto 20 -5", "/look Fire", "/key E", "/wait 1", "/look Fire", "goto 300 300", "/build piece_chest_wood",
+                "pos", "/set ProtectChests false", "goto 0 -5", "/look Chest", "/key E", "/screen", "/key Escape",
+                "/set ProtectVillages false", "goto 0 5", "/build piece_chest_wood" });
+            string guest = Play(root, true, steps.ToArray());
+
+            string[] parts = guest.Split("Player position");
+            for (int i = 1; i <= tries.Length; i++) Assert.Contains(No, parts[i]);
+            Assert.DoesNotContain("-- Inventory", parts[2]);
+            Assert.True(bedStands);
+            Assert.Equal(1f, bed);
+            // the stockpile chest opens, the door opens, the fire takes wood, and outside the village the guest builds
+            string free = parts[tries.Length + 1];
+            Assert.Contains("Chest Wood: empty", free);
+            Assert.Contains("Wood Door | [E] Close", free);
+            Assert.Contains("Fire Pit (4/10)", free);
+            Assert.Contains("You build Chest Wood", free);
+            Assert.DoesNotContain("\n" + No, free);
+            // the settings switch each part off
+            Assert.Contains("-- Inventory", parts[tries.Length + 2]);
+            Assert.Contains("You build Chest Wood", parts[tries.Length + 2]);
+        }
     }
 }
