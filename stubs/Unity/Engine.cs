@@ -424,9 +424,11 @@ namespace UnityEngine
             frameCount++;
         }
         internal static void AdvanceFixed(float dt) => _fixed += dt;
+        // A new world in the same process: the clock runs on (it never goes back in a running game), so the
+        // plug-in's time-stamped caches from the last world age out as they would when a player rejoins.
         internal static void ResetClock()
         {
-            _dt = 0; _time = _fixed = _unscaled = _real = 0; unscaledDeltaTime = 0; frameCount = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
+            _dt = 0; unscaledDeltaTime = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
         }
     }
 
