@@ -21,6 +21,8 @@ internal static class JournalUI
     public static bool IsOpen;
     public static int ClosedFrame = -1;
     public static int OpenedFrame = -1;
+    // The notice board the journal was opened at; ready contracts are handed in there.
+    public static ZDOID Board = ZDOID.None;
 
     private static GameObject _root, _scroll, _detScroll;
     private static RectTransform _content, _detContent;
@@ -80,6 +82,7 @@ internal static class JournalUI
         // closed journal never releases a block that Open did not set.
         if (IsOpen) GUIManager.BlockInput(false);
         IsOpen = false;
+        Board = ZDOID.None;
         ClosedFrame = Time.frameCount;
     }
 
@@ -372,7 +375,7 @@ internal static class JournalUI
                     ? Loc.T("j_turnin_contract")
                     : Loc.T("j_turnin", Dialogue.NameOfRole(def.TurnInRole, PlayerPos()));
                 sb.Append("<color=#A89F8A>").Append(where).Append("</color>");
-                a = saga.Pins.Contains(def.Id) ? Loc.T("j_unpin") : Loc.T("j_pin");
+                a = AtBoard(def) ? Loc.T("d_turn_in") : saga.Pins.Contains(def.Id) ? Loc.T("j_unpin") : Loc.T("j_pin");
                 b = _confirm == def.Id ? Loc.T("j_abandon_confirm") : Loc.T("j_abandon");
             }
             else if (st == null && _tab == Tab.Contracts)
@@ -448,6 +451,9 @@ internal static class JournalUI
         Ui.SetBtnText(_btnB, b);
     }
 
+    private static bool AtBoard(QuestDef def) =>
+        !Board.IsNone() && def != null && def.IsContract && Cond.IsReady(def.Id, VillageClient.Saga, Content.Current, VillageClient.Ctx("board"), countFetch: true);
+
     private static Vector3 PlayerPos()
     {
         return Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
@@ -466,7 +472,12 @@ internal static class JournalUI
             QuestState st = saga.Get(_sel);
             // Only an active quest can be pinned. An unknown id on the Contracts tab is treated as
             // an offered contract and is taken instead.
-            if (st != null && st.Status == (int)QuestState.Active) VillageClient.Pin(_sel);
+            if (st != null && st.Status == (int)QuestState.Active && AtBoard(saga.Def(_sel, Content.Current)))
+            {
+                string err = VillageClient.TurnIn(Board, _sel);
+                if (err != null) SetStatus(err, false);
+            }
+            else if (st != null && st.Status == (int)QuestState.Active) VillageClient.Pin(_sel);
             else if (st == null && _tab == Tab.Contracts)
             {
                 // A take from the journal passes ZDOID.None rather than an object id. Any returned

@@ -20,6 +20,7 @@ namespace VikingsVillage
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             if (hold || user != Player.m_localPlayer) return false;
+            JournalUI.Board = GetComponent<ZNetView>().GetZDO().m_uid;
             JournalUI.Open(JournalUI.Tab.Contracts);
             return true;
         }

@@ -110,7 +110,9 @@ namespace VikingsVillage
             foreach (var m in Homes.Values)
             {
                 if (m == null || !m.IsValid()) continue;
-                if (!string.Equals(m.GetString("vv_mrole", ""), role, StringComparison.OrdinalIgnoreCase)) continue;
+                // The role bound by vv spawn or a blueprint, or the resident's role as the home panel saves it.
+                if (!string.Equals(m.GetString("vv_mrole", ""), role, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(m.GetString(Identity.ZRole, ""), role, StringComparison.OrdinalIgnoreCase)) continue;
                 float d = (m.GetPosition() - from).sqrMagnitude;
                 if (d < best) { best = d; pos = m.GetPosition(); }
             }
