@@ -138,6 +138,7 @@ namespace VikingsVillage
 			}
 			catch (Exception e)
 			{
+				Sagas.Clear();
 				string backup = _path + ".broken-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
 				Plugin.Log.LogError("Could not load " + _path + " — copy saved as " + backup + ". " + e);
 				try { File.Copy(_path, backup, true); } catch { }

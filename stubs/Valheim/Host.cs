@@ -422,6 +422,10 @@ public static class Host
             foreach (string m in MessageHud.instance.GetShown()) sb.AppendLine("Message: " + Plain(m));
         if (Chat.instance != null)
             foreach (Chat.NpcText t in Chat.instance.m_npcTexts) sb.AppendLine("Bubble: " + NameOf(t.m_gameObject) + ": " + Plain(t.m_text));
+        // Texts floating in the world over someone's head (quest markers).
+        foreach (TextMesh tm in Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.InstanceID))
+            if (tm.gameObject.activeInHierarchy && tm.transform.parent != null && tm.text.Trim().Length > 0)
+                sb.AppendLine("Above " + NameOf(tm.transform.parent.gameObject) + ": " + Plain(tm.text).Replace("\n", " "));
         if (Minimap.instance != null && Minimap.instance.m_pins.Count > 0)
             sb.AppendLine("Pins: " + string.Join("; ", Minimap.instance.m_pins.Select(p => Plain(ObjectKit.Localize(p.m_name)) + " (" + p.m_type + ") at " + ((int)p.m_pos.x) + "," + ((int)p.m_pos.z))));
         Print(sb.ToString().TrimEnd());

@@ -1,0 +1,199 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VikingsVillage;
+using Xunit;
+
+namespace Tests
+{
+    // Issue 7: the dialogue window, quests of every objective type, the saga file, admin commands.
+    [Collection("Engine")]
+    public class Issue7Tests
+    {
+        // One world kept open between steps, so a step can walk up to a villager wherever it wandered.
+        private sealed class Game : IDisposable
+        {
+            private readonly StringWriter _out = new StringWriter();
+            private readonly TextWriter _old = System.Console.Out;
+            public Game(string root, bool guest = false) { System.Console.SetOut(_out); Host.Boot(root, false, guest); }
+
+            public string Do(params string[] lines)
+            {
+                int from = _out.GetStringBuilder().Length;
+                foreach (string l in lines) Host.Line(l);
+                return _out.ToString().Substring(from);
+            }
+
+            // Steps next to the villager of that role, looks at it and presses E.
+            public string Talk(string role, params string[] then)
+            {
+                Villager v = Villager.All.First(x => x != null && x.Ready && x.Id.Role == role);
+                Vector3 p = v.transform.position;
+                return Do(new[] { FormattableString.Invariant($"goto {p.x:0.00} {p.z - 1.5f:0.00}"), "/look " + v.DisplayName, "/key E" }.Concat(then).ToArray());
+            }
+
+            public void Dispose() { Host.Quit(); System.Console.SetOut(_old); }
+        }
+
+        private static string Body(string screen)
+        {
+            string[] lines = screen.Split('\n').Select(l => l.Trim()).ToArray();
+            int x = Array.IndexOf(lines, "[X]");
+            return x >= 0 ? lines[x + 1] : "";
+        }
+
+        [Fact]
+        public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseAndDistance()
+        {
+            using var g = new Game(TestGame.NewRoot());
+            g.Do("vv spawn jarl", "/wait 14");
+            Assert.Contains(": ! Path of the Newcomer", g.Do("/screen"));
+
+            string typing = g.Talk("jarl", "/screen");
+            string shown = g.Do("/key Space", "/screen");
+            Assert.Contains("Jarl  ·  Northarun", shown);
+            Assert.True(Body(shown).StartsWith(Body(typing)) && Body(typing).Length < Body(shown).Length);
+            Assert.Contains("[!] A stranger in the hall", shown);
+            Assert.Contains("Any contracts for me today?", shown);
+            Assert.Contains("Village development", shown);
+            Assert.DoesNotContain("Is there greater work", shown);   // its `if` needs newcomer_1 done
+
+            Assert.Contains("New task: A stranger in the hall", g.Do("/click A stranger", "/key 1"));
+            Assert.DoesNotContain("-- VV_Dialogue", g.Do("/key Escape", "/screen"));
+            Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "/key E", "/screen"));
+            Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "goto 40 40", "/screen"));
+            g.Do("/set DialogueTypingSpeed 0");
+            Assert.EndsWith(".", Body(g.Talk("jarl", "/screen")));   // at speed 0 the whole line at once
+        }
+
+        [Fact]
+        public void Saga_EveryObjectiveType_FromOfferToReward_IsKeptAfterARestart()
+        {
+            string root = TestGame.NewRoot();
+            using (var g = new Game(root))
+            {
+                g.Do("/set DialogueTypingSpeed 0", "vv spawn jarl", "/wait 14");
+                g.Talk("jarl", "/click A stranger", "/click I'll do it", "/key Escape");
+                Assert.Contains("Open your saga journal — done!", g.Do("vv journal", "/wait 1", "/key Escape"));   // flag
+                string done = g.Talk("jarl", "/click A stranger", "/click It's done", "/wait 1", "/key Escape");
+                Assert.Contains("Task completed: A stranger in the hall", done);
+                Assert.Contains("+10 coins", done);
+
+                g.Talk("jarl", "/click greater work", "/click I will find it");
+                Assert.Contains("Find the altar of the Elder Stag — done!", g.Do("goto 322 270", "/wait 3"));   // visit
+                string stag = g.Talk("jarl", "/click Antlers", "/click It's done", "/screen", "/key Escape");
+                Assert.Contains("Keep looking", stag);   // fetch: no hand-over without the trophies
+                Assert.Contains("No button \"It's done\"", stag);
+                g.Do("spawn TrophyDeer 3");
+                stag = g.Talk("jarl", "/click Antlers", "/click It's done", "/wait 1", "/key Escape", "/inv");
+                Assert.Contains("[Chat] Viking completed a chapter of the saga: Antlers in the mist", stag);
+                Assert.Contains("Tale learned", stag);
+                Assert.Matches("Trophy Deer(,|$)", stag.Split('\n').Last(l => l.StartsWith("Inventory:")).Trim());   // the surplus came back
+
+                g.Talk("jarl", "/click The stag falls", "/click I'll do it", "/key Escape");
+                g.Do("setkey defeated_eikthyr");   // key
+                Assert.Contains("Task completed: The stag falls", g.Talk("jarl", "/click The Elder Stag is dead", "/wait 1", "/key Escape"));
+
+                g.Talk("jarl", "/click Beyond the meadows", "/click I'll do it", "/key Escape");
+                g.Do("vv spawn skald");
+                Assert.Contains("Travel to: Black Forest — done!", g.Do("goto 1500 0", "/wait 3"));   // biome
+                string kills = g.Do("/kill Greydwarf", "/kill Greydwarf_Elite", "/kill Greydwarf", "/kill Greydwarf_Shaman", "/wait 3");
+                Assert.DoesNotContain("Greydwarf (any kind) — done!", kills);
+                Assert.Contains("Greydwarf (any kind) — done!", g.Do("/kill Greydwarf", "/wait 3"));   // kill
+                g.Do("goto 0 0", "/wait 14");
+                Assert.Contains("Ask the skald about the Black Forest — done!", g.Talk("skald", "/click Ask the skald", "/wait 1", "/key Escape"));   // talk
+                g.Do("vv rep Viking 2480");
+                string last = g.Talk("jarl", "/click Beyond the meadows", "/click It's done", "/wait 1");
+                Assert.Contains("Task completed: Beyond the meadows", last);
+                Assert.Contains("[Chat] Viking is now Kin of the village!", last);
+            }
+            Assert.Contains("completed saga_3", File.ReadAllText(Path.Combine(TestGame.Config(root), "VikingsVillage", "Village.log")));
+            string again = TestGame.Run(root, false, "vv players");
+            Assert.Contains("Viking: rep 2540 (Kin), done 4, active 0, tales 1", again);
+        }
+
+        [Fact]
+        public void SideTasks_KeepToTheirLimits_RewardsScale_AndTheWrongVillagerIsRefused()
+        {
+            string root = TestGame.NewRoot();
+            string custom = Directory.CreateDirectory(Path.Combine(TestGame.Config(root), "VikingsVillage", "custom")).FullName;
+            File.WriteAllText(Path.Combine(custom, "brewer.yml"),
+                "dialogues:\n  brewer:\n    nodes:\n      start:\n        hub: true\n        texts: [\"Hm?\"]\n        options:\n" +
+                "          - text: The boars are dead.\n            do: [\"complete:hunter_boars\"]\n" +
+                "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n");
+            using var g = new Game(root);
+            g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
+            Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
+            Assert.Equal(2, offers());   // SideQuestsAtOnce: two of the three side tasks
+            g.Do("/set SideQuestsAtOnce 1", "/wait 61");
+            Assert.Equal(1, offers());
+
+            g.Do("vv give Viking hunter_boars", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/wait 3");
+            Assert.Contains("Report this to", g.Talk("brewer", "/click The boars are dead", "/wait 1", "/key Escape"));
+
+            g.Do("/set RewardMultiplier 2", "/set DailyReputationLimit 15", "/set DailySideTasks 1");
+            string paid = g.Talk("hunter", "/click Boars in the barley", "/click It's done", "/wait 1", "/key Escape");
+            Assert.Contains("+30 coins", paid);
+            Assert.Contains("+15 reputation", paid);   // 2 × 10, held to the daily 15
+            Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1"));
+        }
+
+        [Fact]
+        public void AnUnreadableSagaFile_IsKeptAside_AndTheWorldStartsClean()
+        {
+            string root = TestGame.NewRoot();
+            string dir = Path.Combine(TestGame.Config(root), "VikingsVillage");
+            Directory.CreateDirectory(dir);
+            var pkg = new ZPackage();
+            pkg.Write(1);
+            pkg.Write(2);
+            new Saga { Pid = 42, Name = "Ragnar", Rep = 120 }.Write(pkg);
+            pkg.Write("cut short");
+            File.WriteAllBytes(Path.Combine(dir, "Village.dat"), pkg.GetArray());
+
+            string log = TestGame.Run(root, false, "/wait 2", "vv players");
+            Assert.Contains("copy saved as", log);
+            Assert.Single(Directory.GetFiles(dir, "Village.dat.broken-*"));
+            Assert.DoesNotContain("Ragnar", log);
+        }
+
+        [Fact]
+        public void AdminCommands_GoThroughTheServer_WhoMayUseThem()
+        {
+            string root = TestGame.NewRoot();
+            string log = TestGame.Run(root, false, "vv give Viking hunter_boars", "vv finish Viking newcomer_1", "vv flag Viking seen_it",
+                "vv rep Viking 350", "vv players", "vv reset Viking", "vv players", "vv rep Nobody 5", "vv reload");
+            Assert.Contains("Viking: rep 350 (Guest)", log);
+            Assert.Contains("active 1", log);
+            Assert.Contains("Viking: rep 0 (Stranger), done 0, active 0, tales 0", log);
+            Assert.Contains("No player named Nobody.", log);
+            Assert.Contains("Village content reloaded", log);
+
+            string guest = TestGame.Run(root, true, "vv players", "/wait 1", "vv spawn jarl");
+            Assert.Contains("[TopLeft] Only server admins can do that.", guest);
+            Assert.Contains("Your ID: " + Rpc.LocalId(), guest);
+            File.AppendAllText(Path.Combine(root, "adminlist.txt"), Rpc.LocalId().Substring(Rpc.LocalId().IndexOf('_') + 1) + "\n");
+            Assert.Contains("Viking: rep", TestGame.Run(root, true, "vv players"));
+
+            // A client on another machine: adminlist.txt or ExtraAdmins, with or without "Steam_".
+            using var g = new Game(root);
+            var peer = new ZNetPeer { m_uid = 77, m_socket = new ZNetPeer.Socket { m_hostName = "Steam_555" } };
+            ZNet.instance.m_peers.Add(peer);
+            Func<string, bool> ask = extra =>
+            {
+                g.Do("/set ExtraAdmins " + extra);
+                ZRoutedRpc.instance.Route(77, ZDOMan.GetSessionID(), ZDOID.None, "VV_AdminCheck", new object[0]);
+                return peer.m_received.Last(m => m.Key == "VV_AdminState").Value.ReadBool();
+            };
+            Assert.False(ask(""));
+            Assert.True(ask("555"));
+            Assert.True(ask("Steam_555"));
+            Assert.False(ask(""));
+            ZRoutedRpc.instance.Route(77, ZDOMan.GetSessionID(), ZDOID.None, "VV_Admin", new object[] { "players" });
+            ZPackage result = peer.m_received.Last(m => m.Key == "VV_Result").Value.ReadPackage();
+            Assert.False(result.ReadBool());
+            Assert.Equal("admin_only", result.ReadString());
+        }
+    }
+}
