@@ -121,7 +121,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(custom, "brewer.yml"),
                 "dialogues:\n  brewer:\n    nodes:\n      start:\n        hub: true\n        texts: [\"Hm?\"]\n        options:\n" +
                 "          - text: The boars are dead.\n            do: [\"complete:hunter_boars\"]\n" +
-                "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n");
+                "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n" +
+                "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
             using var g = new Game(root);
             g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
             Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
@@ -132,11 +133,13 @@ namespace Tests
             g.Do("vv give Viking hunter_boars", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/wait 3");
             Assert.Contains("Report this to", g.Talk("brewer", "/click The boars are dead", "/wait 1", "/key Escape"));
 
-            g.Do("/set RewardMultiplier 2", "/set DailyReputationLimit 15", "/set DailySideTasks 1");
+            g.Do("/set RewardMultiplier 2", "/set DailyReputationLimit 15", "/set DailySideTasks 1", "vv rep Viking 290");
             string paid = g.Talk("hunter", "/click Boars in the barley", "/click It's done", "/wait 1", "/key Escape");
             Assert.Contains("+30 coins", paid);
             Assert.Contains("+15 reputation", paid);   // 2 × 10, held to the daily 15
-            Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1"));
+            Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1", "/key Escape"));
+            // The tier reached (305) handed the player key VV_Rep1, which a key objective counts.
+            Assert.Contains("Task completed: Keyed", g.Do("vv give Viking t_key", "/wait 21") + g.Talk("hunter", "/click Keyed", "/click It's done", "/wait 1"));
         }
 
         [Fact]
