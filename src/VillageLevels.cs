@@ -59,6 +59,9 @@ namespace VikingsVillage
 
         public static void ResetClient() { Known.Clear(); KnownPlots.Clear(); HasData = false; }
 
+        /// <summary>The world closed: the next world reads its own file.</summary>
+        public static void Unload() { _loaded = false; Server.Clear(); ServerPlots.Clear(); }
+
         private static void EnsureLoaded()
         {
             // Clients never load. The flag is set before reading, so a read that fails is not
@@ -265,6 +268,8 @@ namespace VikingsVillage
 
             VState v = p.Village != 0 ? Get(p.Village, "") : null;
             string vname = v != null ? v.Name : "";
+            // The server learns a village's name from the jarl; until then the stone names it.
+            if (vname.Length == 0) vname = Village.NameAt(zdo.GetPosition());
             VillageServer.Audit(s.Name, s.Pid, "delivered " + taken + " items for " + p.Building + " (" + vname + ")");
             VillageServer.Result(sender, true, "plot_delivered", taken, p.Building.StartsWith("@") ? def.Title : "#u:" + p.Building);
 

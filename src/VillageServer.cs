@@ -168,6 +168,7 @@ namespace VikingsVillage
 			if (_loaded) Save();
 			_loaded = false;
 			Sagas.Clear();
+			VillageLevels.Unload();
 		}
 
 		internal static void MarkDirty() { _dirty = true; }
