@@ -167,8 +167,11 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     // A closed door is in the way (an open one has its colliders off); other pieces are walked through.
     static bool ClosedDoorAt(Vector3 pos)
     {
-        foreach (Collider c in Physics.OverlapSphere(pos + Vector3.up, 0.3f))
-            if (!c.isTrigger && c.GetComponentInParent<Door>() != null) return true;
+        Vector3 body = pos + Vector3.up;
+        foreach (Door d in Door.s_doors)
+            if (d != null && d.gameObject.activeInHierarchy && (d.transform.position - pos).sqrMagnitude < 25f)
+                foreach (Collider c in d.GetComponentsInChildren<Collider>())
+                    if (c.enabled && !c.isTrigger && c.bounds.SqrDistance(body) <= 0.09f) return true;
         return false;
     }
 

@@ -77,6 +77,8 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Door";
+    // The doors in the world, for walkers to bump into.
+    public static readonly System.Collections.Generic.List<Door> s_doors = new System.Collections.Generic.List<Door>();
     ZNetView m_nview;
     bool m_open;
 
@@ -84,7 +86,10 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null) m_nview.Register<bool>("UseDoor", RPC_UseDoor);
+        s_doors.Add(this);
     }
+
+    void OnDestroy() => s_doors.Remove(this);
 
     int State() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) : 0;
 
