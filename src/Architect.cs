@@ -277,7 +277,8 @@ namespace VikingsVillage
             Player player = Player.m_localPlayer;
             if (player == null || _ghost == null) { CancelPlace(); return; }
 
-            if (Input.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(1)) { CancelPlace(); Message(Loc.T("arch_cancel")); return; }
+            // The cancelling frame counts as a close, so the same Escape does not open the game menu.
+            if (Input.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(1)) { CancelPlace(); ClosedFrame = Time.frameCount; Message(Loc.T("arch_cancel")); return; }
             float wheel = Input.GetAxis("Mouse ScrollWheel");
             if (wheel > 0.01f || Input.GetKeyDown(KeyCode.RightArrow)) _yaw += 15f;
             if (wheel < -0.01f || Input.GetKeyDown(KeyCode.LeftArrow)) _yaw -= 15f;

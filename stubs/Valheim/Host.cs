@@ -161,7 +161,7 @@ public static class Host
         if (s_camera != null && me != null)
         {
             s_camera.transform.position = me.transform.position + Vector3.up * 2f - me.transform.forward * 3f;
-            s_camera.transform.rotation = me.transform.rotation;
+            s_camera.transform.rotation = me.transform.rotation * Quaternion.Euler(me.LookPitch, 0f, 0f);
         }
         Engine.Frame(dt);
         ReportNew();

@@ -21,7 +21,8 @@ public class Player : Humanoid
     GameObject m_placementGhost;
     GameObject m_hovering;
     Quaternion m_lookYaw = Quaternion.identity;
-    float m_lookPitch;
+    float m_lookPitch = 15f;   // degrees down: the player looks at the ground a few metres ahead
+    internal float LookPitch => m_lookPitch;
     int m_blockedFrame = -10;
 
     protected override void Awake()
