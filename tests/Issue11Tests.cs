@@ -142,11 +142,11 @@ namespace Tests
         }
 
         [Fact]
-        public void TerrainReset_PutsTheLevelledGroundBack()
+        public void ATemplateLevelsItsLots_GivesTheStoneItsRadius_AndTerrainResetPutsTheGroundBack()
         {
             string[] spots = { "goto -25 -25", "goto 5 -11" };
             string log = TestGame.Run(FreshRoot(), false, spots[0], spots[1], "goto 0 0", "vv place Village - Template - Hamlet", "/key Mouse0",
-                "/wait 10", spots[0], spots[1], "vv terrainreset 100", spots[0], spots[1]);
+                "/wait 10", "/look VV_Mark_stone", spots[0], spots[1], "vv terrainreset 100", spots[0], spots[1]);
             var heights = Regex.Matches(log, @"Teleported to \((\S+), (\S+), (\S+)\)");
             Assert.Equal(7, heights.Count);
             Assert.NotEqual(heights[0].Value, heights[3].Value);
@@ -154,6 +154,7 @@ namespace Tests
             Assert.Equal(heights[0].Value, heights[5].Value);
             Assert.Equal(heights[1].Value, heights[6].Value);
             Assert.Contains("Terrain within 100 m restored to its original shape.", log);
+            Assert.Contains("Village stone | Northarun · radius 40 m", log);
         }
     }
 }
