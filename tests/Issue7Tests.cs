@@ -122,7 +122,7 @@ namespace Tests
                 "dialogues:\n  brewer:\n    nodes:\n      start:\n        hub: true\n        texts: [\"Hm?\"]\n        options:\n" +
                 "          - text: The boars are dead.\n            do: [\"complete:hunter_boars\"]\n" +
                 "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n" +
-                "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
+                "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: jarl\n    turn_in: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
             using var g = new Game(root);
             g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
             Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
@@ -140,6 +140,8 @@ namespace Tests
             Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1", "/key Escape"));
             // The tier reached (305) handed the player key VV_Rep1, which a key objective counts.
             Assert.Contains("Task completed: Keyed", g.Do("vv give Viking t_key", "/wait 21") + g.Talk("hunter", "/click Keyed", "/click It's done", "/wait 1"));
+            File.Delete(Path.Combine(custom, "brewer.yml"));
+            g.Do("vv reload");   // the content stays with the process: the next world should not have this dialogue
         }
 
         [Fact]
