@@ -44,7 +44,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseAndDistance()
+        public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseDistanceAndDeath()
         {
             using var g = new Game(TestGame.NewRoot());
             g.Do("vv spawn jarl", "/wait 14");
@@ -63,6 +63,12 @@ namespace Tests
             Assert.DoesNotContain("-- VV_Dialogue", g.Do("/key Escape", "/screen"));
             Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "/key E", "/screen"));
             Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "goto 40 40", "/screen"));
+            Assert.Contains("-- VV_Dialogue", g.Talk("jarl", "/screen"));
+            var hit = new HitData();
+            hit.m_damage.m_damage = 1000f;
+            Player.m_localPlayer.Damage(hit);
+            Assert.DoesNotContain("-- VV_Dialogue", g.Do("/wait 0.1", "/screen"));   // death
+            g.Do("/wait 2");
             g.Do("/set DialogueTypingSpeed 0");
             Assert.EndsWith(".", Body(g.Talk("jarl", "/screen")));   // at speed 0 the whole line at once
         }

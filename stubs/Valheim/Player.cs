@@ -105,11 +105,15 @@ public class Player : Humanoid
         return true;
     }
 
-    // A player is not removed on death: the health comes back and the player stays where it fell.
+    // A player is not removed on death: it lies dead for a moment (the death screen), then the health comes back and the
+    // player stays where it fell.
+    float m_reviveAt;
+
     protected override void OnDeath()
     {
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-        SetHealth(GetMaxHealth());
+        m_dead = true;
+        m_reviveAt = Time.time + 2f;
         m_lastHit = null;
     }
 
@@ -126,6 +130,7 @@ public class Player : Humanoid
     // A key that closed a window in this frame does not also act in the world.
     void Update()
     {
+        if (m_dead && Time.time >= m_reviveAt) { m_dead = false; SetHealth(GetMaxHealth()); }
         if (m_localPlayer != this || IsDead() || !TakeInput() || m_blockedFrame >= Time.frameCount - 1) return;
         for (int i = 0; i < 8; i++)
             if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseItem(m_inventory.GetItemAt(i, 0));
