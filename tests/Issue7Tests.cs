@@ -44,7 +44,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseAndDistance()
+        public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseDistanceAndDeath()
         {
             using var g = new Game(TestGame.NewRoot());
             g.Do("vv spawn jarl", "/wait 14");
@@ -63,6 +63,12 @@ namespace Tests
             Assert.DoesNotContain("-- VV_Dialogue", g.Do("/key Escape", "/screen"));
             Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "/key E", "/screen"));
             Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "goto 40 40", "/screen"));
+            Assert.Contains("-- VV_Dialogue", g.Talk("jarl", "/screen"));
+            var hit = new HitData();
+            hit.m_damage.m_damage = 1000f;
+            Player.m_localPlayer.Damage(hit);
+            Assert.DoesNotContain("-- VV_Dialogue", g.Do("/wait 0.1", "/screen"));   // death
+            g.Do("/wait 2");
             g.Do("/set DialogueTypingSpeed 0");
             Assert.EndsWith(".", Body(g.Talk("jarl", "/screen")));   // at speed 0 the whole line at once
         }
@@ -122,7 +128,7 @@ namespace Tests
                 "dialogues:\n  brewer:\n    nodes:\n      start:\n        hub: true\n        texts: [\"Hm?\"]\n        options:\n" +
                 "          - text: The boars are dead.\n            do: [\"complete:hunter_boars\"]\n" +
                 "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n" +
-                "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
+                "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: jarl\n    turn_in: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
             using var g = new Game(root);
             g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
             Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
@@ -140,6 +146,8 @@ namespace Tests
             Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1", "/key Escape"));
             // The tier reached (305) handed the player key VV_Rep1, which a key objective counts.
             Assert.Contains("Task completed: Keyed", g.Do("vv give Viking t_key", "/wait 21") + g.Talk("hunter", "/click Keyed", "/click It's done", "/wait 1"));
+            File.Delete(Path.Combine(custom, "brewer.yml"));
+            g.Do("vv reload");   // the content stays with the process: the next world should not have this dialogue
         }
 
         [Fact]

@@ -21,7 +21,8 @@ public class Player : Humanoid
     GameObject m_placementGhost;
     GameObject m_hovering;
     Quaternion m_lookYaw = Quaternion.identity;
-    float m_lookPitch;
+    float m_lookPitch = 15f;   // degrees down: the player looks at the ground a few metres ahead
+    internal float LookPitch => m_lookPitch;
     int m_blockedFrame = -10;
 
     protected override void Awake()
@@ -105,11 +106,15 @@ public class Player : Humanoid
         return true;
     }
 
-    // A player is not removed on death: the health comes back and the player stays where it fell.
+    // A player is not removed on death: it lies dead for a moment (the death screen), then the health comes back and the
+    // player stays where it fell.
+    float m_reviveAt;
+
     protected override void OnDeath()
     {
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-        SetHealth(GetMaxHealth());
+        m_dead = true;
+        m_reviveAt = Time.time + 2f;
         m_lastHit = null;
     }
 
@@ -126,6 +131,7 @@ public class Player : Humanoid
     // A key that closed a window in this frame does not also act in the world.
     void Update()
     {
+        if (m_dead && Time.time >= m_reviveAt) { m_dead = false; SetHealth(GetMaxHealth()); }
         if (m_localPlayer != this || IsDead() || !TakeInput() || m_blockedFrame >= Time.frameCount - 1) return;
         // A hotbar item is first offered to what the player looks at (an item stand takes it), else used.
         Interactable looked = m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
