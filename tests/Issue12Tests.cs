@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VikingsVillage;
@@ -11,28 +10,9 @@ namespace Tests
     [Collection("Engine")]
     public class Issue12Tests
     {
-        // Boots the world in `root` (fresh when null) and plays the steps: host lines, or checks that read the
-        // world at that point. Returns what was printed.
-        static string Play(string root, bool guest, params object[] steps)
-        {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
-            {
-                Host.Boot(root ?? TestGame.NewRoot(), false, guest);
-                UnityEngine.Random.InitState(12);
-                foreach (object step in steps)
-                    if (step is Action check) check();
-                    else Host.Line((string)step);
-            }
-            finally
-            {
-                Host.Quit();
-                System.Console.SetOut(old);
-            }
-            return output.ToString();
-        }
+        // Plays the steps in the world in `root` (fresh when null), its random rolls seeded the same on every run.
+        static string Play(string root, bool guest, params object[] steps) =>
+            TestGame.Run(root ?? TestGame.NewRoot(), guest, steps.Prepend((Action)(() => UnityEngine.Random.InitState(12))).ToArray());
 
         // A village stone 2.5 m ahead, the village set to level 2.
         static readonly object[] Village = { "spawn Wood 40", "spawn Stone 40", "/build VV_Mark_stone", "vv level 2", "/wait 3" };

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VikingsVillage;
@@ -11,23 +10,6 @@ namespace Tests
     [Collection("Engine")]
     public class Issue5Tests
     {
-        // Boots, runs the steps (host lines, lines made when reached, or checks that look at the running game), then quits; returns the printed text.
-        static string Live(string root, bool guest, params object[] steps)
-        {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
-            {
-                Host.Boot(root, false, guest);
-                foreach (object step in steps)
-                    if (step is Action check) check();
-                    else Host.Line(step is Func<string> later ? later() : (string)step);
-            }
-            finally { Host.Quit(); System.Console.SetOut(old); }
-            return output.ToString();
-        }
-
         static void Clean(string log)
         {
             Assert.DoesNotContain("[Error", log);
@@ -60,7 +42,7 @@ namespace Tests
             var drawn = new System.Collections.Generic.List<bool>();
             Action look = () => drawn.Add(UnityEngine.Object.FindObjectsByType<VillageMarker>(FindObjectsSortMode.None).Single()
                 .GetComponentsInChildren<Renderer>(true).All(r => r.enabled));
-            Live(TestGame.NewRoot(), false, "spawn Hammer", "spawn Wood 9", "/build VV_Mark_generic", "/wait 1", look,
+            TestGame.Run(TestGame.NewRoot(), false, "spawn Hammer", "spawn Wood 9", "/build VV_Mark_generic", "/wait 1", look,
                 "/key 1", "/wait 1", look, "/key 1", "/wait 1", look, "/set AlwaysShowMarkers true", "/wait 1", look);
             Assert.Equal(new[] { false, true, false, true }, drawn);
         }
@@ -71,7 +53,7 @@ namespace Tests
             string root = TestGame.NewRoot();
             Identity before = null, home = null, seen = null;
             Func<Identity> homeId = () => Identity.Read(UnityEngine.Object.FindObjectsByType<VillageMarker>(FindObjectsSortMode.None).Single(m => m.Kind == "home").Zdo);
-            string log = Live(root, false, "spawn Wood 9", "/build VV_Mark_stone", "vv spawn villager", "/wait 14", (Action)(() => before = homeId()),
+            string log = TestGame.Run(root, false, "spawn Wood 9", "/build VV_Mark_stone", "vv spawn villager", "/wait 14", (Action)(() => before = homeId()),
                 "/look VV_Mark_home", "/key E", "/click Random", "/type Ragnhild Test", (Func<string>)(() => "/click " + Loc.T(before.Female == 1 ? "adm_female" : "adm_male")),
                 "/click New face", "/click Save", "/wait 4", "vv list",
                 (Action)(() => { home = homeId(); seen = Villager.All.Single(v => v != null).Id; }));
@@ -93,7 +75,7 @@ namespace Tests
         {
             string root = TestGame.NewRoot();
             string prefab = null;
-            string log = Live(root, false, "spawn Wood 9", "/build VV_Mark_stone", "/set MaxVillagersPerVillage 2", "vv spawn merchant",
+            string log = TestGame.Run(root, false, "spawn Wood 9", "/build VV_Mark_stone", "/set MaxVillagersPerVillage 2", "vv spawn merchant",
                 "goto 0 -5", "vv spawn smith", "goto 0 -10", "vv spawn guard", "goto 0 -15", "vv spawn villager", "/wait 16", "vv list",
                 (Action)(() => prefab = Utils.GetPrefabName(Villager.All.Single(v => v != null && v.Id.Role == "merchant").gameObject)),
                 "/look VV_Mark_home", "goto 0 -5", "/look VV_Mark_home", "/look " + Shops.PrefabName("merchant"));
@@ -107,7 +89,7 @@ namespace Tests
 
             // All are lost: the others are back after a minute, the guard after GuardRespawnMinutes.
             Action lose = () => { foreach (Villager v in Villager.All.ToList()) if (v != null) ZNetScene.instance.Destroy(v.gameObject); };
-            string back = Live(root, false, "/set MaxVillagersPerVillage 3", "/set GuardRespawnMinutes 3", "/wait 14", lose,
+            string back = TestGame.Run(root, false, "/set MaxVillagersPerVillage 3", "/set GuardRespawnMinutes 3", "/wait 14", lose,
                 "/wait 5", "vv list", "skiptime 70", "/wait 5", "vv list", "skiptime 120", "/wait 5", "vv list");
             string[] lists = back.Split("vv list");
             Assert.Contains("No villagers loaded near you.", lists[1]);

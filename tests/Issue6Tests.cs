@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VikingsVillage;
@@ -11,29 +10,9 @@ namespace Tests
     [Collection("Engine")]
     public class Issue6Tests
     {
-        // Boots a fresh world as its admin and plays the steps: host lines, or checks that read the world
-        // at that point. Returns what was printed.
-        static string Play(params object[] steps)
-        {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
-            {
-                Host.Boot(TestGame.NewRoot(), false, false);
-                // the villagers' rolls (identity, trait, plans) come out the same on every run
-                UnityEngine.Random.InitState(6);
-                foreach (object step in steps)
-                    if (step is Action check) check();
-                    else Host.Line((string)step);
-            }
-            finally
-            {
-                Host.Quit();
-                System.Console.SetOut(old);
-            }
-            return output.ToString();
-        }
+        // A fresh world as its admin, where the villagers' rolls (identity, trait, plans) come out the same on every run.
+        static string Play(params object[] steps) =>
+            TestGame.Run(TestGame.NewRoot(), false, steps.Prepend((Action)(() => UnityEngine.Random.InitState(6))).ToArray());
 
         static Villager One(string role) => Villager.All.FirstOrDefault(v => v != null && v.Id.Role == role);
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using VikingsVillage;
 using Xunit;
 
@@ -11,31 +10,6 @@ namespace Tests
     [Collection("Engine")]
     public class Issue7Tests
     {
-        // One world kept open between steps, so a step can walk up to a villager wherever it wandered.
-        private sealed class Game : IDisposable
-        {
-            private readonly StringWriter _out = new StringWriter();
-            private readonly TextWriter _old = System.Console.Out;
-            public Game(string root, bool guest = false) { System.Console.SetOut(_out); Host.Boot(root, false, guest); }
-
-            public string Do(params string[] lines)
-            {
-                int from = _out.GetStringBuilder().Length;
-                foreach (string l in lines) Host.Line(l);
-                return _out.ToString().Substring(from);
-            }
-
-            // Steps next to the villager of that role, looks at it and presses E.
-            public string Talk(string role, params string[] then)
-            {
-                Villager v = Villager.All.First(x => x != null && x.Ready && x.Id.Role == role);
-                Vector3 p = v.transform.position;
-                return Do(new[] { FormattableString.Invariant($"goto {p.x:0.00} {p.z - 1.5f:0.00}"), "/look " + v.DisplayName, "/key E" }.Concat(then).ToArray());
-            }
-
-            public void Dispose() { Host.Quit(); System.Console.SetOut(_old); }
-        }
-
         private static string Body(string screen)
         {
             string[] lines = screen.Split('\n').Select(l => l.Trim()).ToArray();
@@ -46,11 +20,11 @@ namespace Tests
         [Fact]
         public void Talk_TypesTheText_ChoosesByKeyAndClick_AndClosesOnEscUseDistanceAndDeath()
         {
-            using var g = new Game(TestGame.NewRoot());
+            using var g = new TestGame.Game(TestGame.NewRoot());
             g.Do("vv spawn jarl", "/wait 14");
             Assert.Contains(": ! Path of the Newcomer", g.Do("/screen"));
 
-            string typing = g.Talk("jarl", "/screen");
+            string typing = g.At("jarl", "/key E", "/screen");
             string shown = g.Do("/key Space", "/screen");
             Assert.Contains("Jarl  ·  Northarun", shown);
             Assert.True(Body(shown).StartsWith(Body(typing)) && Body(typing).Length < Body(shown).Length);
@@ -61,56 +35,56 @@ namespace Tests
 
             Assert.Contains("New task: A stranger in the hall", g.Do("/click A stranger", "/key 1"));
             Assert.DoesNotContain("-- VV_Dialogue", g.Do("/key Escape", "/screen"));
-            Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "/key E", "/screen"));
-            Assert.DoesNotContain("-- VV_Dialogue", g.Talk("jarl", "goto 40 40", "/screen"));
-            Assert.Contains("-- VV_Dialogue", g.Talk("jarl", "/screen"));
+            Assert.DoesNotContain("-- VV_Dialogue", g.At("jarl", "/key E", "/key E", "/screen"));
+            Assert.DoesNotContain("-- VV_Dialogue", g.At("jarl", "/key E", "goto 40 40", "/screen"));
+            Assert.Contains("-- VV_Dialogue", g.At("jarl", "/key E", "/screen"));
             var hit = new HitData();
             hit.m_damage.m_damage = 1000f;
             Player.m_localPlayer.Damage(hit);
             Assert.DoesNotContain("-- VV_Dialogue", g.Do("/wait 0.1", "/screen"));   // death
             g.Do("/wait 2");
             g.Do("/set DialogueTypingSpeed 0");
-            Assert.EndsWith(".", Body(g.Talk("jarl", "/screen")));   // at speed 0 the whole line at once
+            Assert.EndsWith(".", Body(g.At("jarl", "/key E", "/screen")));   // at speed 0 the whole line at once
         }
 
         [Fact]
         public void Saga_EveryObjectiveType_FromOfferToReward_IsKeptAfterARestart()
         {
             string root = TestGame.NewRoot();
-            using (var g = new Game(root))
+            using (var g = new TestGame.Game(root))
             {
                 g.Do("/set DialogueTypingSpeed 0", "vv spawn jarl", "/wait 14");
-                g.Talk("jarl", "/click A stranger", "/click I'll do it", "/key Escape");
+                g.At("jarl", "/key E", "/click A stranger", "/click I'll do it", "/key Escape");
                 Assert.Contains("Open your saga journal — done!", g.Do("vv journal", "/wait 1", "/key Escape"));   // flag
-                string done = g.Talk("jarl", "/click A stranger", "/click It's done", "/wait 1", "/key Escape");
+                string done = g.At("jarl", "/key E", "/click A stranger", "/click It's done", "/wait 1", "/key Escape");
                 Assert.Contains("Task completed: A stranger in the hall", done);
                 Assert.Contains("+10 coins", done);
 
-                g.Talk("jarl", "/click greater work", "/click I will find it");
+                g.At("jarl", "/key E", "/click greater work", "/click I will find it");
                 Assert.Contains("Find the altar of the Elder Stag — done!", g.Do("goto 322 270", "/wait 3"));   // visit
-                string stag = g.Talk("jarl", "/click Antlers", "/click It's done", "/screen", "/key Escape");
+                string stag = g.At("jarl", "/key E", "/click Antlers", "/click It's done", "/screen", "/key Escape");
                 Assert.Contains("Keep looking", stag);   // fetch: no hand-over without the trophies
                 Assert.Contains("No button \"It's done\"", stag);
                 g.Do("spawn TrophyDeer 3");
-                stag = g.Talk("jarl", "/click Antlers", "/click It's done", "/wait 1", "/key Escape", "/inv");
+                stag = g.At("jarl", "/key E", "/click Antlers", "/click It's done", "/wait 1", "/key Escape", "/inv");
                 Assert.Contains("[Chat] Viking completed a chapter of the saga: Antlers in the mist", stag);
                 Assert.Contains("Tale learned", stag);
                 Assert.Matches("Trophy Deer(,|$)", stag.Split('\n').Last(l => l.StartsWith("Inventory:")).Trim());   // the surplus came back
 
-                g.Talk("jarl", "/click The stag falls", "/click I'll do it", "/key Escape");
+                g.At("jarl", "/key E", "/click The stag falls", "/click I'll do it", "/key Escape");
                 g.Do("setkey defeated_eikthyr");   // key
-                Assert.Contains("Task completed: The stag falls", g.Talk("jarl", "/click The Elder Stag is dead", "/wait 1", "/key Escape"));
+                Assert.Contains("Task completed: The stag falls", g.At("jarl", "/key E", "/click The Elder Stag is dead", "/wait 1", "/key Escape"));
 
-                g.Talk("jarl", "/click Beyond the meadows", "/click I'll do it", "/key Escape");
+                g.At("jarl", "/key E", "/click Beyond the meadows", "/click I'll do it", "/key Escape");
                 g.Do("vv spawn skald");
                 Assert.Contains("Travel to: Black Forest — done!", g.Do("goto 1500 0", "/wait 3"));   // biome
                 string kills = g.Do("/kill Greydwarf", "/kill Greydwarf_Elite", "/kill Greydwarf", "/kill Greydwarf_Shaman", "/wait 3");
                 Assert.DoesNotContain("Greydwarf (any kind) — done!", kills);
                 Assert.Contains("Greydwarf (any kind) — done!", g.Do("/kill Greydwarf", "/wait 3"));   // kill
                 g.Do("goto 0 0", "/wait 14");
-                Assert.Contains("Ask the skald about the Black Forest — done!", g.Talk("skald", "/click Ask the skald", "/wait 1", "/key Escape"));   // talk
+                Assert.Contains("Ask the skald about the Black Forest — done!", g.At("skald", "/key E", "/click Ask the skald", "/wait 1", "/key Escape"));   // talk
                 g.Do("vv rep Viking 2480");
-                string last = g.Talk("jarl", "/click Beyond the meadows", "/click It's done", "/wait 1");
+                string last = g.At("jarl", "/key E", "/click Beyond the meadows", "/click It's done", "/wait 1");
                 Assert.Contains("Task completed: Beyond the meadows", last);
                 Assert.Contains("[Chat] Viking is now Kin of the village!", last);
             }
@@ -129,7 +103,7 @@ namespace Tests
                 "          - text: The boars are dead.\n            do: [\"complete:hunter_boars\"]\n" +
                 "          - text: Berries, then.\n            do: [\"start:brewer_berries\"]\n" +
                 "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: jarl\n    turn_in: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
-            using var g = new Game(root);
+            using var g = new TestGame.Game(root);
             g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
             Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
             Assert.Equal(2, offers());   // SideQuestsAtOnce: two of the three side tasks
@@ -137,15 +111,15 @@ namespace Tests
             Assert.Equal(1, offers());
 
             g.Do("vv give Viking hunter_boars", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/kill Boar", "/wait 3");
-            Assert.Contains("Report this to", g.Talk("brewer", "/click The boars are dead", "/wait 1", "/key Escape"));
+            Assert.Contains("Report this to", g.At("brewer", "/key E", "/click The boars are dead", "/wait 1", "/key Escape"));
 
             g.Do("/set RewardMultiplier 2", "/set DailyReputationLimit 15", "/set DailySideTasks 1", "vv rep Viking 290");
-            string paid = g.Talk("hunter", "/click Boars in the barley", "/click It's done", "/wait 1", "/key Escape");
+            string paid = g.At("hunter", "/key E", "/click Boars in the barley", "/click It's done", "/wait 1", "/key Escape");
             Assert.Contains("+30 coins", paid);
             Assert.Contains("+15 reputation", paid);   // 2 × 10, held to the daily 15
-            Assert.Contains("You have done enough tasks for today (1)", g.Talk("brewer", "/click Berries, then", "/wait 1", "/key Escape"));
+            Assert.Contains("You have done enough tasks for today (1)", g.At("brewer", "/key E", "/click Berries, then", "/wait 1", "/key Escape"));
             // The tier reached (305) handed the player key VV_Rep1, which a key objective counts.
-            Assert.Contains("Task completed: Keyed", g.Do("vv give Viking t_key", "/wait 21") + g.Talk("hunter", "/click Keyed", "/click It's done", "/wait 1"));
+            Assert.Contains("Task completed: Keyed", g.Do("vv give Viking t_key", "/wait 21") + g.At("hunter", "/key E", "/click Keyed", "/click It's done", "/wait 1"));
             File.Delete(Path.Combine(custom, "brewer.yml"));
             g.Do("vv reload");   // the content stays with the process: the next world should not have this dialogue
         }
@@ -188,7 +162,7 @@ namespace Tests
             Assert.Contains("Viking: rep", TestGame.Run(root, true, "vv players"));
 
             // A client on another machine: adminlist.txt or ExtraAdmins, with or without "Steam_".
-            using var g = new Game(root);
+            using var g = new TestGame.Game(root);
             var peer = new ZNetPeer { m_uid = 77, m_socket = new ZNetPeer.Socket { m_hostName = "Steam_555" } };
             ZNet.instance.m_peers.Add(peer);
             Func<string, bool> ask = extra =>

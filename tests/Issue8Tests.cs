@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VikingsVillage;
@@ -11,21 +10,10 @@ namespace Tests
     [Collection("Engine")]
     public class Issue8Tests
     {
-        // Boots, runs the steps (host lines, lines made when reached, or checks that look at the running game), then quits.
+        // TestGame.Run as the admin, and nothing printed an error or an exception.
         static string Live(string root, params object[] steps)
         {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
-            {
-                Host.Boot(root, false, false);
-                foreach (object step in steps)
-                    if (step is Action check) check();
-                    else Host.Line(step is Func<string> later ? later() : (string)step);
-            }
-            finally { Host.Quit(); System.Console.SetOut(old); }
-            string log = output.ToString();
+            string log = TestGame.Run(root, false, steps);
             Assert.DoesNotContain("[Error", log);
             Assert.DoesNotContain("[Exception", log);
             return log;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using UnityEngine;
 using VikingsVillage;
 using Xunit;
 
@@ -12,33 +11,6 @@ namespace Tests
     [Collection("Engine")]
     public class Issue9Tests
     {
-        private sealed class Game : IDisposable
-        {
-            private readonly StringWriter _out = new StringWriter();
-            private readonly TextWriter _old = System.Console.Out;
-            public Game(string root) { System.Console.SetOut(_out); Host.Boot(root, false, false); }
-
-            public string Log => _out.ToString();
-
-            public string Do(params string[] lines)
-            {
-                int from = _out.GetStringBuilder().Length;
-                foreach (string l in lines) Host.Line(l);
-                return _out.ToString().Substring(from);
-            }
-
-            // Closes what is open, steps next to the villager of that role and looks at it, then the given lines.
-            public string At(string role, params string[] then)
-            {
-                Villager v = Villager.All.First(x => x != null && x.Ready && x.Id.Role == role);
-                Vector3 p = v.transform.position;
-                string close = DialogueUI.IsOpen || JournalUI.IsOpen || StoreGui.IsVisible() ? Do("/key Escape") : "";
-                return close + Do(new[] { FormattableString.Invariant($"goto {p.x:0.00} {p.z - 1.5f:0.00}"), "/look " + v.DisplayName }.Concat(then).ToArray());
-            }
-
-            public void Dispose() { Host.Quit(); System.Console.SetOut(_old); }
-        }
-
         // The plug-in looks the other plug-ins up once a process (as the game starts once); the test process
         // boots many worlds, so each test says which it wants: looked up afresh, or all of them off.
         private static void Lookups(bool fresh)
@@ -66,7 +38,7 @@ namespace Tests
         {
             Lookups(false);
             string root = TestGame.NewRoot();
-            using var g = new Game(root);
+            using var g = new TestGame.Game(root);
             g.Do("vv spawn smith", "/wait 14");
             string store = g.At("smith", "/key Alt+E", "/click Buy Hammer", "/screen");
             Assert.Contains("Not enough coins for Hammer.", store);
@@ -90,7 +62,7 @@ namespace Tests
                 string root = ModsRoot();
                 string dir = Directory.CreateDirectory(Path.Combine(TestGame.Config(root), "shudnal.TradersExtended")).FullName;
                 File.WriteAllText(Path.Combine(dir, "VV_Smith.sell.yml"), "# mine\n");
-                using var g = new Game(root);
+                using var g = new TestGame.Game(root);
                 Assert.Contains("Wrote 6 default TradersExtended ware lists", g.Log);
                 Assert.False(File.Exists(Path.Combine(dir, "vv_smith.buy.yml")));
                 string hunter = File.ReadAllText(Path.Combine(dir, "vv_hunter.buy.yml"));
@@ -118,7 +90,7 @@ namespace Tests
                 string custom = Directory.CreateDirectory(Path.Combine(TestGame.Config(root), "VikingsVillage", "custom")).FullName;
                 File.WriteAllText(Path.Combine(custom, "guild.yml"),
                     "quests:\n  t_guild:\n    title: Guild business\n    chain: saga\n    giver: jarl\n    requires: [guild]\n    objectives:\n      - type: flag\n        target: ev_guild\n");
-                using var g = new Game(root);
+                using var g = new TestGame.Game(root);
                 Assert.Contains("Villagers excluded from PassiveTree.RarityRoll:RollStars.", g.Log);
                 g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn jarl", "goto 0 12", "vv spawn gothi", "/wait 14");
 

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using UnityEngine;
+using VikingsVillage;
 
 namespace Tests
 {
@@ -19,23 +22,52 @@ namespace Tests
 
         public static string Config(string root) => Path.Combine(root, "BepInEx", "config");
 
-        // Boots, feeds the lines, quits; returns everything printed.
-        public static string Run(string root, bool guest, params string[] lines)
+        // Boots, plays the steps (as Game.Do), quits; returns everything printed.
+        public static string Run(string root, bool guest, params object[] steps)
         {
-            var output = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(output);
-            try
+            var g = new Game(root, guest);
+            try { g.Do(steps); }
+            finally { g.Dispose(); }
+            return g.Log;
+        }
+
+        // One world kept open between steps, so a step can walk up to a villager wherever it wandered.
+        public sealed class Game : IDisposable
+        {
+            private readonly StringWriter _out = new StringWriter();
+            private readonly TextWriter _old = System.Console.Out;
+
+            public Game(string root, bool guest = false)
             {
-                Host.Boot(root, false, guest);
-                foreach (string line in lines) if (!Host.Line(line)) break;
+                System.Console.SetOut(_out);
+                try { Host.Boot(root, false, guest); }
+                catch { Dispose(); throw; }
             }
-            finally
+
+            // Everything printed so far.
+            public string Log => _out.ToString();
+
+            // Plays the steps and returns what they printed. A step is a host line, a line made when it is reached
+            // (Func<string>) or a check that looks at the running game (Action); a line that ends the run (/quit) stops them.
+            public string Do(params object[] steps)
             {
-                Host.Quit();
-                System.Console.SetOut(old);
+                int from = _out.GetStringBuilder().Length;
+                foreach (object step in steps)
+                    if (step is Action check) check();
+                    else if (!Host.Line(step is Func<string> later ? later() : (string)step)) break;
+                return _out.ToString().Substring(from);
             }
-            return output.ToString();
+
+            // Closes what is open, steps next to the villager of that role and looks at it, then the given lines.
+            public string At(string role, params string[] then)
+            {
+                Villager v = Villager.All.First(x => x != null && x.Ready && x.Id.Role == role);
+                Vector3 p = v.transform.position;
+                string close = DialogueUI.IsOpen || JournalUI.IsOpen || StoreGui.IsVisible() ? Do("/key Escape") : "";
+                return close + Do(new[] { FormattableString.Invariant($"goto {p.x:0.00} {p.z - 1.5f:0.00}"), "/look " + v.DisplayName }.Concat(then).ToArray());
+            }
+
+            public void Dispose() { Host.Quit(); System.Console.SetOut(_old); }
         }
     }
 }
