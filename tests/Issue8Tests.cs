@@ -97,6 +97,31 @@ namespace Tests
         };
 
         [Fact]
+        public void YesterdaysOfferedContracts_AreDroppedOnTheNextDay()
+        {
+            string root = TestGame.NewRoot();
+            string dat = System.IO.Path.Combine(TestGame.Config(root), "VikingsVillage", "Village.dat");
+            Live(root, "/wait 1");
+            var pkg = new ZPackage(System.IO.File.ReadAllBytes(dat));
+            pkg.ReadInt();
+            Saga saga = Enumerable.Range(0, pkg.ReadInt()).Select(_ => Saga.Read(pkg)).Single();
+            saga.ContractDay = Saga.Today - 1;
+            foreach (ContractInst c in saga.Offered) c.Id = "c:yesterday";
+            pkg = new ZPackage();
+            pkg.Write(1);
+            pkg.Write(1);
+            saga.Write(pkg);
+            System.IO.File.WriteAllBytes(dat, pkg.GetArray());
+
+            Live(root, "/wait 1", (Action)(() =>
+            {
+                Assert.Equal(Saga.Today, VillageClient.Saga.ContractDay);
+                Assert.NotEmpty(VillageClient.Saga.Offered);
+                Assert.DoesNotContain(VillageClient.Saga.Offered, c => c.Id == "c:yesterday");
+            }));
+        }
+
+        [Fact]
         public void Contracts_DrawnByTier_TakenAtTheBoardOrTheJarl_LimitKept_KillsCount_HandedInAtTheBoardAndTheJarl()
         {
             int tier = -1, offered = 0;
