@@ -254,6 +254,8 @@ public static class Host
 
     static void Key(string spec)
     {
+        // The mouse wheel turns one notch for one frame.
+        if (spec == "WheelUp" || spec == "WheelDown") { Input.SetScroll(spec == "WheelUp" ? 0.1f : -0.1f); Frame(Step); Frame(Step); return; }
         string[] parts = spec.Split('+').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
         KeyCode key = parts.Length > 0 ? ParseKey(parts[parts.Length - 1]) : KeyCode.None;
         if (key == KeyCode.None) { Print("Unknown key \"" + spec + "\"."); return; }
