@@ -85,15 +85,19 @@ namespace Tests
         [Fact]
         public void Raid_NobodyComes_TheCaravanIsRobbedAndTurnsBack()
         {
-            int raiders = -1;
+            int raiders = -1, ambush = -1;
+            Func<int> count = () => Character.GetAllCharacters().Count(c => c != null && c.GetComponent<ZNetView>().GetZDO().GetLong(Caravan.ZRaider, 0L) != 0L);
             string log = Play(null, false, Village.Concat(new object[] {
-                "/set RaidMinutes 2", "vv raid", "vv raid", "/wait 130", "/screen", "vv list",
-                (Action)(() => raiders = Character.GetAllCharacters().Count(c => c != null && c.GetComponent<ZNetView>().GetZDO().GetLong(Caravan.ZRaider, 0L) != 0L)),
+                // a second player in the party: one raider more than the pack of three
+                (Action)(() => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Player.m_localPlayer.transform.position, Quaternion.identity)),
+                "/set RaidMinutes 2", "vv raid", (Action)(() => ambush = count()), "vv raid", "/wait 130", "/screen", "vv list",
+                (Action)(() => raiders = count()),
                 "/wait 200", "vv list" }).ToArray());
 
             Assert.Contains("A caravan is already in Northarun.", log);
             Assert.Contains("[Chat] Nobody came — the trade caravan near Northarun was robbed and turned back.", log);
             Assert.DoesNotContain("Pins:", log.Split("/wait 130")[1]);
+            Assert.Equal(4, ambush);
             Assert.Equal(0, raiders);
             Assert.Contains("No villagers loaded near you.", log.Split("vv list").Last());
         }
