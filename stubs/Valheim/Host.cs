@@ -108,6 +108,8 @@ public static class Host
     {
         if (!s_running) return;
         s_running = false;
+        // The player leaves: an open chest is closed, so it is not saved as in use.
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
         if (Player.m_localPlayer != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
         Engine.Frame(Step);
         Object.DestroyImmediate(s_world);
