@@ -96,11 +96,11 @@ namespace VikingsVillage
         // everything that decides WHO this villager is, as one comparable string
         private string IdentityKey(ZDO z)
         {
-            // Any change in name, role, seed, sex, age, trait or loaded content yields a different
+            // Any change in name, role, seed, sex, age, trait or loaded content (or its language) yields a different
             // key, which Update uses to trigger a fresh ReadIdentity.
             return z.GetString("vv_name", "") + "|" + z.GetString("vv_role", "") + "|" +
                 z.GetInt("vv_seed", 0) + "|" + z.GetInt("vv_female", 0) + "|" +
-                z.GetInt("vv_age", 0) + "|" + z.GetString("vv_trait", "") + "|" + Content.Current.Hash;
+                z.GetInt("vv_age", 0) + "|" + z.GetString("vv_trait", "") + "|" + Content.Current.Hash + Content.Current.Lang;
         }
 
         private void ReadIdentity()

@@ -180,5 +180,13 @@ namespace Tests
             Assert.False(result.ReadBool());
             Assert.Equal("admin_only", result.ReadString());
         }
+
+        [Fact]
+        public void Talk_AfterTheLanguageIsSwitched_NamesTheRoleInTheNewLanguage()
+        {
+            using var g = new TestGame.Game(TestGame.NewRoot());
+            g.Do("vv spawn smith", "/wait 14", "/set LanguageMode Polish", "/wait 1");
+            Assert.Contains("Kowal  ·  Northarun", g.At("smith", "/key E", "/screen"));   // not "Smith"
+        }
     }
 }
