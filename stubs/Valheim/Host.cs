@@ -101,6 +101,27 @@ public static class Host
         Splatform.User user = Splatform.PlatformManager.DistributionPlatform.LocalUser;
         p.SetLocalPlayer();
         p.SetPlayerID(0x10000000L + (user.PlatformUserID.ToString().GetStableHashCode() & 0x7fffffffL), user.DisplayName);
+        CharacterFile(p, false);
+    }
+
+    // The character file, as the game keeps its player profile: the inventory and the player's unique keys.
+    static void CharacterFile(Player p, bool save)
+    {
+        string file = Path.Combine(ZNet.Root, "characters", p.GetPlayerName() + ".fch");
+        if (save)
+        {
+            var pkg = new ZPackage();
+            p.GetInventory().Save(pkg);
+            pkg.Write(p.m_uniqueKeys.Count);
+            foreach (string k in p.m_uniqueKeys) pkg.Write(k);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, pkg.GetArray());
+            return;
+        }
+        if (!File.Exists(file)) return;
+        var load = new ZPackage(File.ReadAllBytes(file));
+        p.GetInventory().Load(load);
+        for (int n = load.ReadInt(); n > 0; n--) p.AddUniqueKey(load.ReadString());
     }
 
     // Logout, then the world closes (ZNet.OnDestroy saves it), then everything else goes.
@@ -110,6 +131,7 @@ public static class Host
         s_running = false;
         // The player leaves: an open chest is closed, so it is not saved as in use.
         if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        if (Player.m_localPlayer != null) CharacterFile(Player.m_localPlayer, true);
         if (Player.m_localPlayer != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
         Engine.Frame(Step);
         Object.DestroyImmediate(s_world);

@@ -17,7 +17,7 @@ public class Player : Humanoid
     long m_playerID;
     string m_playerName = "";
     bool m_godMode, m_ghostMode, m_debugFly;
-    HashSet<string> m_uniqueKeys;
+    internal HashSet<string> m_uniqueKeys;
     GameObject m_placementGhost;
     GameObject m_hovering;
     Quaternion m_lookYaw = Quaternion.identity;
