@@ -66,6 +66,20 @@ namespace Tests
         }
 
         [Fact]
+        public void Stonemason_BreaksAMineRockAndADestructibleRockOnlyWhenHarvestingForReal()
+        {
+            int before = 0, after = 0;
+            Action count = () => after = Count<MineRock>() + Count<Destructible>();
+            string log = Play(Worker("stonemason", "quarry").Concat(new object[] {
+                "goto 0 14", "spawn rock4_forest", "spawn Rock_destructible", "goto 0 0", "/wait 200", count, (Action)(() => before = after),
+                "/set WorkersHarvestForReal true", "/wait 300", count, "goto 3 5", "/look chest", "/key E", "/screen" }).ToArray());
+
+            Assert.Equal(2, before);
+            Assert.Equal(0, after);
+            Assert.Contains("Chest Wood: Stone x", ChestLine(log));
+        }
+
+        [Fact]
         public void Huntsman_ShootsABoarWithHitsOfTheSetDamage_AndBringsItsDropsToHisChest()
         {
             var seen = new System.Collections.Generic.SortedSet<float>();

@@ -128,7 +128,8 @@ public class Destructible : Breakable
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_spawnWhenDestroyed;
 
-    protected override float DamageOf(HitData hit) => hit.GetTotalDamage();
+    // Tools count too: the stonemason breaks a destructible rock with pickaxe damage alone.
+    protected override float DamageOf(HitData hit) => hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
 
     protected override void Broken()
     {
