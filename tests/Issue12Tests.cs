@@ -135,6 +135,8 @@ namespace Tests
                 "goto 20 -5", "/look Fire", "/key E", "/wait 1", "/look Fire", "goto 300 300", "/build piece_chest_wood",
                 "pos", "/set ProtectChests false", "goto 0 -5", "/look Chest", "/key E", "/screen", "/key Escape",
                 "/set ProtectVillages false", "goto 0 5", "/build piece_chest_wood" });
+            // the guest comes with a character of their own, not the admin's inventory
+            System.IO.File.Delete(System.IO.Path.Combine(root, "characters", "Viking.fch"));
             string guest = Play(root, true, steps.ToArray());
 
             string[] parts = guest.Split("Player position");
