@@ -51,7 +51,7 @@ public static class Host
         // BepInEx comes first: the plug-ins wake before the game's scene exists.
         Chainloader.LoadPlugins(BepInEx.Paths.PluginPath);
         // The main menu: the plug-ins' Update runs for a while (their first polls) before a world is joined.
-        while (Time.frameCount < 120) Engine.Frame(1f / 60f);
+        do Engine.Frame(1f / 60f); while (Time.frameCount % 120 != 1);
 
         // The game's scene: the network and world objects, with every prefab, then the items.
         var prefabHolder = new GameObject("Prefabs");
