@@ -50,8 +50,8 @@ public static class Host
 
         // BepInEx comes first: the plug-ins wake before the game's scene exists.
         Chainloader.LoadPlugins(BepInEx.Paths.PluginPath);
-        // The main menu: the plug-ins' Update runs for a while (their first polls) before a world is joined.
-        do Engine.Frame(1f / 60f); while (Time.frameCount % 120 != 1);
+        // The main menu: the plug-ins' Update runs for two seconds (their first polls) before a world is joined.
+        for (int i = 0; i < 120; i++) Engine.Frame(1f / 60f);
 
         // The game's scene: the network and world objects, with every prefab, then the items.
         var prefabHolder = new GameObject("Prefabs");
