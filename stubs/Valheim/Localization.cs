@@ -13,7 +13,9 @@ public class Localization
     {
         { "biome_meadows", "Meadows" }, { "biome_blackforest", "Black Forest" }, { "biome_swamp", "Swamp" },
         { "biome_mountain", "Mountain" }, { "biome_plains", "Plains" }, { "biome_mistlands", "Mistlands" },
-        { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" }
+        { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" },
+        // the stand-in game's own messages
+        { "msg_youdied", "You died" }, { "msg_missingrequirement", "Missing requirements" }, { "msg_noroom", "No room" }
     };
 
     public string GetSelectedLanguage() { return m_language; }
