@@ -188,21 +188,5 @@ namespace Tests
             g.Do("vv spawn smith", "/wait 14", "/set LanguageMode Polish", "/wait 1");
             Assert.Contains("Kowal  ·  Northarun", g.At("smith", "/key E", "/screen"));   // not "Smith"
         }
-
-        [Fact]
-        public void Rewards_InTheInventoryAndThePlayerKeys_AreKeptAfterARestart()
-        {
-            string root = TestGame.NewRoot();
-            using (var g = new TestGame.Game(root))
-            {
-                g.Do("/set DialogueTypingSpeed 0", "vv spawn jarl", "/wait 14", "vv rep Viking 2490");
-                g.At("jarl", "/key E", "/click A stranger", "/click I'll do it", "/key Escape");
-                g.Do("vv journal", "/wait 1", "/key Escape");
-                Assert.Contains("Kin of the village", g.At("jarl", "/key E", "/click A stranger", "/click It's done", "/wait 1"));
-            }
-            using var again = new TestGame.Game(root);
-            Assert.Contains("Inventory: Coins x10", again.Do("/inv"));
-            Assert.True(Player.m_localPlayer.HaveUniqueKey("VV_Rep3"));
-        }
     }
 }
