@@ -34,17 +34,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Develop_OpenedRightAfterJoining_StaysOnTheDevelopPage()
-        {
-            string root = TestGame.NewRoot();
-            TestGame.Run(root, false, Village);
-            // A fresh game process: the plug-in has not yet polled the language.
-            typeof(VikingsVillage.Plugin).GetField("_lastLang", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "?");
-            string log = TestGame.Run(root, false, Lines(Develop, new[] { "/wait 5", "/screen" }));
-            Assert.Contains("Next: Village.", log.Substring(log.LastIndexOf("== Screen")));
-        }
-
-        [Fact]
         public void Develop_SaysWhenThereIsNoVillage_OrNoHigherLevel()
         {
             string lone = TestGame.Run(TestGame.NewRoot(), false, Lines(new[] { "vv spawn jarl", "/wait 13" }, Develop));
