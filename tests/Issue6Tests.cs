@@ -159,7 +159,7 @@ namespace Tests
         [Fact]
         public void Talk_HoldsTheSkaldFacingThePlayer_ThenBackToWork_AndHisBarksAndRecitalsComeInPartsInTheLanguage()
         {
-            string talking = "", after = "";
+            string talking = "", after = "", skald = "";
             Vector3 at = Vector3.zero;
             string log = Play(new object[] { "/lang Polish", "/set BarkIntervalSeconds 20", "vv spawn skald", "spawn Wood 20", "goto 0 4",
                 "/build VV_Mark_generic", "goto 0 0", "/wait 13", "/look VV_Villager", "/key E",
@@ -172,17 +172,20 @@ namespace Tests
                     talking = s.Brain.DiagState() + " moved=" + Vector3.Distance(at, s.transform.position).ToString("0.0")
                               + " angle=" + Mathf.RoundToInt(Vector3.Angle(s.transform.forward, to) / 10f);
                 }),
-                "/key Escape", "/wait 2", (Action)(() => after = One("skald").Brain.DiagState()), "/wait 150" });
+                "/key Escape", "/wait 2", (Action)(() => { after = One("skald").Brain.DiagState(); skald = One("skald").DisplayName; }),
+                "goto 2 0", "vv spawn villager", "goto -2 0", "vv spawn villager", "goto 0 -2", "vv spawn villager", "goto 0 0", "/wait 150" });
 
             Assert.Contains("talk=True", talking);
             Assert.EndsWith("moved=0.0 angle=0", talking);
             Assert.Contains("talk=False", after);
             Assert.Matches("^(Walk next=Work|Work) ", after);
-            // every part of a jest or recital shows, in order, as a Polish bubble
-            var said = log.Split('\n').Where(l => l.Contains(" says] ")).Select(l => l.Substring(l.IndexOf(" says] ") + 7).Trim()).ToList();
+            // every part of a jest or recital shows, in order, as a Polish bubble over the skald, even with other villagers near
+            var lines = log.Split('\n').Where(l => l.Contains(" says] ")).ToList();
+            var said = lines.Where(l => l.Contains("[" + skald + " says] ")).Select(l => l.Substring(l.IndexOf(" says] ") + 7).Trim()).ToList();
             Content pl = Content.Parse(Content.EmbeddedFiles(), "pl");
             var plays = pl.Barks.Where(b => (b.Kind == "jest" || b.Kind == "recital") && b.Roles.Contains("skald"))
-                .SelectMany(b => b.Lines).Select(l => l.Split('|').Skip(1).Select(p => p.Trim()).ToList());
+                .SelectMany(b => b.Lines).Select(l => l.Split('|').Skip(1).Select(p => p.Trim()).ToList()).ToList();
+            Assert.DoesNotContain(lines.Where(l => !l.Contains("[" + skald + " says] ")), l => plays.Any(parts => parts.Any(l.TrimEnd().EndsWith)));
             Assert.Contains(plays, parts => said.IndexOf(parts[0]) >= 0 && said.IndexOf(parts[parts.Count - 1]) == said.IndexOf(parts[0]) + parts.Count - 1);
         }
 

@@ -173,7 +173,11 @@ namespace UnityEngine
                 if (s is Behaviour sb) ((Behaviour)d)._enabled = sb._enabled;
                 for (var t = s.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        f.SetValue(d, CopyValue(f.GetValue(s), map, visited));
+                    {
+                        object v = f.GetValue(s), c = CopyValue(v, map, visited);
+                        // Unity copies what it serializes; a field it doesn't, such as a queue the copy would share, keeps the clone's own value.
+                        if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && (!ReferenceEquals(c, v) || c is null or string or Object || c.GetType().IsValueType)) f.SetValue(d, c);
+                    }
             }
             var rt = root._transform;
             if (parent != null)
