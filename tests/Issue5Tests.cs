@@ -56,7 +56,7 @@ namespace Tests
             string log = TestGame.Run(root, false, "spawn Wood 9", "/build VV_Mark_stone", "vv spawn villager", "/wait 14", (Action)(() => before = homeId()),
                 "/look VV_Mark_home", "/key E", "/click Random", "/type Ragnhild Test", (Func<string>)(() => "/click " + Loc.T(before.Female == 1 ? "adm_female" : "adm_male")),
                 "/click New face", "/click Save", "/wait 4", "vv list",
-                (Action)(() => { home = homeId(); seen = Villager.All.Single(v => v != null).Id; }));
+                (Action)(() => { home = homeId(); seen = Villager.All.Single(v => v != null).Id; }), "/key F4", (Action)(() => Assert.True(JournalUI.IsOpen)));
             Assert.Contains("[Center] " + Loc.T("adm_saved", "Ragnhild Test"), log);
             Assert.Contains("Ragnhild Test — Villager", log);
             Assert.Equal(1 - before.Female, home.Female);
