@@ -73,12 +73,14 @@ namespace Tests
         {
             string root = TestGame.NewRoot();
             string log = TestGame.Run(root, false,
-                "vv diag pieces", "vv diag place Viking house", "/wait 3", "vv diag check", "vv diag npcs", "vv diag shot s1", "vv diag tp 10 50 10 90 10", "pos");
+                "vv diag pieces", "vv diag place Viking house", "/wait 3", "vv diag check", "vv diag npcs", "vv diag shot s1", "vv diag tp 10 50 10 90 10", "pos",
+                "spawn Wood 10", "vv diag look 0 15", "/wait 1", "/build piece_chest_wood");
             string diag = Path.Combine(TestGame.Config(root), "VikingsVillage", "diag");
             foreach (string f in new[] { "pieces.txt", "check.txt", "npcs.txt", "s1.png" })
                 Assert.True(File.Exists(Path.Combine(diag, f)), f);
             Assert.Matches(@"check: placed (\d+), alive \1, lost 0", File.ReadAllText(Path.Combine(diag, "check.txt")));
             Assert.Matches(@"\(10\.0, [0-9.]+, 10\.0\)", log);
+            Assert.Matches(@"Chest Wood at \(10\.0, [0-9.]+, 12\.5\)", log);   // the body turned to the look yaw
         }
     }
 }

@@ -244,7 +244,7 @@ public static class Host
         if (best == null) { Print("Nothing called \"" + what + "\" in sight."); return; }
         Vector3 to = best.transform.position - me.transform.position;
         to.y = 0f;
-        if (to.sqrMagnitude > 0.0001f) me.transform.rotation = Quaternion.LookRotation(to);
+        if (to.sqrMagnitude > 0.0001f) me.transform.rotation = me.m_lookYaw = Quaternion.LookRotation(to);
         me.SetHovering(best.gameObject);
         Print("You look at " + Plain(SafeHoverName((Hoverable)best)) + " (" + bestD.ToString("0.0", IC) + " m): " + HoverText(best.gameObject));
         Frame(Step);

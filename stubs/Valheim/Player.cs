@@ -20,7 +20,7 @@ public class Player : Humanoid
     internal HashSet<string> m_uniqueKeys;
     GameObject m_placementGhost;
     GameObject m_hovering;
-    Quaternion m_lookYaw = Quaternion.identity;
+    internal Quaternion m_lookYaw = Quaternion.identity;
     float m_lookPitch = 15f;   // degrees down: the player looks at the ground a few metres ahead
     internal float LookPitch => m_lookPitch;
     int m_blockedFrame = -10;
@@ -132,6 +132,7 @@ public class Player : Humanoid
     void Update()
     {
         if (m_dead && Time.time >= m_reviveAt) { m_dead = false; SetHealth(GetMaxHealth()); }
+        transform.rotation = m_lookYaw;   // the body follows the look yaw
         if (m_localPlayer != this || IsDead() || !TakeInput() || m_blockedFrame >= Time.frameCount - 1) return;
         // A hotbar item is first offered to what the player looks at (an item stand takes it), else used.
         Interactable looked = m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
