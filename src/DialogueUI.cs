@@ -75,7 +75,7 @@ internal static class DialogueUI
         GUIManager.BlockInput(true);
 
         _name.text = npc.DisplayName;
-        _role.text = npc.Role.Title + "  ·  " + Village.NameAt(npc.transform.position);
+        _role.text = Content.Current.Role(npc.Id.Role).Title + "  ·  " + Village.NameAt(npc.transform.position);
 
         npc.BeginTalk();
 

@@ -187,6 +187,7 @@ namespace Tests
             using var g = new TestGame.Game(TestGame.NewRoot());
             g.Do("vv spawn smith", "/wait 14", "/set LanguageMode Polish", "/wait 1");
             Assert.Contains("Kowal  ·  Northarun", g.At("smith", "/key E", "/screen"));   // not "Smith"
+            Assert.Contains("Smith  ·  Northarun", g.Do("/set LanguageMode English", "/screen"));   // switched while open
         }
     }
 }
