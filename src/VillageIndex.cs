@@ -110,9 +110,8 @@ namespace VikingsVillage
             foreach (var m in Homes.Values)
             {
                 if (m == null || !m.IsValid()) continue;
-                // The role bound by vv spawn or a blueprint, or the resident's role as the home panel saves it.
-                if (!string.Equals(m.GetString("vv_mrole", ""), role, StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(m.GetString(Identity.ZRole, ""), role, StringComparison.OrdinalIgnoreCase)) continue;
+                // The resident's role as the home panel saves it once the identity is set, else the role bound by vv spawn or a blueprint.
+                if (!string.Equals(m.GetString(Identity.IsSet(m) ? Identity.ZRole : "vv_mrole", ""), role, StringComparison.OrdinalIgnoreCase)) continue;
                 float d = (m.GetPosition() - from).sqrMagnitude;
                 if (d < best) { best = d; pos = m.GetPosition(); }
             }

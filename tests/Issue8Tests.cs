@@ -192,5 +192,13 @@ namespace Tests
             Assert.Contains(Loc.T("announce_newcomer", "Viking"), log);
             Assert.DoesNotContain(Loc.T("nc_pin"), Screen(log, 2));
         }
+
+        [Fact]
+        public void NewcomerPin_MarksTheHomeByItsResidentsRole_NotTheRoleItWasSpawnedWith()
+        {
+            string log = Live(TestGame.NewRoot(), "spawn Wood 50", "/build VV_Mark_stone", "vv spawn jarl", "/look VV_Mark_home", "/key E", "/click Jarl", "/click Save",
+                "goto 0 -8", "/build VV_Mark_home", "/look VV_Mark_home", "/key E", "/click Villager", "/click Child", "/click Save", "goto 0 0", "/wait 14", "/key F4", "/wait 1", "/screen");
+            Assert.Contains("Pins: " + Loc.T("nc_pin") + " (Icon3) at 0,-5", log);   // the skald's home near the player is passed by
+        }
     }
 }
