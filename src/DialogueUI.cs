@@ -361,9 +361,9 @@ internal static class DialogueUI
 
         if (node.Hub) AddGenerated(list);
         if (list.Count == 0) list.Add(Bye());
-        // A long list is cut to its first MaxOptions - 1 entries. With 10 options, the 3 from
-        // index 7 on are removed and 7 remain.
-        if (list.Count > MaxOptions) list.RemoveRange(MaxOptions - 1, list.Count - MaxOptions + 1);
+        // A long list keeps its first MaxOptions - 1 entries so that Farewell is always the eighth
+        // and last button. With 10 options, the 3 from index 7 on are removed and Farewell added.
+        if (list.Count > MaxOptions) { list.RemoveRange(MaxOptions - 1, list.Count - MaxOptions + 1); list.Add(Bye()); }
         return list;
     }
 

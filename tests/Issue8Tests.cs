@@ -149,6 +149,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AFullHub_KeepsFarewellAsTheEighthButton()
+        {
+            string log = Live(TestGame.NewRoot(), Steps(Village, "vv finish Viking newcomer_1", "vv give Viking newcomer_5", "/wait 1", "/look VV_Board", "/key E",
+                "/click Bounty", "/click " + Loc.T("j_take"), "/wait 1", "/click Meat", "/click " + Loc.T("j_take"), "/wait 1", "/click woods' edge", "/click " + Loc.T("j_take"), "/wait 1",
+                "/key Escape", Talk("jarl"), "/wait 2", "/screen"));
+            Assert.Contains("[7.  […] ", Screen(log, 1));
+            Assert.Contains("[8.  Farewell.]", Screen(log, 1));
+        }
+
+        [Fact]
         public void Tales_SkaldTellsWhatRequiresAllows_PageByPage_JournalReadsHeardOnes_ServerCountsAndAnnouncesAll()
         {
             string log = Live(TestGame.NewRoot(), Steps(Village, Talk("skald"), "/click " + Loc.T("d_tales"), "/wait 3", "/screen",
