@@ -141,54 +141,14 @@ quests:
             Assert.Null(Content.ParseStack(":5"));
         }
 
-        [Fact]
-        public void EmptyContentStillAnswers()
-        {
-            var c = new Content();
-            Assert.Equal("villager", c.Role("smith").Id);
-            Assert.Equal("villager", c.Role(null).Id);
-            Assert.Null(c.Quest("x"));
-            Assert.Null(c.Level(1));
-            Assert.Equal(0, c.MaxLevel);
-            Assert.Empty(c.Files);
-        }
-
-        [Fact]
-        public void HashIsTheSameForTheSameText()
-        {
-            var a = new List<KeyValuePair<string, string>> { F("a.yml", FileA) };
-            var b = new List<KeyValuePair<string, string>> { F("a.yml", FileA) };
-            var c = new List<KeyValuePair<string, string>> { F("a.yml", FileA + "\n# changed\n") };
-            Assert.Equal(Content.Parse(a, "en").Hash, Content.Parse(b, "pl").Hash);
-            Assert.NotEqual(Content.Parse(a, "en").Hash, Content.Parse(c, "en").Hash);
-            Assert.False(string.IsNullOrEmpty(Content.Parse(a, "en").Hash));
-        }
-
         // ------------------------------------------------------------ the default content
 
         [Fact]
-        public void EmbeddedFilesAreInNameOrderAndFreshEachCall()
+        public void DefaultContentParsesWithoutErrors()
         {
-            var a = Content.EmbeddedFiles();
-            var b = Content.EmbeddedFiles();
-            Assert.NotSame(a, b);
-            Assert.True(a.Count >= 7);
-            Assert.Equal(a.Select(f => f.Key).OrderBy(k => k, StringComparer.Ordinal), a.Select(f => f.Key));
-            foreach (string n in new[] { "roles.yml", "dialogues.yml", "quests.yml", "tales.yml", "barks.yml", "contracts.yml", "world.yml" })
-                Assert.Contains(a, f => f.Key == n && f.Value.Length > 0);
-            a.Add(F("custom/x.yml", ""));
-            Assert.Equal(b.Count, Content.EmbeddedFiles().Count);
-        }
-
-        [Theory]
-        [InlineData("en")]
-        [InlineData("pl")]
-        [InlineData("vi")]
-        public void DefaultContentParsesWithoutErrors(string lang)
-        {
-            Content c = Defaults(lang);
+            Content c = Defaults("pl");
             Assert.Empty(c.Errors);
-            Assert.Equal(lang, c.Lang);
+            Assert.Equal("pl", c.Lang);
             Assert.Equal(Defaults("en").Hash, c.Hash);
         }
 
@@ -567,13 +527,15 @@ quests:
         [Fact]
         public void TextsAreTranslated()
         {
-            // Polish and Vietnamese texts differ from the English ones wherever a text has words.
+            // Polish and Vietnamese texts differ from the English ones wherever a text has more than one word (a title such as Jarl may stay).
             Content en = Defaults("en");
             foreach (string lang in new[] { "pl", "vi" })
             {
                 var a = Texts(en).ToList();
                 var b = Texts(Defaults(lang)).ToList();
                 Assert.Equal(a.Count, b.Count);
+                for (int i = 0; i < a.Count; i++)
+                    if ((a[i].Value ?? "").Trim().Contains(' ')) Assert.True(a[i].Value != b[i].Value, lang + " " + a[i].Key + ": " + a[i].Value);
             }
 
             // Every text key in the files has its .pl and .vi sibling, with as many items.

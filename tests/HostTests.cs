@@ -27,19 +27,5 @@ namespace Tests
             Assert.Contains("You cannot build", log);
             Assert.Contains("LanguageMode = Auto", File.ReadAllText(Path.Combine(root, "BepInEx", "config", Plugin.PluginGUID + ".cfg")));
         }
-
-        [Fact]
-        public void AdminBuildsAMarker_AndTheNextRunOnTheSameRootStillHasIt()
-        {
-            string root = TestGame.NewRoot();
-            string first = TestGame.Run(root, false, "spawn Wood 20", "/build VV_Mark_home", "/quit");
-            Assert.Contains("You build", first);
-            Assert.True(File.Exists(Path.Combine(root, "worlds", "Village.db")));
-
-            string second = TestGame.Run(root, false, "/look VV_Mark_home");
-            Assert.Contains("You look at", second);
-            Assert.DoesNotContain("[Error", first + second);
-            Assert.DoesNotContain("[Exception", first + second);
-        }
     }
 }

@@ -105,7 +105,7 @@ namespace Tests
                 "quests:\n  t_key:\n    title: Keyed\n    chain: saga\n    giver: jarl\n    turn_in: hunter\n    objectives:\n      - type: key\n        target: VV_Rep1\n");
             using var g = new TestGame.Game(root);
             g.Do("vv reload", "/set DialogueTypingSpeed 0", "vv spawn hunter", "goto 0 15", "vv spawn brewer", "goto 0 30", "vv spawn skald", "/wait 14");
-            Func<int> offers = () => Villager.All.Count(v => v != null && g.Do("/look " + v.DisplayName).Contains("Has a task for you"));
+            Func<int> offers = () => Villager.All.Count(v => v != null && v.GetHoverText().Contains("Has a task for you"));
             Assert.Equal(2, offers());   // SideQuestsAtOnce: two of the three side tasks
             g.Do("/set SideQuestsAtOnce 1", "/wait 61");
             Assert.Equal(1, offers());

@@ -77,22 +77,6 @@ namespace BepInEx.Configuration
             "# Acceptable value range: From " + ConfigValues.ToText(MinValue, typeof(T)) + " to " + ConfigValues.ToText(MaxValue, typeof(T));
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ConfigValues.ToText(a, typeof(T))));
-    }
-
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
@@ -184,8 +168,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigEntryBase> Entries => _entries.Values;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -348,8 +330,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => _keys == null ? Enumerable.Empty<KeyCode>() : _keys.Skip(1);
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         // Its own modifiers are held and no other modifier is, so F4 and Ctrl+F4 never both fire.
         private bool ModifiersHeld()

@@ -29,9 +29,9 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { None, Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

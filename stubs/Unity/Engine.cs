@@ -15,8 +15,6 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         static float _fixedAcc;
 
-        internal sealed class InvokeEntry { public string Method; public float At, Repeat; }
-
         internal static void Register(GameObject go) => _objects.Add(go);
         internal static IEnumerable<GameObject> AllObjects()
         {
@@ -44,8 +42,7 @@ namespace UnityEngine
             if (m == null) return;
             try
             {
-                var r = m.Invoke(target, null);
-                if (r is IEnumerator e && target is MonoBehaviour mb) StartCoroutine(mb, e);
+                m.Invoke(target, null);
             }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
         }
@@ -70,11 +67,7 @@ namespace UnityEngine
                 if (now && !go.activeInHierarchy) return;
                 if (!(c is Behaviour b) || b._destroyed) continue;
                 if (now) Activate(b);
-                else
-                {
-                    if (b._onEnabled) { b._onEnabled = false; Send(b, "OnDisable"); }
-                    if (b is MonoBehaviour mb) mb.StopAllCoroutines();
-                }
+                else if (b._onEnabled) { b._onEnabled = false; Send(b, "OnDisable"); }
             }
             foreach (var ch in go._transform._children.ToArray())
                 if (ch._go._activeSelf && !ch._go._building) ActivationChanged(ch._go, now);
@@ -115,7 +108,6 @@ namespace UnityEngine
             if (c is Behaviour b)
             {
                 if (b._onEnabled) { b._onEnabled = false; Send(b, "OnDisable"); }
-                if (b is MonoBehaviour mb) { mb.StopAllCoroutines(); mb._invokes.Clear(); }
                 if (b._awoken) Send(b, "OnDestroy");
             }
             c._destroyed = true;
@@ -275,74 +267,6 @@ namespace UnityEngine
             return v;
         }
 
-        // --- invoke and coroutines ---
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-            => mb._invokes.Add(new InvokeEntry { Method = method, At = Time.time + Math.Max(0f, time), Repeat = repeat });
-
-        internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine)
-        {
-            if (routine == null) return null;
-            var c = new Coroutine { _owner = mb };
-            c._stack.Push(routine);
-            mb._coroutines.Add(c);
-            Step(c);
-            return c;
-        }
-        static bool Waiting(Coroutine c)
-        {
-            switch (c._wait)
-            {
-                case WaitForEndOfFrame _: return false;
-                case WaitForSeconds _: return Time.time < c._until;
-                case Coroutine other: return !other._done;
-                default: return Time.frameCount <= c._frame;
-            }
-        }
-        static void Step(Coroutine c)
-        {
-            while (!c._done && c._stack.Count > 0)
-            {
-                var top = c._stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception ex) { Debug.LogException(ex); more = false; c._stack.Clear(); }
-                if (!more) { if (c._stack.Count > 0) c._stack.Pop(); continue; }
-                var y = top.Current;
-                if (y is IEnumerator nested) { c._stack.Push(nested); continue; }
-                if (y is WaitForSeconds ws) c._until = Time.time + ws.seconds;
-                c._wait = y;
-                c._frame = Time.frameCount;
-                return;
-            }
-            c._done = true;
-            c._owner._coroutines.Remove(c);
-        }
-        static void RunCoroutines(bool endOfFrame)
-        {
-            foreach (var mb in _behaviours.ToArray())
-            {
-                if (mb._destroyed || mb._coroutines.Count == 0) continue;
-                foreach (var c in mb._coroutines.ToArray())
-                {
-                    if (c._done || mb._destroyed || endOfFrame != (c._wait is WaitForEndOfFrame) || Waiting(c)) continue;
-                    Step(c);
-                }
-            }
-        }
-        static void RunInvokes()
-        {
-            foreach (var mb in _behaviours.ToArray())
-            {
-                if (mb._destroyed || mb._invokes.Count == 0 || !mb._go.activeInHierarchy) continue;
-                foreach (var inv in mb._invokes.ToArray())
-                {
-                    if (mb._destroyed || !mb._invokes.Contains(inv) || Time.time < inv.At) continue;
-                    if (inv.Repeat > 0) inv.At += inv.Repeat; else mb._invokes.Remove(inv);
-                    Send(mb, inv.Method);
-                }
-            }
-        }
-
         // --- the frame ---
         static bool Runs(MonoBehaviour mb) => !mb._destroyed && mb._enabled && mb._awoken && mb._go.activeInHierarchy;
         static void Phase(string name, bool requireStarted)
@@ -363,16 +287,12 @@ namespace UnityEngine
             while (_fixedAcc >= fdt)
             {
                 _fixedAcc -= fdt;
-                Time.AdvanceFixed(fdt);
                 Time.inFixed = true;
                 Phase("FixedUpdate", true);
                 Time.inFixed = false;
             }
             Phase("Update", true);
-            RunInvokes();
-            RunCoroutines(false);
             Phase("LateUpdate", true);
-            RunCoroutines(true);
             FlushDestroys();
         }
         static void FlushDestroys()
@@ -401,21 +321,13 @@ namespace UnityEngine
 
     public static class Time
     {
-        static double _time, _unscaled, _real, _fixed;
+        static double _time;
         static float _dt;
         internal static bool inFixed;
         public static float time => (float)_time;
-        public static double timeAsDouble => _time;
         public static float deltaTime => inFixed ? fixedDeltaTime : _dt;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)_fixed;
-        public static float unscaledTime => (float)_unscaled;
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => (float)_real;
-        public static double realtimeSinceStartupAsDouble => _real;
-        public static float timeSinceLevelLoad => (float)_time;
-        public static float smoothDeltaTime => _dt;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         internal static void Advance(float dt)
@@ -423,11 +335,8 @@ namespace UnityEngine
             unscaledDeltaTime = dt;
             _dt = dt * timeScale;
             _time += _dt;
-            _unscaled += dt;
-            _real += dt;
             frameCount++;
         }
-        internal static void AdvanceFixed(float dt) => _fixed += dt;
         // A new world in the same process: the clock runs on (it never goes back in a running game), so the
         // plug-in's time-stamped caches from the last world age out as they would when a player rejoins.
         internal static void ResetClock()
@@ -436,23 +345,11 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log, Exception }
 
     public static class Debug
     {
         public static Action<LogType, string> Sink = (t, s) => System.Console.Error.WriteLine(s);
-        public static bool isDebugBuild => false;
-        public static void Log(object message) => Sink?.Invoke(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Sink?.Invoke(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Sink?.Invoke(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Sink?.Invoke(LogType.Exception, exception?.ToString());
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 }

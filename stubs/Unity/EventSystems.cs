@@ -8,14 +8,11 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public abstract class BaseRaycaster : UIBehaviour { }
-
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> _all = new List<EventSystem>();
         static EventSystem _current;
         GameObject _selected;
-        public static bool PointerOverUI;
         public static EventSystem current
         {
             get { if (_current) return _current; _all.RemoveAll(e => !e); return _current = _all.Count > 0 ? _all[_all.Count - 1] : null; }
@@ -33,33 +30,22 @@ namespace UnityEngine.EventSystems
             if (old) foreach (var h in old.GetComponents<IDeselectHandler>()) h.OnDeselect(pointer ?? new BaseEventData(this));
             if (selected) foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(pointer ?? new BaseEventData(this));
         }
-        public bool IsPointerOverGameObject() => PointerOverUI;
-        public bool IsPointerOverGameObject(int pointerId) => PointerOverUI;
     }
 
     public class BaseEventData
     {
         protected EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public GameObject selectedObject { get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; set => m_EventSystem?.SetSelectedGameObject(value, this); }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button;
-        public Vector2 position, scrollDelta;
     }
 
     public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 }

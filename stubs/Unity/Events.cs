@@ -5,11 +5,9 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
         public abstract int ListenerCount { get; }
     }
 
@@ -17,8 +15,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public override int ListenerCount => _calls.Count;
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
@@ -26,20 +22,7 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public override int ListenerCount => _calls.Count;
         public void Invoke(T0 arg0) { foreach (var c in _calls.ToArray()) c(arg0); }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public override int ListenerCount => _calls.Count;
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in _calls.ToArray()) c(arg0, arg1); }
     }
 }

@@ -36,7 +36,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
@@ -88,23 +87,11 @@ namespace UnityEngine
             foreach (var c in _comps) if (type.IsInstanceOfType(c) && Alive(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in _comps) if (c.GetType().Name == type && Alive(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
             foreach (var c in _comps) if (c is T t && Alive(c)) results.Add(t);
-        }
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (var c in _comps) if (type.IsInstanceOfType(c) && Alive(c)) l.Add(c);
-            return l.ToArray();
         }
 
         void Walk(bool includeInactive, Func<Component, bool> visit)
@@ -119,33 +106,18 @@ namespace UnityEngine
             foreach (var ch in g._transform._children.ToArray()) if (WalkDown(ch._go, includeInactive, visit)) return true;
             return false;
         }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T found = default;
             Walk(includeInactive, c => { if (c is T t) { found = t; return true; } return false; });
             return found;
         }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            Component found = null;
-            Walk(includeInactive, c => { if (type.IsInstanceOfType(c)) { found = c; return true; } return false; });
-            return found;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
             Walk(includeInactive, c => { if (c is T t) results.Add(t); return false; });
-        }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            Walk(includeInactive, c => { if (type.IsInstanceOfType(c)) l.Add(c); return false; });
-            return l.ToArray();
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -155,14 +127,6 @@ namespace UnityEngine
                     foreach (var c in t._go._comps) if (c is T r && Alive(c)) return r;
             return default;
         }
-        public Component GetComponentInParent(Type type)
-        {
-            for (var t = _transform; t != null; t = t._parent)
-                if (t._go.activeInHierarchy)
-                    foreach (var c in t._go._comps) if (type.IsInstanceOfType(c) && Alive(c)) return c;
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var l = new List<T>();

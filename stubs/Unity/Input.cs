@@ -29,17 +29,10 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _prev = new HashSet<KeyCode>(), _now = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> _pressQueue = new HashSet<KeyCode>(), _pressed = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> _pressQueue = new HashSet<KeyCode>();
         static float _scrollQueued, _scroll;
         static string _typed = "", _typedQueue = "";
-
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta => new Vector2(0, _scroll);
         public static string inputString { get => _typed; set => _typedQueue += value ?? ""; }
-        public static bool anyKey => _now.Count > 0;
-        public static bool anyKeyDown { get { foreach (var k in _now) if (!_prev.Contains(k)) return true; return false; } }
-        public static bool mousePresent => true;
-        public static string compositionString => "";
 
         public static void Press(KeyCode key) => _pressQueue.Add(key);
         public static void Hold(KeyCode key, bool down) { if (down) _held.Add(key); else _held.Remove(key); }
@@ -63,18 +56,7 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _now.Contains(key) && !_prev.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !_now.Contains(key) && _prev.Contains(key);
-        static KeyCode Parse(string name) => Enum.TryParse(name, true, out KeyCode k) ? k : name.Length == 1 && char.IsDigit(name[0]) ? KeyCode.Alpha0 + (name[0] - '0') : KeyCode.None;
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
         public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? _scroll : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
     }
 }

@@ -42,26 +42,16 @@ namespace UnityEngine
             c._destroyed = false;
             return c;
         }
-
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, false, position, rotation);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj) Engine.ScheduleDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Find<T>(false, sortMode).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Engine.Find<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
-        public static T FindObjectOfType<T>() where T : Object { var l = Engine.Find<T>(false, FindObjectsSortMode.None); return l.Count > 0 ? l[0] : null; }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public class Component : Object
@@ -71,28 +61,14 @@ namespace UnityEngine
         public Transform transform => _go?.transform;
         internal override string GetName() => _go != null ? _go.name : "";
         internal override void SetName(string v) { if (_go != null) _go.name = v; }
-        public string tag { get => _go.tag; set => _go.tag = value; }
         public bool CompareTag(string tag) => _go.CompareTag(tag);
 
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
-        public Component[] GetComponents(Type type) => _go.GetComponents(type);
-        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => _go.GetComponentInChildren(type);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => _go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => _go.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _go.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => _go.GetComponentInParent(type);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
     }
 
@@ -115,51 +91,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && !_destroyed && _go != null && _go.activeInHierarchy;
     }
 
-    public class YieldInstruction { }
-    public class WaitForSeconds : YieldInstruction { public float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal MonoBehaviour _owner;
-        internal Stack<IEnumerator> _stack = new Stack<IEnumerator>();
-        internal object _wait;
-        internal float _until;
-        internal int _frame;
-        internal bool _done;
-    }
-
-    public class MonoBehaviour : Behaviour
-    {
-        internal List<Coroutine> _coroutines = new List<Coroutine>();
-        internal List<Engine.InvokeEntry> _invokes = new List<Engine.InvokeEntry>();
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => _invokes.Clear();
-        public void CancelInvoke(string methodName) => _invokes.RemoveAll(i => i.Method == methodName);
-        public bool IsInvoking() => _invokes.Count > 0;
-        public bool IsInvoking(string methodName) => _invokes.Exists(i => i.Method == methodName);
-
-        public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine._done = true; _coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in _coroutines.ToArray()) if (c._stack.Count > 0 && c._stack.ToArray()[^1] == routine) StopCoroutine(c);
-        }
-        public void StopAllCoroutines() { foreach (var c in _coroutines) c._done = true; _coroutines.Clear(); }
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Engine.Send(so, "Awake");
-            Engine.Send(so, "OnEnable");
-            return so;
-        }
-    }
+    public class MonoBehaviour : Behaviour { }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public readonly Type type; public RequireComponent(Type type) { this.type = type; } }
 }

@@ -17,20 +17,8 @@ namespace UnityEngine
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public void Expand(float amount) => _e += Vector3.one * (amount * 0.5f);
-        public void Expand(Vector3 amount) => _e += amount * 0.5f;
-        public bool Contains(Vector3 p)
-        {
-            Vector3 a = min, b = max;
-            return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
-        }
-        public bool Intersects(Bounds o)
-        {
-            Vector3 a = min, b = max, c = o.min, d = o.max;
-            return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
-        }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
             distance = 0f;
@@ -71,17 +59,10 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         internal Collider _collider;
-        public Collider collider => _collider;
-        public Transform transform => _collider != null ? _collider.transform : null;
-        public Rigidbody rigidbody => _collider != null ? _collider.attachedRigidbody : null;
     }
 
     public struct LayerMask
     {
-        int _mask;
-        public int value { get => _mask; set => _mask = value; }
-        public static implicit operator int(LayerMask m) => m._mask;
-        public static implicit operator LayerMask(int i) => new LayerMask { _mask = i };
         static readonly string[] _names = new string[32];
         static LayerMask()
         {
@@ -93,7 +74,6 @@ namespace UnityEngine
             Array.Copy(table, _names, 32);
         }
         public static int NameToLayer(string layerName) => Array.IndexOf(_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -102,12 +82,11 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126
+        None = 0, FreezeRotation = 112, FreezeAll = 126
     }
 
     public class Collider : Component
@@ -115,7 +94,6 @@ namespace UnityEngine
         bool _enabled = true;
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public Bounds bounds => WorldBounds();
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
         internal static Bounds BoxToWorld(Transform t, Vector3 center, Vector3 size)
@@ -125,7 +103,6 @@ namespace UnityEngine
                 b.Encapsulate(t.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
             return b;
         }
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
     public class BoxCollider : Collider
     {
@@ -158,7 +135,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override Bounds WorldBounds()
         {
             if (sharedMesh != null && sharedMesh.bounds.size != Vector3.zero) return BoxToWorld(transform, sharedMesh.bounds.center, sharedMesh.bounds.size);
@@ -169,13 +145,9 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public bool isKinematic, useGravity = true;
         public RigidbodyConstraints constraints;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
     }
 
     public static class Physics
@@ -185,7 +157,6 @@ namespace UnityEngine
         public static bool queriesHitTriggers = true;
         public const int DefaultRaycastLayers = ~4;
         public const int AllLayers = ~0;
-        public const int IgnoreRaycastLayer = 4;
         static readonly List<Collider> _scratch = new List<Collider>();
 
         static bool Usable(Collider c, int mask, QueryTriggerInteraction q)
@@ -273,29 +244,8 @@ namespace UnityEngine
             hit = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(new Ray(origin, direction), radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        static int Fill<T>(List<T> l, T[] results)
-        {
-            int n = Math.Min(l.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = l[i];
-            return n;
-        }
 
         static List<Collider> Overlap(Func<Bounds, bool> test, Func<bool> ground, int mask, QueryTriggerInteraction q)
         {
@@ -308,17 +258,5 @@ namespace UnityEngine
             => Overlap(b => b.SqrDistance(p) <= r * r, () => p.y - r <= GroundHeight(p.x, p.z), mask, q);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Sphere(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Sphere(position, radius, layerMask, queryTriggerInteraction), results);
-        static List<Collider> Box(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask, QueryTriggerInteraction q)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-            return Overlap(b => b.Intersects(box), () => box.min.y <= GroundHeight(center.x, center.z), mask, q);
-        }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => Box(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Box(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
     }
 }

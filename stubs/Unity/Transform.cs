@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform _parent;
@@ -22,7 +20,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value.normalized; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -38,10 +35,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x != 0 ? a.x / s.x : 0, s.y != 0 ? a.y / s.y : 0, s.z != 0 ? a.z / s.z : 0);
 
@@ -50,38 +43,12 @@ namespace UnityEngine
             var p = _lp + _lr * Vector3.Scale(_ls, position);
             return _parent == null ? p : _parent.TransformPoint(p);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             var p = _parent == null ? position : _parent.InverseTransformPoint(position);
             return Div(Quaternion.Inverse(_lr) * (p - _lp), _ls);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = _lr * q; else rotation = q * rotation;
-        }
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = _lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || p == _parent || _destroyed) return;
@@ -100,33 +67,10 @@ namespace UnityEngine
             bool now = go.activeInHierarchy;
             if (was != now) Engine.ActivationChanged(go, now);
         }
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform parent)
         {
             for (var t = this; t != null; t = t._parent) if (t == parent) return true;
             return false;
-        }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            var l = _parent._children;
-            l.Remove(this);
-            l.Insert(Mathf.Clamp(index, 0, l.Count), this);
-        }
-
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (var part in n.Split('/'))
-            {
-                if (part.Length == 0) continue;
-                Transform next = null;
-                foreach (var c in t._children) if (!c._destroyed && c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
         }
 
         internal static bool PathMatches(Transform t, string path)

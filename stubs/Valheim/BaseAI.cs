@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid, TrollSize, HugeSize, HorseSize, Fish }
+    public enum AgentType { Humanoid }
 }
 
 // The brain of a creature, run by the owner of its ZDO: walks in straight lines, picks enemies by

@@ -21,8 +21,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 {
     public enum Faction
     {
-        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters,
-        Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy
+        Players, AnimalsVeg, ForestMonsters, Undead, MountainMonsters, PlainsMonsters, Dverger, PlayerSpawned, TrainingDummy
     }
 
     static readonly List<Character> s_characters = new List<Character>();
@@ -72,12 +71,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     ZDO Zdo() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
 
     public static List<Character> GetAllCharacters() => s_characters;
-
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character c in s_characters)
-            if (c != null && (c.transform.position - point).sqrMagnitude <= radius * radius) characters.Add(c);
-    }
 
     // ---- identity ----
     public virtual bool IsPlayer() => false;
@@ -196,16 +189,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         Vector3 p = transform.position;
         p.y = Physics.GroundHeight(p.x, p.z);
         transform.position = p;
-    }
-}
-
-// Marks a creature as tamed: its ZDO says so, which every client reads.
-public class Tameable : MonoBehaviour
-{
-    public void Tame()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        if (view != null && view.IsValid()) view.GetZDO().Set("tamed", true);
     }
 }
 

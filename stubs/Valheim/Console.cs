@@ -112,8 +112,6 @@ public class Console : Terminal
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    public void SetVisible(bool visible) => m_visible = m_focused = visible;
-
     public override void AddString(string text)
     {
         base.AddString(text);

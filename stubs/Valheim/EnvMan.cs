@@ -40,19 +40,7 @@ public class EnvMan : MonoBehaviour
     }
 
     public int GetDay() { return (int)(Now / DayLength); }
-
-    public static bool IsDay()
-    {
-        if (instance == null) return true;
-        float f = instance.GetDayFraction();
-        return f >= 0.25f && f <= 0.75f;
-    }
-
-    public static bool IsNight() { return !IsDay(); }
-    public static bool IsDaylight() { return IsDay() && (instance == null || !instance.GetCurrentEnvironment().m_alwaysDark); }
     public static bool IsWet() { return instance != null && instance.GetCurrentEnvironment().m_isWet; }
-
-    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
 
     // Clear most of the time; which weather a period gets follows from its number, so every run has the same.
     public EnvSetup GetCurrentEnvironment()

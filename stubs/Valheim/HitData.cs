@@ -12,15 +12,14 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows, Unarmed, Pickaxes,
-        WoodCutting, ElementalMagic, BloodMagic, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride
+        None, Swords, Knives, Clubs, Spears, Axes, Bows, Unarmed, Pickaxes, Fishing
     }
 }
 
 // One blow: how much of each kind of damage, where, from whom. Travels to the target's owner as a package.
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Impact, Self, Structural }
+    public enum HitType { Undefined, EnemyHit, PlayerHit }
 
     [System.Serializable]
     public struct DamageTypes

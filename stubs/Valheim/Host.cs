@@ -1,6 +1,6 @@
 // Stand-in for the game's own start and main loop (Valheim and Unity are not available here): written from this project's
-// calls and DESIGN.md's "The host". It boots the world the way a player starts a listen server (or a dedicated server), runs
-// frames, and turns text lines into a player's hands and eyes: typed console lines, keys, clicks, and a printed screen.
+// calls. It boots the world the way a player starts a listen server (or a dedicated server), runs frames, and turns text
+// lines into a player's hands and eyes (the README lists them): typed console lines, keys, clicks, and a printed screen.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

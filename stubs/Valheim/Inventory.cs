@@ -18,17 +18,11 @@ public class Inventory
         m_width = w;
         m_height = h;
     }
-
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public ItemDrop.ItemData GetItem(string name) => m_inventory.Find(i => i.m_shared.m_name == name);
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     public int CountItems(string name)
     {
@@ -94,9 +88,6 @@ public class Inventory
         item.m_equipped = false;
         return AddItem(item) ? item : null;
     }
-
-    public ItemDrop.ItemData AddItem(string prefabName, int amount) =>
-        ObjectDB.instance != null ? AddItem(ObjectDB.instance.GetItemPrefab(prefabName), amount) : null;
 
     Vector2i FreeSlot()
     {

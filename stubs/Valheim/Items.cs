@@ -16,7 +16,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
+            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs,
             Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Fish, TwoHandedWeaponLeft
         }
 
@@ -24,9 +24,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
-            public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;

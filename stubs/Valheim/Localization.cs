@@ -20,7 +20,6 @@ public class Localization
 
     public string GetSelectedLanguage() { return m_language; }
     public void SetLanguage(string language) { m_language = language; }
-    public void AddWord(string key, string text) { m_words[key.TrimStart('$')] = text; }
 
     // Every $token becomes its word; a token with no word reads as its name ("$item_wood" -> "Wood") or stays.
     public string Localize(string text)

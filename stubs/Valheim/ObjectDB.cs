@@ -2,23 +2,12 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Recipe : ScriptableObject
-{
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-}
-
 // The item prefabs and recipes, found by prefab name or its hash. Custom items join on Awake.
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
 
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
 
     readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
     int m_registered = -1;
@@ -51,7 +40,4 @@ public class ObjectDB : MonoBehaviour
         if (m_registered != m_items.Count) UpdateRegisters();
         return m_itemByHash.TryGetValue(hash, out GameObject go) && go != null ? go : null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        item == null ? null : m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }

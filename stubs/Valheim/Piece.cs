@@ -19,10 +19,8 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
     public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
-    public CraftingStation m_craftingStation;
     public bool m_canBeRemoved = true;
     public bool m_groundOnly;
     public bool m_allowedInDungeons;
@@ -43,10 +41,6 @@ public class Piece : MonoBehaviour
         foreach (Piece piece in s_allPieces)
             if (piece != null && (piece.transform.position - p).sqrMagnitude <= radius * radius) pieces.Add(piece);
     }
-
-    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
-
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
     public void SetCreator(long uid, Splatform.PlatformUserID author)
     {
@@ -74,22 +68,14 @@ public class CraftingStation : MonoBehaviour
 {
     public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
-    public float m_rangeBuild = 20f;
 
     void Awake() => s_allStations.Add(this);
     void OnDestroy() => s_allStations.Remove(this);
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation s in s_allStations)
-            if (s != null && s.m_name == name && (s.transform.position - point).sqrMagnitude <= s.m_rangeBuild * s.m_rangeBuild) return s;
-        return null;
-    }
 }
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
+    public enum MaterialType { Wood, Stone, Iron, HardWood }
 
     public float m_health = 100f;
     public MaterialType m_materialType;

@@ -76,18 +76,9 @@ public class Player : Humanoid
         return best;
     }
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in s_players)
-            if (p != null && (p.transform.position - point).sqrMagnitude <= range * range) players.Add(p);
-    }
-
-    public static bool IsPlayerInRange(Vector3 point, float range) => GetClosestPlayer(point, range) != null;
-
     // ---- keys and cheats ----
     public void AddUniqueKey(string name) => m_uniqueKeys.Add(name);
     public bool HaveUniqueKey(string name) => m_uniqueKeys.Contains(name);
-    public void RemoveUniqueKey(string name) => m_uniqueKeys.Remove(name);
     public void SetGodMode(bool god) => m_godMode = god;
     public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
     public void ToggleDebugFly() => m_debugFly = !m_debugFly;

@@ -34,8 +34,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? Mathf.Max(0f, m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_startFuel)) : 0f;
 
-    public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
-
     public void AddFuel() => m_nview.InvokeRPC("RPC_AddFuel");
 
     void RPC_AddFuel(long sender)

@@ -7,16 +7,6 @@ namespace Splatform
         public readonly string m_userID;
 
         public PlatformUserID(string platform, string userID) { m_platform = platform ?? ""; m_userID = userID ?? ""; }
-
-        // "Steam_123" -> platform "Steam", id "123".
-        public PlatformUserID(string combined)
-        {
-            int cut = (combined ?? "").IndexOf('_');
-            m_platform = cut >= 0 ? combined.Substring(0, cut) : "";
-            m_userID = cut >= 0 ? combined.Substring(cut + 1) : combined ?? "";
-        }
-
-        public bool IsValid => !string.IsNullOrEmpty(m_userID);
         public bool Equals(PlatformUserID other) { return m_platform == other.m_platform && m_userID == other.m_userID; }
         public override bool Equals(object obj) { return obj is PlatformUserID o && Equals(o); }
         public override int GetHashCode() { return (m_platform + "_" + m_userID).GetHashCode(); }

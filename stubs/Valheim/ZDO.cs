@@ -17,17 +17,15 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) { return m_userID == other.m_userID && m_id == other.m_id; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return m_userID.GetHashCode() ^ ((int)m_id * 397); }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public override string ToString() { return m_userID + ":" + m_id; }
 }
 
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default }
 
     // Stored values are keyed by (kind, key hash); the kind keeps an int and a long under one name apart.
-    internal enum Kind { Int = 1, Long, Float, String, Vec3, Quat, Bytes, Id }
+    internal enum Kind { Int = 1, Long, Float, String, Vec3, Bytes }
 
     public ZDOID m_uid;
     public bool Persistent;
@@ -53,7 +51,6 @@ public class ZDO
     public int GetPrefab() { return m_prefab; }
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
     public Vector3 GetPosition() { return m_position; }
     public void SetPosition(Vector3 pos) { m_position = pos; }
@@ -81,18 +78,14 @@ public class ZDO
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, byte[] value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, ZDOID value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, int value) { Put(Kind.Int, hash, value); }
     public void Set(int hash, long value) { Put(Kind.Long, hash, value); }
     public void Set(int hash, float value) { Put(Kind.Float, hash, value); }
     public void Set(int hash, bool value) { Put(Kind.Int, hash, value ? 1 : 0); }
     public void Set(int hash, string value) { Put(Kind.String, hash, value ?? ""); }
     public void Set(int hash, Vector3 value) { Put(Kind.Vec3, hash, value); }
-    public void Set(int hash, Quaternion value) { Put(Kind.Quat, hash, value); }
     public void Set(int hash, byte[] value) { Put(Kind.Bytes, hash, value); }
-    public void Set(int hash, ZDOID value) { Put(Kind.Id, hash, value); }
 
     public int GetInt(string name, int def = 0) { return GetInt(name.GetStableHashCode(), def); }
     public long GetLong(string name, long def = 0L) { return GetLong(name.GetStableHashCode(), def); }
@@ -100,18 +93,14 @@ public class ZDO
     public bool GetBool(string name, bool def = false) { return GetBool(name.GetStableHashCode(), def); }
     public string GetString(string name, string def = "") { return GetString(name.GetStableHashCode(), def); }
     public Vector3 GetVec3(string name, Vector3 def) { return GetVec3(name.GetStableHashCode(), def); }
-    public Quaternion GetQuaternion(string name, Quaternion def) { return GetQuaternion(name.GetStableHashCode(), def); }
     public byte[] GetByteArray(string name, byte[] def = null) { return GetByteArray(name.GetStableHashCode(), def); }
-    public ZDOID GetZDOID(string name) { return GetZDOID(name.GetStableHashCode()); }
     public int GetInt(int hash, int def = 0) { return Take(Kind.Int, hash, def); }
     public long GetLong(int hash, long def = 0L) { return Take(Kind.Long, hash, def); }
     public float GetFloat(int hash, float def = 0f) { return Take(Kind.Float, hash, def); }
     public bool GetBool(int hash, bool def = false) { return Take(Kind.Int, hash, def ? 1 : 0) != 0; }
     public string GetString(int hash, string def = "") { return Take(Kind.String, hash, def); }
     public Vector3 GetVec3(int hash, Vector3 def) { return Take(Kind.Vec3, hash, def); }
-    public Quaternion GetQuaternion(int hash, Quaternion def) { return Take(Kind.Quat, hash, def); }
     public byte[] GetByteArray(int hash, byte[] def = null) { return Take(Kind.Bytes, hash, def); }
-    public ZDOID GetZDOID(int hash) { return Take(Kind.Id, hash, ZDOID.None); }
 
     internal void Save(ZPackage pkg)
     {
@@ -132,9 +121,7 @@ public class ZDO
                 case Kind.Float: pkg.Write((float)kv.Value); break;
                 case Kind.String: pkg.Write((string)kv.Value); break;
                 case Kind.Vec3: pkg.Write((Vector3)kv.Value); break;
-                case Kind.Quat: pkg.Write((Quaternion)kv.Value); break;
                 case Kind.Bytes: pkg.Write((byte[])kv.Value); break;
-                case Kind.Id: pkg.Write((ZDOID)kv.Value); break;
             }
         }
     }
@@ -158,9 +145,7 @@ public class ZDO
                 case Kind.Float: v = pkg.ReadSingle(); break;
                 case Kind.String: v = pkg.ReadString(); break;
                 case Kind.Vec3: v = pkg.ReadVector3(); break;
-                case Kind.Quat: v = pkg.ReadQuaternion(); break;
-                case Kind.Bytes: v = pkg.ReadByteArray(); break;
-                default: v = pkg.ReadZDOID(); break;
+                default: v = pkg.ReadByteArray(); break;
             }
             z.m_data[slot] = v;
         }

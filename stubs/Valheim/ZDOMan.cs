@@ -46,11 +46,6 @@ public class ZDOMan
 
     internal List<ZDO> GetAllZDOs() { return new List<ZDO>(m_objectsByID.Values); }
 
-    public void GetAllZDOsWithPrefab(string prefab, List<ZDO> zdos)
-    {
-        if (m_objectsByPrefab.TryGetValue(prefab.GetStableHashCode(), out List<ZDO> list)) zdos.AddRange(list);
-    }
-
     // Appends the next page of matches; true once the last page has been handed out.
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {

@@ -7,13 +7,9 @@ public static class ZInput
 {
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        { "Use", KeyCode.E }, { "Jump", KeyCode.Space }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 },
-        { "Inventory", KeyCode.Tab }, { "Map", KeyCode.M }, { "Hide", KeyCode.R }, { "Forward", KeyCode.W },
-        { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D }, { "Sit", KeyCode.X }
+        { "Use", KeyCode.E }
     };
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return Input.GetKeyDown(key); }
-    public static bool GetKey(KeyCode key, bool logWarning = true) { return Input.GetKey(key); }
     public static bool GetButtonDown(string name) { return s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKeyDown(k); }
-    public static bool GetButton(string name) { return s_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k); }
 }

@@ -80,7 +80,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() { return true; }
     public bool IsDedicated() { return Dedicated; }
-    public long GetUID() { return ZDOMan.GetSessionID(); }
     public string GetWorldName() { return WorldName; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public ZNetPeer GetServerPeer() { return null; }

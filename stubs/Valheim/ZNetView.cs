@@ -47,17 +47,12 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return m_zdo; }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
-    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     internal void ResetZDO() { m_zdo = null; }
-    public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
 
     public void Register(string name, Action<long> f) { Functions[name.GetStableHashCode()] = ZRoutedRpc.Handler(f); }
     public void Register<T>(string name, Action<long, T> f) { Functions[name.GetStableHashCode()] = ZRoutedRpc.Handler(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { Functions[name.GetStableHashCode()] = ZRoutedRpc.Handler(f); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { Functions[name.GetStableHashCode()] = ZRoutedRpc.Handler(f); }
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) { Functions[name.GetStableHashCode()] = ZRoutedRpc.Handler(f); }
-    public void Unregister(string name) { Functions.Remove(name.GetStableHashCode()); }
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)

@@ -56,9 +56,7 @@ public class ZPackage
     public ZDOID ReadZDOID() { long u = ReadLong(); return new ZDOID(u, ReadUInt()); }
 
     public int GetPos() { return (int)m_stream.Position; }
-    public void SetPos(int pos) { m_stream.Position = pos; }
     public int Size() { return (int)m_stream.Length; }
     public byte[] GetArray() { return m_stream.ToArray(); }
     public string GetBase64() { return Convert.ToBase64String(GetArray()); }
-    public void Clear() { m_stream.SetLength(0); }
 }

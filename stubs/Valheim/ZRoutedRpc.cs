@@ -14,15 +14,6 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = Handler(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = Handler(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = Handler(f); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = Handler(f); }
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) { m_functions[name.GetStableHashCode()] = Handler(f); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        ZNetPeer server = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-        InvokeRoutedRPC(server != null ? server.m_uid : ZDOMan.GetSessionID(), ZDOID.None, methodName, parameters);
-    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

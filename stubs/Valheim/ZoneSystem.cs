@@ -67,30 +67,7 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p) { return Heightmap.GroundHeight(p.x, p.z); }
 
-    // Ground, or the top of whatever solid stands on it.
-    public float GetSolidHeight(Vector3 p)
-    {
-        float ground = GetGroundHeight(p);
-        return Physics.Raycast(new Vector3(p.x, ground + 1000f, p.z), Vector3.down, out RaycastHit hit, 2000f) ? Mathf.Max(ground, hit.point.y) : ground;
-    }
-
-    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
-    {
-        closest = default;
-        float best = float.MaxValue;
-        foreach (LocationInstance loc in m_locationInstances.Values)
-        {
-            float d = Utils.DistanceXZ(loc.m_position, point);
-            if (loc.m_location.m_prefabName != name || d >= best) continue;
-            best = d;
-            closest = loc;
-        }
-        return best < float.MaxValue;
-    }
-
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
-    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
-    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
 
     public void SetGlobalKey(string name)
     {
