@@ -190,7 +190,6 @@ namespace Jotunn.Managers
             sr.viewport = vrt;
             sr.content = crt;
             sr.horizontal = showHorizontalScrollbar;
-            sr.vertical = showVerticalScrollbar;
 
             if (showVerticalScrollbar)
                 Bar(go, "Scrollbar Vertical", new Vector2(1f, 0f), Vector2.one, new Vector2(-handleDistanceToBorder - handleSize / 2f, 0f),

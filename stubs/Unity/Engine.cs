@@ -327,13 +327,10 @@ namespace UnityEngine
         public static float time => (float)_time;
         public static float deltaTime => inFixed ? fixedDeltaTime : _dt;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         internal static void Advance(float dt)
         {
-            unscaledDeltaTime = dt;
-            _dt = dt * timeScale;
+            _dt = dt;
             _time += _dt;
             frameCount++;
         }
@@ -341,7 +338,7 @@ namespace UnityEngine
         // plug-in's time-stamped caches from the last world age out as they would when a player rejoins.
         internal static void ResetClock()
         {
-            _dt = 0; unscaledDeltaTime = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
+            _dt = 0; fixedDeltaTime = 0.02f;
         }
     }
 

@@ -34,8 +34,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        protected EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData

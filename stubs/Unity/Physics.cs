@@ -16,7 +16,6 @@ namespace UnityEngine
         public void SetMinMax(Vector3 min, Vector3 max) { _e = (max - min) * 0.5f; _c = min + _e; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
-        public void Expand(float amount) => _e += Vector3.one * (amount * 0.5f);
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool IntersectRay(Ray ray, out float distance)
@@ -56,9 +55,8 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
-        internal Collider _collider;
     }
 
     public struct LayerMask
@@ -179,17 +177,11 @@ namespace UnityEngine
             int layer = GroundCollider ? GroundCollider.gameObject.layer : LayerMask.NameToLayer("terrain");
             return (mask & (1 << layer)) != 0;
         }
-        static Vector3 GroundNormal(float x, float z)
-        {
-            float e = 0.25f;
-            float hx = GroundHeight(x + e, z) - GroundHeight(x - e, z), hz = GroundHeight(x, z + e) - GroundHeight(x, z - e);
-            return new Vector3(-hx, 2f * e, -hz).normalized;
-        }
-        static bool RayVsGround(Ray ray, float maxDistance, float radius, out RaycastHit hit)
+        static bool RayVsGround(Ray ray, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             Vector3 o = ray.origin, d = ray.direction;
-            Func<float, float> f = t => { var p = o + d * t; return p.y - radius - GroundHeight(p.x, p.z); };
+            Func<float, float> f = t => { var p = o + d * t; return p.y - GroundHeight(p.x, p.z); };
             float len = MathF.Min(maxDistance, 5000f);
             float prev = f(0f);
             if (prev < 0f) return false;
@@ -204,38 +196,26 @@ namespace UnityEngine
                     float a = t0, b = t;
                     for (int i = 0; i < 30; i++) { float m = (a + b) * 0.5f; if (f(m) > 0f) a = m; else b = m; }
                     var p = o + d * b;
-                    var n = GroundNormal(p.x, p.z);
-                    hit = new RaycastHit { distance = b, point = new Vector3(p.x, GroundHeight(p.x, p.z), p.z), normal = n, _collider = GroundCollider };
+                    hit = new RaycastHit { distance = b, point = new Vector3(p.x, GroundHeight(p.x, p.z), p.z) };
                     return true;
                 }
                 t0 = t;
                 if (last) return false;
             }
         }
-        internal static bool RayVsCollider(Collider c, Ray ray, float maxDistance, float radius, out RaycastHit hit)
+        static bool RayVsCollider(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            var b = c.bounds;
-            if (radius > 0) b.Expand(radius * 2f);
-            if (!b.IntersectRay(ray, out float dist) || dist > maxDistance) return false;
-            var p = ray.GetPoint(dist);
-            var rel = p - b.center; var e = b.extents;
-            Vector3 n = Vector3.zero; float best = -1f;
-            for (int i = 0; i < 3; i++)
-            {
-                float k = e[i] > 1e-6f ? MathF.Abs(rel[i]) / e[i] : 1f;
-                if (k > best) { best = k; n = Vector3.zero; n[i] = rel[i] >= 0 ? 1f : -1f; }
-            }
-            if (dist == 0f) n = -ray.direction;
-            hit = new RaycastHit { distance = dist, point = radius > 0 ? p - n * radius : p, normal = n, _collider = c };
+            if (!c.bounds.IntersectRay(ray, out float dist) || dist > maxDistance) return false;
+            hit = new RaycastHit { distance = dist, point = ray.GetPoint(dist) };
             return true;
         }
-        static List<RaycastHit> Cast(Ray ray, float radius, float maxDistance, int mask, QueryTriggerInteraction q)
+        static List<RaycastHit> Cast(Ray ray, float maxDistance, int mask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
             foreach (var c in Colliders(mask, q).ToArray())
-                if (RayVsCollider(c, ray, maxDistance, radius, out var h)) hits.Add(h);
-            if (GroundUsable(mask) && RayVsGround(ray, maxDistance, radius, out var g)) hits.Add(g);
+                if (RayVsCollider(c, ray, maxDistance, out var h)) hits.Add(h);
+            if (GroundUsable(mask) && RayVsGround(ray, maxDistance, out var g)) hits.Add(g);
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }
@@ -245,7 +225,7 @@ namespace UnityEngine
             return hits.Count > 0;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
         static List<Collider> Overlap(Func<Bounds, bool> test, Func<bool> ground, int mask, QueryTriggerInteraction q)
         {

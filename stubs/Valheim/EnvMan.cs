@@ -6,7 +6,6 @@ public class EnvSetup
 {
     public string m_name;
     public bool m_isWet;
-    public bool m_alwaysDark;
 }
 
 public class EnvMan : MonoBehaviour
@@ -23,9 +22,8 @@ public class EnvMan : MonoBehaviour
         new EnvSetup { m_name = "Clear" },
         new EnvSetup { m_name = "Misty" },
         new EnvSetup { m_name = "Rain", m_isWet = true },
-        new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_alwaysDark = true }
+        new EnvSetup { m_name = "ThunderStorm", m_isWet = true }
     };
-    private string m_forceEnv = "";
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -45,8 +43,6 @@ public class EnvMan : MonoBehaviour
     // Clear most of the time; which weather a period gets follows from its number, so every run has the same.
     public EnvSetup GetCurrentEnvironment()
     {
-        EnvSetup forced = m_environments.Find(e => e.m_name == m_forceEnv);
-        if (forced != null) return forced;
         uint period = (uint)(Now / WeatherPeriod);
         uint roll = ((period + 1) * 2654435761u) >> 24;
         int pick = roll < 150 ? 0 : roll < 200 ? 1 : roll < 245 ? 2 : 3;

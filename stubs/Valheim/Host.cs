@@ -310,7 +310,6 @@ public static class Host
             if (best == null && l.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) best = s;
         }
         if (best == null) { Print("No button \"" + label + "\" on the screen."); return; }
-        if (!best.IsInteractable()) { Print("The button \"" + Label(best) + "\" is greyed out."); return; }
         Print("You click [" + Label(best) + "]");
         best.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
         Frame(Step);
@@ -475,7 +474,7 @@ public static class Host
         {
             string token = sel is InputField f ? "<" + (f.text.Length > 0 ? f.text : "type: " + Placeholder(f)) + (f.isFocused ? "|" : "") + ">"
                 : sel is Toggle tg ? (tg.isOn ? "[x] " : "[ ] ") + Label(sel)
-                : sel is Button ? "[" + Label(sel) + "]" + (sel.IsInteractable() ? "" : "(off)") : null;
+                : sel is Button ? "[" + Label(sel) + "]" : null;
             if (token != null)
             {
                 // Long labels (dialogue options, lists) get a line each; short ones share a row.

@@ -7,14 +7,12 @@ using UnityEngine;
 // names ("$item_wood"), prefabs are the item prefabs of ObjectDB.
 public class Inventory
 {
-    readonly string m_name;
     readonly int m_width, m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

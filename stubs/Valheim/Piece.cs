@@ -64,14 +64,7 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
-    public string m_name = "";
-
-    void Awake() => s_allStations.Add(this);
-    void OnDestroy() => s_allStations.Remove(this);
-}
+public class CraftingStation : MonoBehaviour { }
 
 public class WearNTear : MonoBehaviour, IDestructible
 {

@@ -422,7 +422,7 @@ public static class VanillaPrefabs
                 sign.m_textWidget = text.AddComponent<TMPro.TextMeshProUGUI>();
                 break;
             case "stand": go.AddComponent<ItemStand>().m_name = token; break;
-            case "station": go.AddComponent<CraftingStation>().m_name = token; break;
+            case "station": go.AddComponent<CraftingStation>(); break;
         }
     }
 
