@@ -318,8 +318,8 @@ namespace VikingsVillage
         }
 
         // What can be offered: not a contract, not already active, not done
-        // when it cannot repeat (daily quests come back the next day), and
-        // every condition true. Side quests must also be among today's offers.
+        // when it cannot repeat (daily quests come back the next day, weekly
+        // ones seven days after), and every condition true. Side quests must also be among today's offers.
         public static bool Available(QuestDef q, Saga s, Content c, CondCtx ctx)
         {
             if (q == null || q.IsContract)
@@ -344,6 +344,11 @@ namespace VikingsVillage
                 }
                 // A daily quest reappears once Today exceeds the last completion day.
                 if (q.Repeat == "daily" && st.LastDay >= Saga.Today)
+                {
+                    return false;
+                }
+                // A weekly quest reappears once seven days have passed since it was last done.
+                if (q.Repeat == "weekly" && Saga.Today - st.LastDay < 7)
                 {
                     return false;
                 }

@@ -46,4 +46,20 @@ public class SagaTests
         Assert.Equal("Old", r.Name);
         Assert.Equal(0, r.Day + r.RepToday + r.SideToday);
     }
+
+    [Fact]
+    public void RepeatRuleBringsADoneQuestBackAfterItsDays()
+    {
+        bool After(string repeat, int daysAgo)
+        {
+            var q = new QuestDef { Id = "q", Repeat = repeat };
+            var s = new Saga();
+            s.Quests["q"] = new QuestState { Id = "q", Status = QuestState.Done, Completions = 1, LastDay = Saga.Today - daysAgo };
+            return Cond.Available(q, s, null, new CondCtx());
+        }
+        Assert.Equal(new[] { false, false, false, true }, new[] { After("no", 0), After("daily", 0), After("weekly", 0), After("always", 0) });
+        Assert.True(After("daily", 1));
+        Assert.False(After("weekly", 6));
+        Assert.True(After("weekly", 7));
+    }
 }
