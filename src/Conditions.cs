@@ -319,7 +319,8 @@ namespace VikingsVillage
 
         // What can be offered: not a contract, not already active, not done
         // when it cannot repeat (daily quests come back the next day, weekly
-        // ones seven days after), and every condition true. Side quests must also be among today's offers.
+        // ones seven days after), and every condition true. Side quests must
+        // also be among today's offers.
         public static bool Available(QuestDef q, Saga s, Content c, CondCtx ctx)
         {
             if (q == null || q.IsContract)
