@@ -67,8 +67,7 @@ namespace Tests
                 return close + Do(new[] { FormattableString.Invariant($"goto {p.x:0.00} {p.z - 1.5f:0.00}"), "/look " + v.DisplayName }.Concat(then).ToArray());
             }
 
-            // The game's language goes back to English too, so that the next test's texts, read before its boot, are English.
-            public void Dispose() { Host.Quit(); Localization.instance.SetLanguage("English"); System.Console.SetOut(_old); }
+            public void Dispose() { Host.Quit(); System.Console.SetOut(_old); }
         }
     }
 }

@@ -32,7 +32,6 @@ public static class Host
         Quit();
         Engine.Reset();
         Debug.Sink = (type, text) => Print(type == LogType.Log ? "[Info: Unity] " + text : "[" + type + ": Unity] " + text);
-        Localization.instance.SetLanguage("English");
         Splatform.PlatformManager.DistributionPlatform = new Splatform.Platform();
         Player.m_debugMode = false;
         s_shown.Clear();
@@ -139,6 +138,8 @@ public static class Host
         Object.DestroyImmediate(s_world);
         Print("[Host] world \"" + ZNet.WorldName + "\" saved");
         Engine.Reset();
+        // The game's language ends with the run too: texts read before the next boot are English.
+        Localization.instance.SetLanguage("English");
         s_world = s_db = s_screens = s_camera = null;
     }
 
