@@ -274,6 +274,7 @@ namespace VikingsVillage
             long id = pkg.ReadLong();
             Vector3 at = pkg.ReadVector3();
             string village = pkg.ReadString();
+            if (!FromItsStone(sender, at)) return;
 
             if (kind == 0)
             {
@@ -333,6 +334,20 @@ namespace VikingsVillage
             }
             VillageServer.AnnounceAll(heroes.Count > 0 ? "raid_won" : "raid_won_nobody", info.Village, string.Join(", ", heroes.ToArray()));
             VillageServer.Audit("RAID", 0L, "caravan to " + info.Village + " saved by " + string.Join(", ", heroes.ToArray()));
+        }
+
+        // A raid is reported by the peer that runs a village stone (its owner, which alone runs
+        // StoneTick), from within the stone's radius and the 90 m its raiders are looked for in.
+        private static bool FromItsStone(long sender, Vector3 at)
+        {
+            List<ZDO> stones = new List<ZDO>();
+            VillageIndex.Scan(Markers.PrefabName("stone"), stones);
+            foreach (ZDO z in stones)
+            {
+                float reach = Mathf.Clamp(z.GetFloat(VillageMarker.ZVRadius, 50f), 10f, 200f) + 90f;
+                if (z.GetOwner() == sender && (z.GetPosition() - at).sqrMagnitude < reach * reach) return true;
+            }
+            return false;
         }
 
         private static bool Key(string k) { return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(k); }

@@ -64,7 +64,15 @@ namespace Tests
         [Fact]
         public void Raid_DrivenOff_PaysCoinsScaledByBossesAndCappedReputation_AndThePinGoes()
         {
+            // a client that runs no village stone reports an ambush at the player, then that it was held: nothing comes of it
+            Func<int, Action> report = kind => () =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(kind); pkg.Write(5L); pkg.Write(Player.m_localPlayer.transform.position); pkg.Write("Northarun");
+                ZRoutedRpc.instance.Route(77, ZDOMan.GetSessionID(), ZDOID.None, Caravan.RaidRpc, new object[] { pkg });
+            };
             string log = Play(null, false, Village.Concat(new object[] {
+                (Action)(() => ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 77 })), report(0), "/wait 21", report(1),
                 "/set DailyReputationLimit 50", "/set CoinsToBank false",
                 "vv raid", "/screen", Fight, "/wait 25", "/screen", "/inv",
                 "setkey defeated_eikthyr", "vv removeall 60", "goto 0 0", "/wait 1", "vv raid", Fight, "/wait 25", "/inv" }).ToArray());
