@@ -256,6 +256,8 @@ namespace VikingsVillage
 
         public static string Option(ZDOID npc, string dialogue, string node, int index, string fetchQuest)
         {
+            if (!HasData) return Loc.T("c_connecting");
+            if (Busy) return Loc.T("c_busy");
             List<ItemRecord> taken = null;
             if (!string.IsNullOrEmpty(fetchQuest))
             {
@@ -274,6 +276,8 @@ namespace VikingsVillage
 
         public static string TurnIn(ZDOID npc, string quest)
         {
+            if (!HasData) return Loc.T("c_connecting");
+            if (Busy) return Loc.T("c_busy");
             string err;
             List<ItemRecord> taken = TakeFetchItems(quest, out err);
             if (err != null) return err;

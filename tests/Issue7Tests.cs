@@ -65,7 +65,11 @@ namespace Tests
                 string stag = g.At("jarl", "/key E", "/click Antlers", "/click It's done", "/screen", "/key Escape");
                 Assert.Contains("Keep looking", stag);   // fetch: no hand-over without the trophies
                 Assert.Contains("No button \"It's done\"", stag);
-                g.Do("spawn TrophyDeer 3");
+                // while an earlier answer is awaited, a hand-over keeps the items
+                Action awaiting = () => VillageClient.BusyUntil = UnityEngine.Time.time + 60f;
+                g.Do("spawn TrophyDeer 3", awaiting);
+                Assert.Contains("One moment", g.At("jarl", "/key E", "/click Antlers", "/click It's done", "/screen", "/key Escape", "/inv"));
+                Assert.Contains("Trophy Deer x3", g.Do("/inv", (Action)(() => VillageClient.BusyUntil = 0f)));
                 stag = g.At("jarl", "/key E", "/click Antlers", "/click It's done", "/wait 1", "/key Escape", "/inv");
                 Assert.Contains("[Chat] Viking completed a chapter of the saga: Antlers in the mist", stag);
                 Assert.Contains("Tale learned", stag);
@@ -87,10 +91,15 @@ namespace Tests
                 string last = g.At("jarl", "/key E", "/click Beyond the meadows", "/click It's done", "/wait 1");
                 Assert.Contains("Task completed: Beyond the meadows", last);
                 Assert.Contains("[Chat] Viking is now Kin of the village!", last);
+
+                g.Do("/key Escape", "vv spawn smith", "/wait 14", "vv give Viking smith_ore", "spawn CopperOre 10", awaiting);
+                Assert.Contains("One moment", g.At("smith", "/key E", "/click I brought the ore", "/screen", "/key Escape"));
+                Assert.Contains("Copper Ore x10", g.Do("/inv", (Action)(() => VillageClient.BusyUntil = 0f)));
+                Assert.Contains("Task completed: Ore for the forge", g.At("smith", "/key E", "/click I brought the ore", "/wait 1"));
             }
             Assert.Contains("completed saga_3", File.ReadAllText(Path.Combine(TestGame.Config(root), "VikingsVillage", "Village.log")));
             string again = TestGame.Run(root, false, "vv players");
-            Assert.Contains("Viking: rep 2540 (Kin), done 4, active 0, tales 1", again);
+            Assert.Contains("Viking: rep 2555 (Kin), done 5, active 0, tales 1", again);
         }
 
         [Fact]
