@@ -414,7 +414,7 @@ namespace VikingsVillage
 			foreach (var p in Rpc.Online())
 			{
 				if (!Sagas.TryGetValue(p.Pid, out Saga s)) continue;
-				foreach (var st in s.Quests.Values)
+				foreach (var st in new List<QuestState>(s.Quests.Values))
 				{
 					if (st.Status != QuestState.Active) continue;
 					var def = s.Def(st.Id, C);
