@@ -124,6 +124,7 @@ namespace VikingsVillage
                 Image row = Ui.Row(_content, text, 15, delegate { _sel = captured; Highlight(); }, out Text _);
                 _rows.Add(new KeyValuePair<Blueprint, Image>(bp, row));
             }
+            if (_sel != null) _sel = _list.Find(b => b.File == _sel.File);
             if (_sel == null && _list.Count > 0) _sel = _list[0];
             Highlight();
         }
@@ -252,9 +253,9 @@ namespace VikingsVillage
                     r.sharedMaterials = mr.sharedMaterials;
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 }
-                // The preview stops one piece after the cap, counting only pieces whose prefab
+                // The preview stops at the cap, as Place does, counting only pieces whose prefab
                 // exists.
-                if (++shown > Plugin.MaxBlueprintPieces.Value) break;
+                if (++shown >= Plugin.MaxBlueprintPieces.Value) break;
             }
             return root;
         }

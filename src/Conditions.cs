@@ -96,11 +96,12 @@ namespace VikingsVillage
             {
                 x = x.Substring(1).Trim();
             }
-            bool rv = Eval(x, s, c, ctx);
-            return neg ? !rv : rv;
+            bool? rv = Eval(x, s, c, ctx);
+            // An unknown token fails even when negated.
+            return rv.HasValue && (neg ? !rv.Value : rv.Value);
         }
 
-        private static bool Eval(string x, Saga s, Content c, CondCtx ctx)
+        private static bool? Eval(string x, Saga s, Content c, CondCtx ctx)
         {
             string lowX = x.ToLowerInvariant();
             int cmp;
@@ -207,7 +208,7 @@ namespace VikingsVillage
                 }
                 default:
                     Plugin.Log.LogWarning("Unknown condition: " + x);
-                    return false;
+                    return null;
             }
         }
 

@@ -161,7 +161,7 @@ namespace VikingsVillage
 				File.Copy(tmp, _path, true);
 				File.Delete(tmp);
 			}
-			catch (Exception e) { Plugin.Log.LogError("Village save error: " + e); }
+			catch (Exception e) { _dirty = true; Plugin.Log.LogError("Village save error: " + e); }
 		}
 
 		public static void Unload()
