@@ -341,7 +341,7 @@ namespace VikingsVillage
         private static bool FromItsStone(long sender, Vector3 at)
         {
             List<ZDO> stones = new List<ZDO>();
-            VillageIndex.Scan(Markers.PrefabName("stone"), stones);
+            VillageLevels.ScanAll(Markers.PrefabName("stone"), stones);
             foreach (ZDO z in stones)
             {
                 float reach = Mathf.Clamp(z.GetFloat(VillageMarker.ZVRadius, 50f), 10f, 200f) + 90f;

@@ -33,7 +33,7 @@ namespace VikingsVillage
 
         // Safeguard against the iterative scan never reporting that it is done.
         private const int MaxPages = 10000;
-        internal static void Scan(string prefab, List<ZDO> into)
+        private static void Scan(string prefab, List<ZDO> into)
         {
             into.Clear();
             // The iterative form is called until it says the pass is over.

@@ -158,7 +158,7 @@ namespace VikingsVillage
 
         /// <summary>Every object of this prefab, wherever it is in the world — also the ones that are not
         /// loaded, so giving a village a level does not wait for someone to walk over to the stone.</summary>
-        private static void ScanAll(string prefab, List<ZDO> into)
+        internal static void ScanAll(string prefab, List<ZDO> into)
         {
             into.Clear();
             if (ZDOMan.instance == null) return;
