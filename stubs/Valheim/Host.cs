@@ -403,7 +403,7 @@ public static class Host
     {
         Localization.instance.SetLanguage(name);
         Print("Game language: " + name);
-        do Frame(1f / 60f); while (Time.frameCount % 120 != 1);
+        do Frame(1f / 60f); while (Time.frameCount % 120 != 0);
     }
 
     // ---- the eyes ----

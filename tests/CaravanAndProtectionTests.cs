@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Caravans, raids and village protection (issue 12), as the host plays them.
+    // Caravans, raids and village protection as the host plays them.
     [Collection("Engine")]
-    public class Issue12Tests
+    public class CaravanAndProtectionTests
     {
         // Plays the steps in the world in `root` (fresh when null), its random rolls seeded the same on every run.
         static string Play(string root, bool guest, params object[] steps) =>

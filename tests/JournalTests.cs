@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 8: the journal, pinned tasks, contracts, tales and the newcomer's path.
+    // The journal, pinned tasks, contracts, tales and the newcomer's path.
     [Collection("Engine")]
-    public class Issue8Tests
+    public class JournalTests
     {
         // TestGame.Run as the admin, and nothing printed an error or an exception.
         static string Live(string root, params object[] steps)

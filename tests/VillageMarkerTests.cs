@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 5: village stones, homes, work markers, villagers coming out, and vv list/spawn/remove/removeall.
+    // Village stones, homes, work markers, villagers coming out, and vv list/spawn/remove/removeall.
     [Collection("Engine")]
-    public class Issue5Tests
+    public class VillageMarkerTests
     {
         static void Clean(string log)
         {

@@ -5,7 +5,7 @@ namespace Tests
 {
     // Village development: the jarl's Develop page, building plots and the server's village state.
     [Collection("Engine")]
-    public class Issue10Tests
+    public class VillageDevelopmentTests
     {
         private static readonly string[] Village = { "spawn Wood 10", "/build VV_Mark_stone", "vv spawn jarl", "/wait 13" };
         private static readonly string[] Develop = { "/look VV_Villager", "/key E", "/click Develop", "/wait 5", "/screen" };
@@ -48,7 +48,7 @@ namespace Tests
         [Fact]
         public void APlotTakesItsGoods_RisesWhenFull_AndThenTheJarlProclaimsTheLevel()
         {
-            string root = Issue11Tests.FreshRoot();
+            string root = ArchitectTests.FreshRoot();
             string plots = Path.Combine(TestGame.Config(root), "VikingsVillage", "blueprints");
             string log = TestGame.Run(root, false,
                 "vv diag place Template - Hamlet", "/wait 25", "goto -19 -10", "/look VV_Plot", "/key E",

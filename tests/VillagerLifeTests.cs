@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Villager life (issue 6): routine by phase, workers, huntsman, guards, talk and barks, as the host plays them.
+    // Villager life: routine by phase, workers, huntsman, guards, talk and barks, as the host plays them.
     [Collection("Engine")]
-    public class Issue6Tests
+    public class VillagerLifeTests
     {
         // A fresh world as its admin, where the villagers' rolls (identity, trait, plans) come out the same on every run.
         static string Play(params object[] steps) =>

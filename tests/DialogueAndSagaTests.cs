@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 7: the dialogue window, quests of every objective type, the saga file, admin commands.
+    // The dialogue window, quests of every objective type, the saga file, admin commands.
     [Collection("Engine")]
-    public class Issue7Tests
+    public class DialogueAndSagaTests
     {
         private static string Body(string screen)
         {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -8,15 +9,16 @@ namespace Tests
 {
     // The architect: opening, the starter set, placing, construction sites, capture and terrain.
     [Collection("Engine")]
-    public class Issue11Tests
+    public class ArchitectTests
     {
         // The game is one process per test run: what the plug-in keeps for the whole session (the starter set
-        // written once, the clock of the last levelling) is put back as a fresh game process has it.
+        // written once, the content read once, the clock of the last levelling) is put back as a fresh game process has it.
         internal static string FreshRoot()
         {
             Assembly vv = typeof(Plugin).Assembly;
             vv.GetType("VikingsVillage.Buildings").GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             vv.GetType("VikingsVillage.Architect").GetField("_levelDoneAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -10f);
+            vv.GetType("VikingsVillage.VillageServer").GetField("_files", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new List<KeyValuePair<string, string>>());
             return TestGame.NewRoot();
         }
 

@@ -7,9 +7,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 9: the village shops, the TradersExtended files, and the other plug-ins found by reflection (stubs/OtherMods).
+    // The village shops, the TradersExtended files, and the other plug-ins found by reflection (stubs/OtherMods).
     [Collection("Engine")]
-    public class Issue9Tests
+    public class ShopAndPluginTests
     {
         // The plug-in looks the other plug-ins up once a process (as the game starts once); the test process
         // boots many worlds, so each test says which it wants: looked up afresh, or all of them off.
