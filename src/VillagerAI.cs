@@ -807,7 +807,7 @@ public class VillagerAI : BaseAI
         }
         else if (_chTimer <= 0f) // done: put the kiln's loose coal into its chest
         {
-            if (_chTarget is Smelter cook) StoreKilnCoal(cook);
+            if (_chTarget is Smelter kiln) StoreKilnCoal(kiln);
             _chTarget = null;
             _act = Act.None;
         }
@@ -841,10 +841,9 @@ public class VillagerAI : BaseAI
         item = "";
         foreach (float r in new float[] { 45f, 90f, 150f })
         {
-            float rr = r;
             // Each radius is capped at the reach, and the search stops once the reach is covered.
             // Example: reach 60 tries 45 and then 60, but never 90.
-            float at = Mathf.Min(rr, reach);
+            float at = Mathf.Min(r, reach);
             var got = FindResource(kind, around, at, out item, true);
             if (got != null || at >= reach) return got;
         }
@@ -871,9 +870,9 @@ public class VillagerAI : BaseAI
                 Component rock = c.GetComponentInParent<MineRock5>() ?? (Component)c.GetComponentInParent<MineRock>();
                 if (rock == null)
                 {
-                    var racked = c.GetComponentInParent<Destructible>();
-                    if (racked != null && racked.gameObject.name.IndexOf("rock", StringComparison.OrdinalIgnoreCase) >= 0)
-                        rock = racked;
+                    var destructible = c.GetComponentInParent<Destructible>();
+                    if (destructible != null && destructible.gameObject.name.IndexOf("rock", StringComparison.OrdinalIgnoreCase) >= 0)
+                        rock = destructible;
                 }
                 if (rock != null) hit = rock.gameObject;
             }
@@ -1223,8 +1222,7 @@ public class VillagerAI : BaseAI
             if (drop == null || drop.m_itemData == null || drop.m_itemData.m_dropPrefab == null) continue;
             var znet = drop.GetComponent<ZNetView>();
             if (znet == null || !znet.IsValid()) continue;
-            string p = drop.m_itemData.m_dropPrefab.name;
-            _carry.Add(new(p, drop.m_itemData.m_stack));
+            _carry.Add(new(drop.m_itemData.m_dropPrefab.name, drop.m_itemData.m_stack));
             znet.ClaimOwnership();
             ZNetScene.instance.Destroy(drop.gameObject);
         }
@@ -1550,7 +1548,7 @@ public class VillagerAI : BaseAI
         var village = Village.Of(V);
         var points = VillageMarker.InVillage(StrollKinds, village);
         // The previous stop is removed so the stroll never picks the same marker twice in a row.
-        points.RemoveAll(m => m == (UnityEngine.Object)_strollFrom);
+        points.RemoveAll(m => m == _strollFrom);
         Vector3 pos;
         if (points.Count > 0)
         {
@@ -1618,7 +1616,7 @@ public class VillagerAI : BaseAI
             var someone = Nearby(v, 5f);
             // Only villagers whose seeds differ modulo 9 chat, so some pairs of neighbours never
             // talk to each other.
-            if (someone != null && _barkTimer <= 0f && (long)(someone.Id.Seed % 9) != (long)(v.Id.Seed % 9))
+            if (someone != null && _barkTimer <= 0f && someone.Id.Seed % 9 != v.Id.Seed % 9)
             {
                 string b = Barks.Pick(v, "chatter");
                 if (b.Length > 0) { v.Say(FillNear(b)); _barkTimer = Plugin.BarkInterval.Value * 0.5f; }
@@ -1702,7 +1700,7 @@ public class VillagerAI : BaseAI
     static bool Taken(Chair ch)
     {
         foreach (var v in Villager.All)
-            if (v != null && v.Brain != null && v.Brain._chair == (UnityEngine.Object)ch) return true;
+            if (v != null && v.Brain != null && v.Brain._chair == ch) return true;
 
         foreach (var p in Player.GetAllPlayers())
             if (p != null && (p.transform.position - ch.m_attachPoint.position).sqrMagnitude < 0.5f) return true;
@@ -1724,7 +1722,7 @@ public class VillagerAI : BaseAI
         }
         if (_bed != null)
         {
-            if (BedClaims.TryGetValue(_bed, out var owner) && (UnityEngine.Object)owner == (UnityEngine.Object)this)
+            if (BedClaims.TryGetValue(_bed, out var owner) && owner == this)
                 BedClaims.Remove(_bed);
             _bed = null;
         }
@@ -1944,7 +1942,7 @@ public class VillagerAI : BaseAI
     private static Villager Nearby(Villager self, float range)
     {
         foreach (var v in Villager.All)
-            if (v != null && v != (UnityEngine.Object)self && !v.Sleeping &&
+            if (v != null && v != self && !v.Sleeping &&
                 (v.transform.position - self.transform.position).sqrMagnitude < range * range) return v;
         return null;
     }
@@ -2094,8 +2092,7 @@ public class VillagerAI : BaseAI
             StopMoving();
             return false;
         }
-        var hold = _escapeDoor.transform.position - transform.position;
-        float left = hold.magnitude;
+        float left = (_escapeDoor.transform.position - transform.position).magnitude;
         if (left < 2.2f)
         {
             var nv = _escapeDoor.GetComponent<ZNetView>();
@@ -2137,8 +2134,7 @@ public class VillagerAI : BaseAI
         if (nv == null || !nv.IsValid() || nv.GetZDO().GetInt(ZDOVars.s_state, 0) != 0) return;
 
         var toward = (door.transform.position - transform.position).normalized;
-        bool at = Vector3.Dot(door.transform.forward, toward) > 0f;
-        nv.InvokeRPC("UseDoor", at);
+        nv.InvokeRPC("UseDoor", Vector3.Dot(door.transform.forward, toward) > 0f);
         _openedDoor = door;
         _closeDoorAt = Time.time + 4f;
     }
