@@ -33,7 +33,7 @@ namespace VikingsVillage
                 Make("Tavern", "Mead hall with tables, benches, a cauldron and a fermenter. Spawns the brewer and the skald.", Tavern);
                 Make("Smithy", "Open roofed workshop with a forge, workbench and smelter. Smith's work spot and stall.", Smithy);
                 foreach (string role in new[] { "merchant", "hunter", "fisher", "farmer", "brewer" })
-                { string r = role; Make("Market stall (" + role + ")", "A roofed market stall with a table and wares. Work spot of the " + role + ".", g => Stall(g, r)); }
+                { Make("Market stall (" + role + ")", "A roofed market stall with a table and wares. Work spot of the " + role + ".", g => Stall(g, role)); }
                 Make("Woodcutter's hut", "A house with a woodpile and a stockpile chest outside. Spawns the woodcutter, who chops trees nearby.", g => WorkerHut(g, "woodcutter", "lumber"));
                 Make("Stonemason's yard", "A house with a stone pile and a stockpile chest. Spawns the stonemason, who breaks rocks nearby.", g => WorkerHut(g, "stonemason", "quarry"));
                 Make("Forager's hut", "A house with baskets and a stockpile chest. Spawns the forager, who gathers berries and mushrooms nearby.", g => WorkerHut(g, "forager", "forage"));
@@ -968,10 +968,10 @@ namespace VikingsVillage
                     var cb = g.Size(cap);
                     // The cap is turned 90 when it is longer in x, so its long side runs along the
                     // hall's length.
-                    float cy = cb.x >= cb.z ? 90 : 0;
+                    float capYaw = cb.x >= cb.z ? 90 : 0;
                     for (int i = 0; i < Tl; i++)
                         if (i != SmokeHole)
-                            g.Center(cap, 0, ridgeY - cb.y, -HalfL + T * (i + 0.5f), cy);
+                            g.Center(cap, 0, ridgeY - cb.y, -HalfL + T * (i + 0.5f), capYaw);
                 }
                 if (Open) return;
                 // Gables: wall up to the roof line at each end.
@@ -1160,10 +1160,10 @@ namespace VikingsVillage
             {
                 if (!Has(prefab)) return;
                 var b = Box(prefab);
-                bool alongLongSnap = b.size.x >= b.size.z;
+                bool longInX = b.size.x >= b.size.z;
                 // Yaw is 0 when the piece's longer side already lies along the asked axis, else
                 // 90. A square piece counts as long in x.
-                float yaw = alongX == alongLongSnap ? 0 : 90;
+                float yaw = alongX == longInX ? 0 : 90;
                 Center(prefab, x, y, z, yaw);
             }
 

@@ -27,7 +27,7 @@ namespace VikingsVillage
             // Two 31-bit values shifted and xored give about 62 random bits before the tick mix;
             // the loop only repeats in the unlikely case the result is exactly zero.
             while (k == 0)
-                k = ((long)Rnd.Next() << 31) ^ (long)Rnd.Next() ^ DateTime.UtcNow.Ticks;
+                k = ((long)Rnd.Next() << 31) ^ Rnd.Next() ^ DateTime.UtcNow.Ticks;
             return k;
         }
 
@@ -222,30 +222,30 @@ namespace VikingsVillage
 
         public static Village Of(Villager v)
         {
-            var v2 = new Village();
+            var village = new Village();
             var pos = v.transform.position;
 
             // The home position is preferred so a wandering villager is still matched to its own
             // village.
             var home = v.HomeZdo();
             if (home != null) pos = home.GetPosition();
-            v2.HomePos = pos;
+            village.HomePos = pos;
 
             var stone = VillageMarker.StoneFor(pos);
             if (stone != null)
             {
-                v2.Stone = stone;
-                v2.Center = stone.transform.position;
-                v2.Radius = stone.Radius;
-                v2.Name = stone.VillageName;
+                village.Stone = stone;
+                village.Center = stone.transform.position;
+                village.Radius = stone.Radius;
+                village.Name = stone.VillageName;
             }
             else
             {
-                v2.Center = pos;
-                v2.Radius = 25f;
-                v2.Name = Plugin.DefaultVillageName.Value;
+                village.Center = pos;
+                village.Radius = 25f;
+                village.Name = Plugin.DefaultVillageName.Value;
             }
-            return v2;
+            return village;
         }
 
         public static string NameAt(Vector3 p)
