@@ -145,14 +145,14 @@ namespace VikingsVillage
                 string host = peer.m_socket.GetHostName() ?? "";
                 if (ZNet.instance.IsAdmin(host)) return true;
                 // Also try the id without its platform prefix, and with the Steam prefix.
-                string low = Bare(host);
+                string bare = Bare(host);
                 // An id like "Steam_123" also matches list entries "123" and "Steam_123".
-                if (low.Length > 0 && (ZNet.instance.IsAdmin(low) || ZNet.instance.IsAdmin("Steam_" + low)))
+                if (bare.Length > 0 && (ZNet.instance.IsAdmin(bare) || ZNet.instance.IsAdmin("Steam_" + bare)))
                     return true;
                 // A console admin whose hostname differs from their player id can be added here.
                 string[] extra = (Plugin.ExtraAdmins.Value ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < extra.Length; i++)
-                    if (Bare(extra[i]) == low && low.Length > 0) return true;
+                    if (Bare(extra[i]) == bare && bare.Length > 0) return true;
                 return false;
             }
             catch { return false; }

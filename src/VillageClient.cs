@@ -95,7 +95,7 @@ namespace VikingsVillage
         private static bool AnyKillObjective()
         {
             foreach (var q in Saga.Quests.Values)
-                if (q.Status == 1)
+                if (q.Status == QuestState.Active)
                 {
                     QuestDef d = Saga.Def(q.Id, Content.Current);
                     if (d != null) foreach (var o in d.Objectives) if (o.Type == "kill") return true;
@@ -201,7 +201,7 @@ namespace VikingsVillage
             CondCtx ctx = Ctx(role);
             string best = "";
             foreach (var q in Saga.Quests.Values)
-                if (q.Status == 1)
+                if (q.Status == QuestState.Active)
                 {
                     QuestDef d = Saga.Def(q.Id, c);
                     if (d == null) continue;
@@ -265,14 +265,14 @@ namespace VikingsVillage
                 taken = TakeFetchItems(fetchQuest, out err);
                 if (err != null) return err;
             }
-            return Send(1, npc, dialogue, node, index, taken);
+            return Send(ActMode.Option, npc, dialogue, node, index, taken);
         }
 
-        public static string Accept(ZDOID npc, string quest) { return Send(2, npc, quest, "", 0, null); }
-        public static string Abandon(string quest) { return Send(4, ZDOID.None, quest, "", 0, null); }
-        public static string Tale(ZDOID npc, string tale) { return Send(5, npc, tale, "", 0, null); }
-        public static string Contract(ZDOID npcOrBoard, string id) { return Send(6, npcOrBoard, id, "", 0, null); }
-        public static string Talk(ZDOID npc, string quest) { return Send(7, npc, quest, "", 0, null); }
+        public static string Accept(ZDOID npc, string quest) { return Send(ActMode.Accept, npc, quest, "", 0, null); }
+        public static string Abandon(string quest) { return Send(ActMode.Abandon, ZDOID.None, quest, "", 0, null); }
+        public static string Tale(ZDOID npc, string tale) { return Send(ActMode.Tale, npc, tale, "", 0, null); }
+        public static string Contract(ZDOID npcOrBoard, string id) { return Send(ActMode.Contract, npcOrBoard, id, "", 0, null); }
+        public static string Talk(ZDOID npc, string quest) { return Send(ActMode.Talk, npc, quest, "", 0, null); }
 
         public static string TurnIn(ZDOID npc, string quest)
         {
@@ -281,7 +281,7 @@ namespace VikingsVillage
             string err;
             List<ItemRecord> taken = TakeFetchItems(quest, out err);
             if (err != null) return err;
-            return Send(3, npc, quest, "", 0, taken);
+            return Send(ActMode.TurnIn, npc, quest, "", 0, taken);
         }
 
         // Gift a plot owner: the items leave the inventory and travel with the request.
@@ -400,14 +400,14 @@ namespace VikingsVillage
             if (taken.Count == 0) return Loc.T("dev_nothing");
             // Mode 8 carries the village key as text and the village name; an index of 0 means a
             // delivery, and Proclaim sends index 1 with no items.
-            return Send(8, npc, key.ToString(), stone.VillageName, 0, taken);
+            return Send(ActMode.Develop, npc, key.ToString(), stone.VillageName, 0, taken);
         }
 
         public static string Proclaim(ZDOID npc, VillageMarker stone)
         {
             long key = VillageLevels.KeyOf(stone);
             if (key == 0) return Loc.T("dev_no_village");
-            return Send(8, npc, key.ToString(), stone.VillageName, 1, null);
+            return Send(ActMode.Develop, npc, key.ToString(), stone.VillageName, 1, null);
         }
 
         // ---------------------------------------------------------------- receiving

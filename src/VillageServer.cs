@@ -16,15 +16,6 @@ namespace VikingsVillage
 		private const int SaveVersion = 1;
 		public static string Dir => Path.Combine(Paths.ConfigPath, "VikingsVillage");
 
-		private const int ActOption = 1;
-		private const int ActAccept = 2;
-		private const int ActTurnIn = 3;
-		private const int ActAbandon = 4;
-		private const int ActTale = 5;
-		private const int ActContract = 6;
-		private const int ActTalk = 7;
-		private const int ActUpgrade = 8;
-
 		private static bool _loaded, _dirty;
 		private static string _path, _logPath;
 		private static readonly Dictionary<long, Saga> Sagas = new Dictionary<long, Saga>();
@@ -287,7 +278,7 @@ namespace VikingsVillage
 			RollDay(s);
 			int left = Math.Min(Plugin.SideQuestsOffered.Value - ongoing, Plugin.DailySideQuests.Value - s.SideToday - ongoing);
 			if (left <= 0) return set;
-			long period = (long)(Math.Max(5f, Plugin.SideQuestRotationMinutes.Value) * 600_000_000L);
+			long period = (long)(Math.Max(5f, Plugin.SideQuestRotationMinutes.Value) * TimeSpan.TicksPerMinute);
 			long slot = DateTime.UtcNow.Ticks / period;
 			var ctx = Ctx(s, "");
 			var ranked = new List<KeyValuePair<int, string>>();
@@ -453,12 +444,11 @@ namespace VikingsVillage
 			float r2 = radius * radius;
 			foreach (var loc in ZoneSystem.instance.m_locationInstances.Values)
 			{
-				var info = loc;
-				if (info.m_location == null) continue;
-				float dx = info.m_position.x - p.x, dz = info.m_position.z - p.z;
+				if (loc.m_location == null) continue;
+				float dx = loc.m_position.x - p.x, dz = loc.m_position.z - p.z;
 				if (dx * dx + dz * dz > r2) continue;
 				foreach (string w in prefix.Split('|'))
-					if (info.m_location.m_prefabName.StartsWith(w.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
+					if (loc.m_location.m_prefabName.StartsWith(w.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
 			}
 			return false;
 		}
@@ -596,14 +586,14 @@ namespace VikingsVillage
 			{
 				switch (act)
 				{
-					case ActOption: DoOption(sender, s, ctx, a, b, index, items); break;
-					case ActAccept: Accept(sender, s, ctx, a, true); break;
-					case ActTurnIn: TurnIn(sender, s, ctx, a, items); items = null; break;
-					case ActAbandon: Abandon(sender, s, a); break;
-					case ActTale: Tale(sender, s, ctx, a); break;
-					case ActContract: TakeContract(sender, s, ctx, a); break;
-					case ActTalk: TalkTo(sender, s, ctx, a); break;
-					case ActUpgrade:
+					case ActMode.Option: DoOption(sender, s, ctx, a, b, index, items); break;
+					case ActMode.Accept: Accept(sender, s, ctx, a, true); break;
+					case ActMode.TurnIn: TurnIn(sender, s, ctx, a, items); items = null; break;
+					case ActMode.Abandon: Abandon(sender, s, a); break;
+					case ActMode.Tale: Tale(sender, s, ctx, a); break;
+					case ActMode.Contract: TakeContract(sender, s, ctx, a); break;
+					case ActMode.Talk: TalkTo(sender, s, ctx, a); break;
+					case ActMode.Develop:
 						{
 							long lid;
 							if (role != "jarl" || !long.TryParse(a, out lid)) Result(sender, false, "act_cond");
@@ -908,8 +898,7 @@ namespace VikingsVillage
 			if (taken >= Plugin.ContractsPerDay.Value)
 			{ Result(sender, false, "contract_limit"); return; }
 			s.Offered.Remove(c);
-			var st2 = new QuestState { Id = c.Id, Status = QuestState.Active, Progress = new int[1], Started = DateTime.UtcNow.Ticks, Contract = c };
-			s.Quests[c.Id] = st2;
+			s.Quests[c.Id] = new QuestState { Id = c.Id, Status = QuestState.Active, Progress = new int[1], Started = DateTime.UtcNow.Ticks, Contract = c };
 			if (s.Pins.Count < 3) s.Pins.Add(c.Id);
 			_dirty = true;
 			Audit(s.Name, s.Pid, "took contract " + c.Template + " " + c.Kind + " " + c.Target + " x" + c.Amount);
