@@ -14,7 +14,7 @@ namespace VikingsVillage
         static Text _info;
         static InputField _name;
         static Button _role, _sex, _age, _trait, _face, _rename, _save, _radius, _remove;
-        static float _removeArmed;
+        static float _removeArmedUntil;
         static VillageMarker _marker;
         static Identity _id;
         static float _rad;
@@ -167,7 +167,7 @@ namespace VikingsVillage
             Ui.SetBtnText(_remove, Loc.T("adm_remove"));
             // Opening always disarms a pending removal, so a click armed for another marker cannot
             // carry over.
-            _removeArmed = 0;
+            _removeArmedUntil = 0;
             foreach (Button b in new[] { _role, _sex, _age, _trait, _face, _rename })
             {
                 b.gameObject.SetActive(home);
@@ -214,8 +214,8 @@ namespace VikingsVillage
                     {
                         // Seeded from the identity's own seed, so the same villager always gets
                         // the same name for a given child/adult state.
-                        System.Random m = new System.Random(_id.Seed);
-                        _id.Name = Identity.MakeName(Content.Current, m, _id.Female == 1, r.Child);
+                        System.Random rng = new System.Random(_id.Seed);
+                        _id.Name = Identity.MakeName(Content.Current, rng, _id.Female == 1, r.Child);
                         _name.text = _id.Name;
                     }
                     break;
@@ -258,7 +258,7 @@ namespace VikingsVillage
             if (_marker == null || _id == null) return;
             // Two-click confirm: the first click arms removal for 4 seconds and changes the label;
             // only a second click inside that window removes.
-            if (Time.time > _removeArmed) { _removeArmed = Time.time + 4f; Ui.SetBtnText(_remove, Loc.T("adm_remove_confirm")); return; }
+            if (Time.time > _removeArmedUntil) { _removeArmedUntil = Time.time + 4f; Ui.SetBtnText(_remove, Loc.T("adm_remove_confirm")); return; }
             string name = Removal.RemoveHome(_marker);
             // A villager without a name is reported with the generic word.
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, Loc.T("adm_removed", name.Length > 0 ? name : Loc.T("villager")));
@@ -290,7 +290,7 @@ namespace VikingsVillage
             if (!IsOpen) return;
             // Once the confirm window runs out, the button label reverts so a later single click
             // does not remove.
-            if (_removeArmed > 0f && Time.time > _removeArmed) { _removeArmed = 0; Ui.SetBtnText(_remove, Loc.T("adm_remove")); }
+            if (_removeArmedUntil > 0f && Time.time > _removeArmedUntil) { _removeArmedUntil = 0; Ui.SetBtnText(_remove, Loc.T("adm_remove")); }
             // Close when the marker is gone or the player wanders away.
             if (_marker == null || Player.m_localPlayer == null ||
                 (_marker.transform.position - Player.m_localPlayer.transform.position).sqrMagnitude > 12f * 12f) Close();

@@ -10,7 +10,6 @@ using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace VikingsVillage
@@ -87,7 +86,7 @@ namespace VikingsVillage
             Text title = Ui.Txt(p, Loc.T("arch_title"), 32, Ui.Orange, GUIManager.Instance.NorseBold, TextAnchor.MiddleCenter);
             Ui.Place(title.gameObject, 120f, 14f, W - 240f, 46f);
             title.raycastTarget = false;
-            Ui.Btn(p, "X", W - 66f, 22f, 40f, 40f, new UnityAction(Close));
+            Ui.Btn(p, "X", W - 66f, 22f, 40f, 40f, Close);
 
             _content = Ui.Scroll(p, "VV_BpList", 30f, 80f, 400f, 480f, out _scroll);
 
@@ -117,11 +116,10 @@ namespace VikingsVillage
             _rows.Clear();
             foreach (Blueprint bp in _list)
             {
-                Blueprint captured = bp;
                 string text = "<b>" + bp.Name + "</b>\n<size=12><color=#A89F8A>" +
                               Loc.T("arch_row", bp.Pieces.Count, Mathf.RoundToInt(bp.Size.x), Mathf.RoundToInt(bp.Size.z), Mathf.RoundToInt(bp.Size.y)) +
                               (bp.Missing > 0 ? "  <color=#FF8866>" + Loc.T("arch_missing", bp.Missing) + "</color>" : "") + "</color></size>";
-                Image row = Ui.Row(_content, text, 15, delegate { _sel = captured; Highlight(); }, out Text _);
+                Image row = Ui.Row(_content, text, 15, delegate { _sel = bp; Highlight(); }, out Text _);
                 _rows.Add(new KeyValuePair<Blueprint, Image>(bp, row));
             }
             if (_sel != null) _sel = _list.Find(b => b.File == _sel.File);
@@ -134,7 +132,7 @@ namespace VikingsVillage
         {
             // Rows are matched by reference, so two blueprints with the same name are still told
             // apart.
-            foreach (KeyValuePair<Blueprint, Image> pair in _rows) pair.Value.color = (object)pair.Key == (object)_sel ? Ui.RowSel : Ui.RowBase;
+            foreach (KeyValuePair<Blueprint, Image> pair in _rows) pair.Value.color = pair.Key == _sel ? Ui.RowSel : Ui.RowBase;
             _info.text = _sel == null ? Loc.T("arch_empty", Blueprint.Dir) : BlueprintInfo(_sel);
         }
 
@@ -539,9 +537,7 @@ namespace VikingsVillage
             for (int i = 0; i < 40 && _queue.Count > 0; i++)
             {
                 KeyValuePair<GameObject, BpPiece> kv = _queue.Dequeue();
-                Vector3 pos = kv.Value.Pos;
-                Quaternion rot = kv.Value.Rot;
-                GameObject go = UnityEngine.Object.Instantiate(kv.Key, pos, rot);
+                GameObject go = UnityEngine.Object.Instantiate(kv.Key, kv.Value.Pos, kv.Value.Rot);
                 ZNetView zn = go.GetComponent<ZNetView>();
                 // This flag marks the piece as spawned from a blueprint; NoFreeResources reads it
                 // to stop resources dropping.

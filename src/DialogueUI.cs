@@ -218,7 +218,7 @@ internal static class DialogueUI
         Ui.Fit(_body, 12, 18);
 
         // Buttons are 4 shorter than the row step, which leaves a 4 pixel gap between rows.
-        const float Top = 238f, Gap = 44f;
+        const float Top = 238f, RowStep = 44f;
         // 56 is the two 28 pixel side margins and 8 is the gap between the columns.
         float cw = (W - 56f - 8f) / 2f;
         for (int i = 0; i < MaxOptions; i++)
@@ -227,8 +227,8 @@ internal static class DialogueUI
             // The buttons form two columns. cw = (980 - 56 - 8) / 2 = 458, and the right column
             // starts at 28 + 466 = 494. Rows step by 44 from 238, so the fourth row ends at 238 +
             // 132 + 40 = 410, above the status line at 424.
-            float x = 28f + (i % 2) * (cw + 8f), y = Top + (i / 2) * Gap;
-            Button b = Ui.Btn(p, "", x, y, cw, Gap - 4f, () => Choose(index));
+            float x = 28f + (i % 2) * (cw + 8f), y = Top + (i / 2) * RowStep;
+            Button b = Ui.Btn(p, "", x, y, cw, RowStep - 4f, () => Choose(index));
             Text t = b.GetComponentInChildren<Text>(true);
             if (t != null)
             {
@@ -339,10 +339,9 @@ internal static class DialogueUI
         // Nodes with several texts show one at random each visit. A node with none shows an empty
         // body.
         string text = node.Texts.Count == 0 ? "" : node.Texts[UnityEngine.Random.Range(0, node.Texts.Count)];
-        Action rebuild = null;
         // Redraws from outside go through Refresh, which swaps only the options and leaves the
         // typed text where it is.
-        rebuild = () => Refresh(NodeOptions(node));
+        Action rebuild = () => Refresh(NodeOptions(node));
         Show(text, NodeOptions(node), rebuild);
     }
 
@@ -355,8 +354,7 @@ internal static class DialogueUI
         foreach (OptionDef o in node.Options)
         {
             if (!Cond.All(o.If, saga, Content.Current, cx)) continue;
-            OptionDef op = o;
-            list.Add(new Opt { Label = o.Text, Do = () => RunOption(node, op) });
+            list.Add(new Opt { Label = o.Text, Do = () => RunOption(node, o) });
         }
 
         if (node.Hub) AddGenerated(list);
@@ -448,19 +446,18 @@ internal static class DialogueUI
         // To turn in
         foreach (QuestState st in saga.Quests.Values)
         {
-            if (st.Status != 1) continue;
+            if (st.Status != QuestState.Active) continue;
             QuestDef q = saga.Def(st.Id, content);
             if (q == null) continue;
             bool mine = string.Equals(q.TurnInRole, role, StringComparison.OrdinalIgnoreCase)
                         || (q.IsContract && role == "jarl");
             if (mine)
             {
-                QuestDef qq = q;
                 bool ready = Cond.IsReady(q.Id, saga, content, cx, true);
                 list.Add(new Opt
                 {
                     Label = (ready ? "<color=#FFD24A>[?]</color> " : "<color=#A89F8A>[…]</color> ") + QuestText.Title(q),
-                    Do = () => ActiveQuest(qq)
+                    Do = () => ActiveQuest(q)
                 });
             }
             for (int i = 0; i < q.Objectives.Count; i++)
@@ -469,11 +466,10 @@ internal static class DialogueUI
                 // A talk objective is offered only while its progress is below 1 and it names this
                 // speaker.
                 if (obj.Type != "talk" || st.P(i) >= 1 || !obj.TalksTo(role)) continue;
-                QuestDef qq = q; ObjectiveDef ob = obj;
                 list.Add(new Opt
                 {
                     Label = "<color=#FFD24A>[?]</color> " + (obj.Label.Length > 0 ? obj.Label : Loc.T("d_about", QuestText.Title(q))),
-                    Do = () => TalkObjective(qq, ob)
+                    Do = () => TalkObjective(q, obj)
                 });
             }
         }
@@ -483,8 +479,7 @@ internal static class DialogueUI
         {
             if (q.Hidden || !string.Equals(q.Giver, role, StringComparison.OrdinalIgnoreCase)) continue;
             if (!Cond.Available(q, saga, content, cx)) continue;
-            QuestDef qq = q;
-            list.Add(new Opt { Label = "<color=#FFD24A>[!]</color> " + q.Title, Do = () => Offer(qq) });
+            list.Add(new Opt { Label = "<color=#FFD24A>[!]</color> " + q.Title, Do = () => Offer(q) });
         }
 
         bool tells = false;
@@ -785,10 +780,9 @@ internal static class DialogueUI
         {
             if (!string.Equals(t.Teller, Role, StringComparison.OrdinalIgnoreCase)) continue;
             if (!Cond.All(t.Requires, saga, content, cx)) { hidden++; continue; }
-            TaleDef tt = t;
             bool told = saga.Tales.Contains(t.Id);
             opts.Add(new Opt { Label = (told ? "<color=#A89F8A>" : "<color=#FFD24A>") + t.Title + "</color>",
-                               Do = () => Tell(tt, 0) });
+                               Do = () => Tell(t, 0) });
         }
         // Keep at most seven tales so that Back is always the eighth and last button. With 9
         // tales, 2 are dropped.
@@ -828,14 +822,13 @@ internal static class DialogueUI
         var opts = new List<Opt>();
         foreach (var c in saga.Offered)
         {
-            var cc = c;
             QuestDef q = c.ToQuest();
             opts.Add(new Opt
             {
                 Label = QuestText.Title(q) + "  <color=#C8B88A>(" + QuestText.Rewards(q) + ")</color>",
                 Do = () =>
                 {
-                    string err = VillageClient.Contract(NpcId, cc.Id);
+                    string err = VillageClient.Contract(NpcId, c.Id);
                     if (err != null) { SetStatus(err, false); return; }
                     // After accepting, the list is drawn again so the taken contract drops out.
                     Contracts();

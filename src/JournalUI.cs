@@ -227,8 +227,8 @@ internal static class JournalUI
             List<QuestState> done = new();
             foreach (QuestState q in saga.Quests.Values)
             {
-                if (q.Status == (int)QuestState.Active) active.Add(q);
-                else if (q.Status == (int)QuestState.Done && q.Contract == null) done.Add(q);
+                if (q.Status == QuestState.Active) active.Add(q);
+                else if (q.Status == QuestState.Done && q.Contract == null) done.Add(q);
             }
             // Active quests are sorted newest first by their Started value.
             active.Sort((a, b) => b.Started.CompareTo(a.Started));
@@ -262,7 +262,7 @@ internal static class JournalUI
         {
             foreach (QuestState q in saga.Quests.Values)
             {
-                if (q.Contract == null || q.Status != (int)QuestState.Active) continue;
+                if (q.Contract == null || q.Status != QuestState.Active) continue;
                 QuestDef def = q.Contract.ToQuest();
                 bool ready = Cond.IsReady(q.Id, saga, c, VillageClient.Ctx("board"), countFetch: true);
                 AddRow(q.Id, "<b>" + QuestText.Title(def) + "</b>  " + (ready ? "<color=#8FD16A>" + Loc.T("j_ready") + "</color>" : "<color=#A89F8A>" + Loc.T("j_taken") + "</color>"));
@@ -320,10 +320,9 @@ internal static class JournalUI
 
     private static void AddRow(string id, string text)
     {
-        string key = id;
         Image row = Ui.Row(_content, text, 15, () =>
         {
-            _sel = key;
+            _sel = id;
             _talePage = 0;
             _confirm = "";
             HighlightRows();
@@ -367,9 +366,9 @@ internal static class JournalUI
             sb.Append("</color>\n\n");
             if (def.Summary.Length > 0) sb.Append(Dialogue.Fill(def.Summary, null)).Append("\n\n");
             sb.Append("<color=#C8B88A>").Append(Loc.T("d_goals")).Append("</color>\n")
-              .Append(QuestText.Objectives(def, st, st != null && st.Status == (int)QuestState.Active)).Append("\n\n");
+              .Append(QuestText.Objectives(def, st, st != null && st.Status == QuestState.Active)).Append("\n\n");
             sb.Append("<color=#C8B88A>").Append(Loc.T("d_reward")).Append("</color> ").Append(QuestText.Rewards(def)).Append("\n\n");
-            if (st != null && st.Status == (int)QuestState.Active)
+            if (st != null && st.Status == QuestState.Active)
             {
                 string where = def.IsContract
                     ? Loc.T("j_turnin_contract")
@@ -383,7 +382,7 @@ internal static class JournalUI
                 sb.Append("<color=#A89F8A>").Append(Loc.T("j_contract_take_hint")).Append("</color>");
                 a = Loc.T("j_take");
             }
-            else if (st != null && st.Status == (int)QuestState.Done)
+            else if (st != null && st.Status == QuestState.Done)
             {
                 sb.Append("<color=#8FD16A>").Append(Loc.T("j_done_text")).Append("</color>");
                 if (def.Complete.Length > 0) sb.Append("\n\n<i>").Append(Dialogue.Fill(def.Complete, null)).Append("</i>");
@@ -472,12 +471,12 @@ internal static class JournalUI
             QuestState st = saga.Get(_sel);
             // Only an active quest can be pinned. An unknown id on the Contracts tab is treated as
             // an offered contract and is taken instead.
-            if (st != null && st.Status == (int)QuestState.Active && AtBoard(saga.Def(_sel, Content.Current)))
+            if (st != null && st.Status == QuestState.Active && AtBoard(saga.Def(_sel, Content.Current)))
             {
                 string err = VillageClient.TurnIn(Board, _sel);
                 if (err != null) SetStatus(err, false);
             }
-            else if (st != null && st.Status == (int)QuestState.Active) VillageClient.Pin(_sel);
+            else if (st != null && st.Status == QuestState.Active) VillageClient.Pin(_sel);
             else if (st == null && _tab == Tab.Contracts)
             {
                 // A take from the journal passes ZDOID.None rather than an object id. Any returned

@@ -39,9 +39,9 @@ namespace VikingsVillage
             {
                 QuestState state = saga.Get(id);
                 QuestDef def = saga.Def(id, content);
-                // Only pins with a status of 1 are listed. A pinned quest that is missing or has
+                // Only pins of active quests are listed. A pinned quest that is missing or has
                 // another status is skipped, but it stays pinned.
-                if (state == null || def == null || state.Status != 1) continue;
+                if (state == null || def == null || state.Status != QuestState.Active) continue;
                 if (sb.Length > 0) sb.Append("\n\n");
                 bool ready = Cond.IsReady(id, saga, content, VillageClient.Ctx(def.TurnInRole), true);
                 sb.Append("<b><color=#FFB75E>").Append(QuestText.Title(def)).Append("</color></b>");
