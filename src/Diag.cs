@@ -116,11 +116,11 @@ namespace VikingsVillage
                     break;
                 case "shot":
                     string name = a.Length > 2 ? a[2] : "shot";
-                    string p2 = Path.Combine(Dir, name + ".png");
+                    string path = Path.Combine(Dir, name + ".png");
                     // Unity writes the file at the end of the frame, so it may not exist yet when
                     // the path is printed.
-                    ScreenCapture.CaptureScreenshot(p2);
-                    c.Print("Screenshot " + p2);
+                    ScreenCapture.CaptureScreenshot(path);
+                    c.Print("Screenshot " + path);
                     break;
                 default:
                     c.Print("vv diag pieces | place <blueprint> [nolevel] | check [name] | npcs [name] | time <0..1|-1> | fly | tp x y z [yaw pitch] | look yaw pitch | shot <name>");
@@ -354,10 +354,10 @@ namespace VikingsVillage
             outp.AppendLine(name + ": placed " + placed.Count + ", alive " + alive + ", lost " + (placed.Count - alive));
             foreach (KeyValuePair<string, int> k in kind)
             {
-                int n1, n2;
-                lost.TryGetValue(k.Key, out n1); weak.TryGetValue(k.Key, out n2);
+                int lostCount, weakCount;
+                lost.TryGetValue(k.Key, out lostCount); weak.TryGetValue(k.Key, out weakCount);
                 // Only kinds with at least one loss or one weak piece are listed.
-                if (n1 > 0 || n2 > 0) outp.AppendLine("  " + k.Key + ": " + k.Value + " placed, " + n1 + " lost, " + n2 + " weak/damaged");
+                if (lostCount > 0 || weakCount > 0) outp.AppendLine("  " + k.Key + ": " + k.Value + " placed, " + lostCount + " lost, " + weakCount + " weak/damaged");
             }
             outp.Append(sb);
             return "Check → " + Write(name, outp);

@@ -79,15 +79,15 @@ static class Patches
         // Villager-to-villager never: no village fights, and two-way AlertedCombat
         // react targeting would make neighbors chase each other across the square.
         if (av != null && bv != null) { __result = false; return; }
-        var guard = av ?? bv;
+        var villager = av ?? bv;
         var other = av != null ? b : a;
         // A hunter only counts as the aggressor: the hunter sees a wild animal as an enemy, while
         // the animal never sees the hunter as one. Tamed animals are spared.
-        if (other != null && guard.IsHunter && other.GetFaction() == Character.Faction.AnimalsVeg)
+        if (other != null && villager.IsHunter && other.GetFaction() == Character.Faction.AnimalsVeg)
         { __result = av != null && !other.IsTamed(); return; }
         // A villager that is neither guard nor hunter is never anyone's enemy, and neither is a
         // player or a tamed creature.
-        if (!guard.IsGuard || other == null || other.IsPlayer() || other.IsTamed()) { __result = false; return; }
+        if (!villager.IsGuard || other == null || other.IsPlayer() || other.IsTamed()) { __result = false; return; }
         // Guards fight monsters; players, animals, dvergr and training dummies are left alone.
         var faction = other.GetFaction();
         __result = faction is not (Character.Faction.Players or Character.Faction.AnimalsVeg or Character.Faction.Dverger or Character.Faction.TrainingDummy);

@@ -73,14 +73,14 @@ namespace VikingsVillage
             long key = z.GetLong(ZActive, 0);
             if (key != 0)
             {
-                bool andTheirs = false;
+                bool membersLeft = false;
                 foreach (ZDO v in VillageIndex.VillagersOf(key, 0))
                 {
                     if (v == null || !v.IsValid()) continue;
-                    andTheirs = true;
+                    membersLeft = true;
                     break;
                 }
-                if (andTheirs) return;
+                if (membersLeft) return;
                 z.Set(ZActive, 0L);
             }
 

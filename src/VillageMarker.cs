@@ -280,11 +280,11 @@ namespace VikingsVillage
             int level = Content.Current.Role(ident.Role).Level;
             if (level > 1)
             {
-                int village = VillageLevels.LevelOf(StoneFor(transform.position));
+                int villageLevel = VillageLevels.LevelOf(StoneFor(transform.position));
                 // If the village is below the role's required level, the villager is removed and
                 // respawn is paused. A negative level means no stone was found, and no removal
                 // happens.
-                if (village >= 0 && village < level)
+                if (villageLevel >= 0 && villageLevel < level)
                 {
                     foreach (ZDO z in villagers) Removal.Kill(z.m_uid);
                     home.Set(ZHad, false);
@@ -345,7 +345,7 @@ namespace VikingsVillage
                 float delay = guard ? Plugin.GuardRespawnMinutes.Value : 1f;
                 // Time is counted in ticks of 100 ns, 10,000,000 per second. A delay of 1 minute
                 // is 600,000,000 ticks.
-                home.Set(ZRespawn, now + (long)(delay * 60f * 10000000L));
+                home.Set(ZRespawn, now + (long)(delay * 60f * TimeSpan.TicksPerSecond));
                 home.Set(ZHad, false);
                 return;
             }
@@ -359,7 +359,7 @@ namespace VikingsVillage
 
         private int CountInVillage()
         {
-            VillageMarker stone = StoneFor((transform.position));
+            VillageMarker stone = StoneFor(transform.position);
             Vector3 c = stone != null ? stone.transform.position : transform.position;
             // Without a stone, villagers are counted within a 40 unit circle around the home
             // itself.
