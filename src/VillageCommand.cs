@@ -41,13 +41,13 @@ class VillageCommand : ConsoleCommand
                     // spaces still match. Matching is a case-insensitive substring, and the
                     // closest match wins.
                     string wanted = string.Join(" ", args, 1, args.Length - 1);
-                    float bestN = float.MaxValue;
+                    float best = float.MaxValue;
                     foreach (var v in Villager.All)
                     {
                         if (v == null || !v.Ready) continue;
                         if (v.DisplayName.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) < 0) continue;
                         float d = (v.transform.position - me.transform.position).sqrMagnitude;
-                        if (d < bestN) { bestN = d; target = v; }
+                        if (d < best) { best = d; target = v; }
                     }
                 }
                 else

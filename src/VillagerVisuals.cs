@@ -35,8 +35,7 @@ namespace VikingsVillage
                 // attach animations and the marker run every frame.
                 _slowTimer = 0.5f;
                 // identity changed (re-roll, or placed fresh at their home)
-                string key = IdentityKey(z);
-                if (key != _identityKey) ReadIdentity();
+                if (IdentityKey(z) != _identityKey) ReadIdentity();
 
                 if (m_nview.IsOwner())
                 {
@@ -50,8 +49,7 @@ namespace VikingsVillage
                     {
                         // The half-second interval is subtracted, so the dress check runs about
                         // every five seconds.
-                        bool check = (_checkTimer -= _slowTimer) <= 0f;
-                        if (check)
+                        if ((_checkTimer -= _slowTimer) <= 0f)
                         {
                             _checkTimer = 5f;
                             bool needs = _expectDressed &&
@@ -329,8 +327,8 @@ namespace VikingsVillage
                 _mark = new GameObject("VV_QuestMark");
                 _mark.transform.SetParent(transform, false);
                 _markText = _mark.AddComponent<TextMesh>();
-                Font skf = Ui.FontFor(Jotunn.Managers.GUIManager.Instance != null ? Jotunn.Managers.GUIManager.Instance.NorseBold : null);
-                if (skf != null) { _markText.font = skf; _mark.GetComponent<MeshRenderer>().sharedMaterial = skf.material; }
+                Font font = Ui.FontFor(Jotunn.Managers.GUIManager.Instance != null ? Jotunn.Managers.GUIManager.Instance.NorseBold : null);
+                if (font != null) { _markText.font = font; _mark.GetComponent<MeshRenderer>().sharedMaterial = font.material; }
                 _markText.anchor = TextAnchor.MiddleCenter;
                 _markText.alignment = TextAlignment.Center;
                 _markText.fontSize = 80;
