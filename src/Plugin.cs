@@ -340,17 +340,17 @@ namespace VikingsVillage
         /// </summary>
         internal static void OnLanguageChanged()
         {
-            string now = Content.ClientLang;
-            if (now == _lastLang) return;
-            _lastLang = now;
+            string lang = Content.ClientLang;
+            if (lang == _lastLang) return;
+            _lastLang = lang;
             try
             {
                 // With no stored files there is nothing to parse again, and the current content is
                 // kept.
-                if (Content.Current != null && Content.Current.Files.Count > 0 && Content.Current.Lang != now)
-                    Content.Current = Content.Parse(Content.Current.Files, now);
-                if (LocalContent.Files.Count > 0 && LocalContent.Lang != now)
-                    LocalContent = Content.Parse(LocalContent.Files, now);
+                if (Content.Current != null && Content.Current.Files.Count > 0 && Content.Current.Lang != lang)
+                    Content.Current = Content.Parse(Content.Current.Files, lang);
+                if (LocalContent.Files.Count > 0 && LocalContent.Lang != lang)
+                    LocalContent = Content.Parse(LocalContent.Files, lang);
             }
             catch (Exception e) { Log.LogWarning("Language switch: " + e.Message); }
             DialogueUI.Rebuild();

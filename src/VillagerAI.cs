@@ -247,7 +247,7 @@ public class VillagerAI : BaseAI
         if (leaving)
         {
             // gone once back at the start, or at the latest four minutes after the leave time
-            if (dist < 3f || now > leaveAt + 2400000000L)
+            if (dist < 3f || now > leaveAt + 4 * TimeSpan.TicksPerMinute)
             {
                 ZNetScene.instance.Destroy(gameObject);
                 return;
