@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using VikingsVillage;
 using Xunit;
@@ -11,17 +9,6 @@ namespace Tests
     [Collection("Engine")]
     public class ArchitectTests
     {
-        // The game is one process per test run: what the plug-in keeps for the whole session (the starter set
-        // written once, the content read once, the clock of the last levelling) is put back as a fresh game process has it.
-        internal static string FreshRoot()
-        {
-            Assembly vv = typeof(Plugin).Assembly;
-            vv.GetType("VikingsVillage.Buildings").GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            vv.GetType("VikingsVillage.Architect").GetField("_levelDoneAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -10f);
-            vv.GetType("VikingsVillage.VillageServer").GetField("_files", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new List<KeyValuePair<string, string>>());
-            return TestGame.NewRoot();
-        }
-
         private static string Blueprints(string root) => Path.Combine(TestGame.Config(root), "VikingsVillage", "blueprints");
 
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
@@ -29,7 +16,7 @@ namespace Tests
         [Fact]
         public void Open_FromTheCommandTheKeyAndThePiece_ListsTheStarterSet_AndRefusesGuests()
         {
-            string root = FreshRoot();
+            string root = TestGame.NewRoot();
             string log = TestGame.Run(root, false, "vv architect", "/screen", "/key Escape", "/key Ctrl+F4", "/screen", "/key Escape",
                 "spawn Wood 20", "/build VV_Architect", "/click Viking house", "/click Open folder", "/screen");
             Assert.Equal(3, Count(log, "-- VV_Architect"));
@@ -46,14 +33,14 @@ namespace Tests
         [Fact]
         public void TheStarterSet_IsRewrittenOnlyWhenAnotherVersionMadeIt()
         {
-            string root = FreshRoot();
+            string root = TestGame.NewRoot();
             TestGame.Run(root, false, "vv architect");
             string dir = Blueprints(root);
             string tower = Path.Combine(dir, "Village - Watchtower.vvb"), pier = Path.Combine(dir, "Village - Pier.vvb");
             File.WriteAllText(tower, File.ReadAllText(tower).Replace("(generated, v9)", "(generated, v8)") + "junk;0;0;0;0;0;0;1\n");
             File.WriteAllText(pier, File.ReadAllText(pier).Replace("(generated, v9)", "mine") + "junk;0;0;0;0;0;0;1\n");
 
-            FreshRoot();
+            TestGame.NewRoot();
             TestGame.Run(root, false, "vv architect");
             Assert.Contains("(generated, v9)", File.ReadAllText(tower));
             Assert.DoesNotContain("junk", File.ReadAllText(tower));
@@ -63,7 +50,7 @@ namespace Tests
         [Fact]
         public void Place_PutsTheBuildingWhereTheAimIs_WithItsVillager_SignAndNoFreeMaterials()
         {
-            string log = TestGame.Run(FreshRoot(), false,
+            string log = TestGame.Run(TestGame.NewRoot(), false,
                 "vv diag tp 0 35 0 90 15", "spawn Beech1", "vv place Village - Viking house", "/key L", "/key Mouse0", "/wait 16",
                 "goto 6 0", "/look VV_Mark_home", "goto -6 0", "/look VV_Mark_home", "/look VV_Villager",
                 "spawn Hammer", "/key 1", "/look sign", "/key Mouse1", "/wait 1", "/look Coal", "vv place Nowhere hall");
@@ -81,7 +68,7 @@ namespace Tests
         [Fact]
         public void PlacingControls_ToggleCancelAndPlace_AndPiecesComeFortyAFrameUpToTheCap()
         {
-            string root = FreshRoot();
+            string root = TestGame.NewRoot();
             string log = TestGame.Run(root, false,
                 "vv architect", "/click Watchtower", "/click Place", "/key L", "/key B", "/key B", "/key Escape", "/screen",
                 "vv place Village - Village well", "/key Mouse1", "vv place Village - Tavern", "/key Enter", "vv diag check first", "/wait 1",
@@ -102,7 +89,7 @@ namespace Tests
         [Fact]
         public void AConstructionSite_CostsThePiecesRecipes_AndRisesWhenFilled()
         {
-            string root = FreshRoot();
+            string root = TestGame.NewRoot();
             string log = TestGame.Run(root, false, "/set ConstructionSiteCostMultiplier 2", "spawn Stone 80", "spawn Wood 60", "spawn Coal 2",
                 "vv place Village - Village well", "/key B", "/key Mouse0", "/wait 3", "vv capture site 8", "/look VV_Plot", "/key E", "/wait 5",
                 "/inv", "vv capture risen 8");
@@ -123,7 +110,7 @@ namespace Tests
         [Fact]
         public void Capture_KeepsTheMarkers_AndCapturedAndPlanBuildFilesArePlaced()
         {
-            string root = FreshRoot();
+            string root = TestGame.NewRoot();
             Directory.CreateDirectory(Blueprints(root));
             File.WriteAllText(Path.Combine(Blueprints(root), "plan.blueprint"),
                 "#Name:Plan hut\n#Description:\"A hut from PlanBuild\"\n#SnapPoints\n0;0;0\n#Pieces\nwood_floor;Misc;0;0;0;0;0;0;1;\"\";1;1;1\n"
@@ -147,7 +134,7 @@ namespace Tests
         public void ATemplateLevelsItsLots_GivesTheStoneItsRadius_AndTerrainResetPutsTheGroundBack()
         {
             string[] spots = { "goto -25 -25", "goto 5 -11" };
-            string log = TestGame.Run(FreshRoot(), false, spots[0], spots[1], "goto 0 0", "vv place Village - Template - Hamlet", "/key Mouse0",
+            string log = TestGame.Run(TestGame.NewRoot(), false, spots[0], spots[1], "goto 0 0", "vv place Village - Template - Hamlet", "/key Mouse0",
                 "/wait 10", "/look VV_Mark_stone", spots[0], spots[1], "vv terrainreset 100", spots[0], spots[1]);
             var heights = Regex.Matches(log, @"Teleported to \((\S+), (\S+), (\S+)\)");
             Assert.Equal(7, heights.Count);

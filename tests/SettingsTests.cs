@@ -52,7 +52,7 @@ namespace Tests
         [Fact]
         public void CustomContentOverridesTheDefaults_AndABrokenFileIsReported()
         {
-            string root = ArchitectTests.FreshRoot();
+            string root = TestGame.NewRoot();
             TestGame.Run(root, false);
             string custom = Path.Combine(TestGame.Config(root), "VikingsVillage", "custom");
             Assert.True(File.Exists(Path.Combine(custom, "README.txt")));
@@ -71,7 +71,7 @@ namespace Tests
         [Fact]
         public void DiagnosticsWriteTheirFiles_AndMoveThePlayer()
         {
-            string root = ArchitectTests.FreshRoot();
+            string root = TestGame.NewRoot();
             string log = TestGame.Run(root, false,
                 "vv diag pieces", "vv diag place Viking house", "/wait 3", "vv diag check", "vv diag npcs", "vv diag shot s1", "vv diag tp 10 50 10 90 10", "pos",
                 "spawn Wood 10", "vv diag look 0 15", "/wait 1", "/build piece_chest_wood");

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using VikingsVillage;
 
@@ -10,9 +12,15 @@ namespace Tests
     // The game is one per process: every test class that uses this is in the "Engine" collection.
     internal static class TestGame
     {
-        // A fresh root laid out as BepInEx has it, with the plug-in copied from the test's output folder.
+        // A fresh root laid out as BepInEx has it, with the plug-in copied from the test's output folder. The game is one
+        // process per test run: what the plug-in keeps for the whole session (the starter set written once, the content
+        // read once, the clock of the last levelling) is put back as a fresh game process has it.
         public static string NewRoot()
         {
+            Assembly vv = typeof(Plugin).Assembly;
+            vv.GetType("VikingsVillage.Buildings").GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            vv.GetType("VikingsVillage.Architect").GetField("_levelDoneAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -10f);
+            vv.GetType("VikingsVillage.VillageServer").GetField("_files", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new List<KeyValuePair<string, string>>());
             string root = Path.Combine(Path.GetTempPath(), "vv-test-" + Guid.NewGuid().ToString("N"));
             string plugins = Path.Combine(root, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);

@@ -48,7 +48,7 @@ namespace Tests
         [Fact]
         public void APlotTakesItsGoods_RisesWhenFull_AndThenTheJarlProclaimsTheLevel()
         {
-            string root = ArchitectTests.FreshRoot();
+            string root = TestGame.NewRoot();
             string plots = Path.Combine(TestGame.Config(root), "VikingsVillage", "blueprints");
             string log = TestGame.Run(root, false,
                 "vv diag place Template - Hamlet", "/wait 25", "goto -19 -10", "/look VV_Plot", "/key E",
